@@ -347,6 +347,10 @@ internal sealed class Image
     }
 }
 
+// Changes a colour: the palette entries of a paletted texture, or the endpoints of every
+// DXT block in every mip.
+internal delegate void ColourRule(ref float r, ref float g, ref float b);
+
 // A BLP2: a 148-byte header with a row of mip offsets and a row of mip sizes, a 1024-byte palette,
 // then the data. Recolour handles paletted (type 1) and DXT (type 2) textures.
 internal static class Blp
@@ -356,10 +360,6 @@ internal static class Blp
     // Whether a texture is one Recolour can change.
     public static bool CanRecolour(byte[] blp)
         => blp.Length > 1172 && BitConverter.ToUInt32(blp, 0) == Dbc.Magic("BLP2") && (blp[8] == 1 || blp[8] == 2);
-
-    // Changes a colour: the palette entries of a paletted texture, or the endpoints of every
-    // DXT block in every mip.
-    public delegate void ColourRule(ref float r, ref float g, ref float b);
 
     public static byte[] Recolour(byte[] blp, ColourRule rule)
     {

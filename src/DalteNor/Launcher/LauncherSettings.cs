@@ -6,6 +6,13 @@ using System.Text;
 
 namespace DalteNor.Launcher
 {
+    /// How many cores the monster-path build takes; saved by name in launcher.ini.
+    internal enum CoreShare
+    {
+        All,
+        Half,
+    }
+
     // Lives in LauncherData, not in the install root.
     internal sealed class LauncherSettings
     {

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace DalteNor.Launcher;
+
+public partial class MainWindow : Window
+{
+}
