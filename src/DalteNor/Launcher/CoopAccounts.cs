@@ -141,46 +141,19 @@ internal sealed class CoopAccounts
     // Runs one statement through the bundled mariadb client
     private async Task<string> QueryAsync(string database, string sql)
     {
-        var args = new[]
+        var result = await LocalServer.RunClientAsync(
+            m_mariaDb, "mariadb", DatabasePorts.Saved(m_folder), ["-N", "-B", database, "-e", sql], null, QueryTimeout);
+        if (!result.Finished)
         {
-            "-h", "127.0.0.1", "-P", DatabasePorts.Saved(m_folder).ToString(),
-            "-u", "root", "-proot", "--skip-ssl",
-            "-N", "-B", database, "-e", "\"" + sql.Replace("\"", "\\\"") + "\"",
-        };
-        var info = new ProcessStartInfo(Path.Combine(m_mariaDb, "bin", Platform.Exe("mariadb")), string.Join(" ", args))
-        {
-            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
-        };
-
-        using var process = Process.Start(info)!;
-
-        // Read alongside the wait: output that outgrows the pipe's buffer would otherwise
-        // block the client until it was killed
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-
-        using var timeout = new System.Threading.CancellationTokenSource(QueryTimeout);
-        try
-        {
-            await process.WaitForExitAsync(timeout.Token);
-        }
-        catch (OperationCanceledException)
-        {
-            // The whole tree is killed so no client is left holding the database after the
-            // timeout.
-            process.Kill(entireProcessTree: true);
             throw new InvalidOperationException("The game's database didn't answer. Is the game running?");
         }
 
-        if (process.ExitCode != 0)
+        if (result.ExitCode != 0)
         {
-            // Standard error is read only on failure but was already being drained, so it can't
-            // stall the wait.
-            var message = await error;
-            throw new InvalidOperationException("Database error: " + message.Trim());
+            throw new InvalidOperationException("Database error: " + result.Error.Trim());
         }
 
-        return await output;
+        return result.Output;
     }
 }
 
