@@ -189,7 +189,7 @@ internal static class AuraRings
     private static uint FirstOf(uint own, uint shared) => own != 0 ? own : shared;
 
     private static string ModelName(AuraRingLook look, float size)
-        => look.Name + size.ToString("0.#", CultureInfo.InvariantCulture).Replace('.', '_');
+        => StandIns.SizedName(look.Name, size);
 
     // The ring: a quiet haze inside it, noisy streaks that spiral with the radius, and a hot rim
     // at its edge, fading out just past it.
@@ -438,7 +438,8 @@ internal static class Blp
         return To565(colour[0], colour[1], colour[2]);
     }
 
-    public static byte[] WriteDxt3(Image image, bool clearEdge = false)
+    // The full mip chain is always written; mipmap only names that for callers.
+    public static byte[] WriteDxt3(Image image, bool clearEdge = false, bool mipmap = true)
     {
         var levels = new List<byte[]>();
         // Halving repeats until the 1x1 level, so a 512 texture gets ten mips, within the sixteen

@@ -93,6 +93,15 @@ internal sealed class Dbc
 		return Find(wanted) != null ? MaxId() + 1 : wanted;
 	}
 
+	/// <summary>
+	/// A four-character code as the file stores it: the ASCII bytes read as a little-endian uint,
+	/// so Magic("WDBC") is 0x43424457.
+	/// </summary>
+	public static uint Magic(string fourCc)
+	{
+		return System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(System.Text.Encoding.ASCII.GetBytes(fourCc));
+	}
+
 	public uint MaxId()
 	{
 		uint max = 0;

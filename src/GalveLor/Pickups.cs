@@ -201,7 +201,7 @@ static class Pickups
 
     // Each texture record that names a swapped texture is pointed at its new name, appended on a 16 byte boundary at the
     // end of the file. Every swap has to be found.
-    private static byte[] SwapTextures(byte[] source, IDictionary<string, string> swaps)
+    internal static byte[] SwapTextures(byte[] source, IDictionary<string, string> swaps)
     {
         var file = new MemoryStream();
         file.Write(source, 0, source.Length);

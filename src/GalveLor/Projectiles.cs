@@ -49,7 +49,7 @@ static class Projectiles
     public static List<string> AddEnemyMissiles(ClientData client, IDictionary<string, byte[]> files, Dbc displays, Dbc models)
         => AddMissiles(client, files, displays, models, EnemyMissiles, FirstEnemyDisplayId, FirstEnemyModelId);
 
-    private static List<string> AddMissiles(ClientData client, IDictionary<string, byte[]> files, Dbc displays, Dbc models,
+    internal static List<string> AddMissiles(ClientData client, IDictionary<string, byte[]> files, Dbc displays, Dbc models,
                                             string[,] missiles, uint firstDisplayId, uint firstModelId)
     {
         var wound = displays.Find(TemplateDisplayId)
