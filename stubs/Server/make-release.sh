@@ -3,7 +3,8 @@
 # launcher reads with --source DIR: manifest-linux.json with each download's real size and
 # SHA-256 and each package's files, the package zips (the stand-in servers and tools, the
 # schemas, the world, the stand-in game with VERSION) and the MariaDB tarball (pack-mariadb.sh).
-# Usage: make-release.sh OUTDIR [VERSION]
+# Usage: make-release.sh OUTDIR [VERSION] [LAUNCHER_DIR]
+# LAUNCHER_DIR, a published ElvoBex folder, becomes the release's "launcher" package.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 out=$(realpath -m "$1")
@@ -36,6 +37,7 @@ cp "$here/sql/world.sql" "$pkg/world-db/server/sql/"
 
 programs "$pkg/game" DalteNor.x86_64
 echo "$version" > "$pkg/game/VERSION"
+if [ -n "${3:-}" ]; then mkdir -p "$pkg/launcher" && cp -r "$3/." "$pkg/launcher/"; fi
 
 mkdir -p "$out"
 tarball=$("$here/pack-mariadb.sh" "$out/mariadb-linux.tar.gz")
