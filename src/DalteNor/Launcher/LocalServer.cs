@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 
 namespace DalteNor.Launcher;
@@ -206,7 +208,10 @@ internal sealed class LocalServer
             }
             // The login server keeps nothing of its own, so it is simply ended.
             if (Running(m_login))
+            {
                 m_login.Kill(entireProcessTree: true);
+                await m_login.WaitForExitAsync();
+            }
             if (Running(m_database))
             {
                 try { await QueryAsync("mysql", "SHUTDOWN"); }
@@ -351,11 +356,28 @@ internal sealed class LocalServer
         {
             if (process.HasExited)
                 throw new InvalidOperationException(Loc.T("{0} stopped with code {1}. See {2}.", name, process.ExitCode, log));
-            if (!DatabasePorts.CanListen(port))
+            if (await AnswersAsync(port))
                 return true;
             await Task.Delay(250, cancel);
         }
         return false;
+    }
+
+    /// <summary>
+    /// Tried by connecting rather than by listening, which could take the port from under a server binding it.
+    /// </summary>
+    private static async Task<bool> AnswersAsync(int port)
+    {
+        using var client = new TcpClient();
+        try
+        {
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
     }
 
     private static async Task WaitOrKillAsync(Process process)
