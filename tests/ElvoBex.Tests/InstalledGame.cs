@@ -34,7 +34,11 @@ public sealed class InstalledGame : IAsyncLifetime
         Installer = new Installer(Folder, Server);
         // Begun behind Installer.IsStockClient, which the stand-in WoW.exe doesn't pass.
         UpdateCheck.LocalSource = release;
-        await Installer.InstallAsync(await new UpdateCheck(Folder).FetchAsync(), new Progress<InstallProgress>(), CancellationToken.None);
+        try
+        {
+            await Installer.InstallAsync(await new UpdateCheck(Folder).FetchAsync(), new Progress<InstallProgress>(), CancellationToken.None);
+        }
+        finally { UpdateCheck.LocalSource = null; }
     }
 
     public async Task DisposeAsync()
