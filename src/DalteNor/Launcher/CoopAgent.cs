@@ -545,9 +545,9 @@ internal sealed class CoopAgent : IDisposable
             using var timeout = new CancellationTokenSource(VpnPingWait);
             await client.ConnectAsync(address, port, timeout.Token);
             NetworkStream stream = client.GetStream();
-            await stream.WriteAsync(Encoding.ASCII.GetBytes("SOLMEZO1 PING\n"), timeout.Token);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HOA1 PING\n"), timeout.Token);
             string answer = await CoopGate.ReadLineAsync(stream, VpnPingWait);
-            return answer == "SOLMEZO1 PONG" ? $"{address}:{port}" : null;
+            return answer == "HOA1 PONG" ? $"{address}:{port}" : null;
         }
         catch (Exception) { return null; }
     }
@@ -559,9 +559,9 @@ internal sealed class CoopAgent : IDisposable
         try
         {
             using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            // Connecting a UDP socket sends nothing; the address only picks the route for the
-            // local address.
-            socket.Connect("1.1.1.1", 53);
+            // Connecting a UDP socket sends nothing; the address (SOLMEZO_ROUTE_ADDRESS when set)
+            // only picks the route for the local address.
+            socket.Connect(Environment.GetEnvironmentVariable("SOLMEZO_ROUTE_ADDRESS") is { Length: > 0 } route ? route : "1.1.1.1", 53);
             return ((IPEndPoint)socket.LocalEndPoint).Address.ToString();
         }
         catch (SocketException) { return ""; }
@@ -950,8 +950,8 @@ internal sealed class CoopAgent : IDisposable
                 await CoopWire.WriteBlobAsync(stream, original.Dump, timeout.Token);
                 await CoopWire.WriteBlobAsync(stream, original.Account, timeout.Token);
                 string reply = await CoopGate.ReadLineAsync(stream, CoopWire.TransferTimeout) ?? "";
-                if (!reply.StartsWith("SOLMEZO1 DONE"))
-                    throw new InvalidOperationException(reply.StartsWith("SOLMEZO1 FAIL ")
+                if (!reply.StartsWith("HOA1 DONE"))
+                    throw new InvalidOperationException(reply.StartsWith("HOA1 FAIL ")
                         ? reply.Substring(10) : "The host couldn't take your character.");
             }
             // Only a join that reached the host without the relay counts as direct, the only kind
@@ -1001,7 +1001,7 @@ internal sealed class CoopAgent : IDisposable
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             await client.ConnectAsync(host, port, timeout.Token);
-            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"SOLMEZO1 {join.Token} {leg}\n"), timeout.Token);
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"HOA1 {join.Token} {leg}\n"), timeout.Token);
             return client;
         }
         catch (Exception error) when (error is OperationCanceledException or SocketException or IOException)
@@ -1088,15 +1088,14 @@ internal sealed class CoopAgent : IDisposable
             // or DATA and then the entries.
             await stream.WriteAsync(Encoding.ASCII.GetBytes(join.LedgerSeq + "\n"));
             string reply = await CoopGate.ReadLineAsync(stream) ?? "";
-            if (reply.StartsWith("SOLMEZO1 END"))
+            if (reply.StartsWith("HOA1 END"))
             {
                 join.LastContact = DateTime.UtcNow;
-                // Nine characters are the length of "SOLMEZO1" ahead of the space, so "SOLMEZO1
-                // END left" gives "END left" trimmed to the reason and a bare "SOLMEZO1 END"
-                // gives "END".
+                // Nine characters are "HOA1 END " ahead of the reason, so "HOA1 END left" gives
+                // "left" and a bare "HOA1 END" gives "ended".
                 return reply.Length > 9 ? reply.Substring(9).Trim() : "ended";
             }
-            if (reply == "SOLMEZO1 NO")
+            if (reply == "HOA1 NO")
             {
                 // A few refusals in a row are put up with, since the gate may be briefly
                 // restarting; five in a row end the join as gone.
@@ -1104,7 +1103,7 @@ internal sealed class CoopAgent : IDisposable
                 // Thrown so the loop logs it once and tries again on the next tick.
                 throw new InvalidOperationException("the host's gate doesn't know this game any more");
             }
-            if (reply != "SOLMEZO1 DATA")
+            if (reply != "HOA1 DATA")
                 throw new InvalidOperationException("the host's gate answered \"" + reply + "\"");
             using var timeout = new CancellationTokenSource(CoopWire.TransferTimeout);
             ledger = Encoding.UTF8.GetString(await CoopWire.ReadBlobAsync(stream, timeout.Token));
@@ -1162,8 +1161,8 @@ internal sealed class CoopAgent : IDisposable
     {
         using TcpClient client = await DialHostAsync(join, "LEAVE");
         string reply = await CoopGate.ReadLineAsync(client.GetStream(), LeaveWait) ?? "";
-        if (reply != "SOLMEZO1 DONE") Log("Co-op: the host didn't confirm the leave: " + reply);
-        return reply.StartsWith("SOLMEZO1 ");
+        if (reply != "HOA1 DONE") Log("Co-op: the host didn't confirm the leave: " + reply);
+        return reply.StartsWith("HOA1 ");
     }
 
     private static string ReasonText(string reason) =>
