@@ -1,0 +1,210 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using DalteNor.Launcher;
+using Xunit;
+
+namespace ElvoBex.Tests;
+
+/// <summary>
+/// Co-op between agents on this machine: hosting and asking through the lobby stand-in, and a
+/// guest's agent carrying its ledger and leaving through a real gate. Each agent keeps its coop
+/// files in its own temporary folder (HOA_SERVER_RUN), where the test plays the game's server.
+/// </summary>
+public sealed class CoopTests : IDisposable, IClassFixture<CoopTests.Lobby>
+{
+    private readonly List<IDisposable> m_open = new();
+    private readonly List<string> m_dirs = new();
+    private readonly HttpClient m_http = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    /// <summary>The lobby stand-in, one for the class: agents read its address once.</summary>
+    public sealed class Lobby : IDisposable
+    {
+        private readonly Process m_process;
+
+        public Lobby()
+        {
+            int port = FreePort();
+            Environment.SetEnvironmentVariable("SOLMEZO_LOBBY_URL", $"http://127.0.0.1:{port}");
+            Environment.SetEnvironmentVariable("SOLMEZO_COOP_SKIP_UPNP", "1");
+            Environment.SetEnvironmentVariable("SOLMEZO_ROUTE_ADDRESS", "127.0.0.1");
+            Environment.SetEnvironmentVariable("SOLMEZO_COOP_GATE_PORT", FreePort().ToString());
+            m_process = Process.Start(new ProcessStartInfo("dotnet", $"Lobby.dll {port}")
+            {
+                WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, UseShellExecute = false,
+            })!;
+            // Its first line says it is listening.
+            m_process.StandardOutput.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            m_process.Kill();
+            m_process.Dispose();
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (IDisposable open in Enumerable.Reverse(m_open)) open.Dispose();
+        foreach (string dir in m_dirs) Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task HostListsGuestAsksWithPasswordAndStoppingClosesTheLobby()
+    {
+        var (host, _) = StartAgent();
+        var (guest, _) = StartAgent();
+        await PostAsync(host, "/host", "name=Evening+run&host_name=Aria&host_class=Mage&password=moon&max=4");
+        await UntilAsync(host, "/host", text => text.StartsWith("state\thosting"));
+
+        string listing = await UntilAsync(guest, "/lobbies", text => text.Contains("Evening run"));
+        string id = listing.Split('\n').First(line => line.StartsWith("lobby\t")).Split('\t')[1];
+
+        await PostAsync(guest, "/ask?who=me", $"id={id}&password=sun&name=Bran&class=Warrior");
+        Assert.Equal("state\terror\tIncorrect password.\n", await UntilAsync(guest, "/join?who=me", text => !text.Contains("asking")));
+
+        await PostAsync(guest, "/ask?who=me", $"id={id}&password=moon&name=Bran&class=Warrior");
+        await UntilAsync(guest, "/join?who=me", text => text.StartsWith("state\twaiting\tEvening run"));
+        string hostView = await UntilAsync(host, "/host", text => text.Contains("\nrequest\t"));
+        string ask = hostView.Split('\n').First(line => line.StartsWith("request\t")).Split('\t')[1];
+
+        await PostAsync(host, "/host/answer", $"ask={ask}&accept=0");
+        Assert.StartsWith("state\tdeclined\tThe host declined your request.", await UntilAsync(guest, "/join?who=me", text => !text.Contains("waiting")));
+        // An ask already answered can't be answered again.
+        var again = await m_http.PostAsync(host + "/host/answer", new StringContent($"ask={ask}&accept=1"));
+        Assert.Equal((HttpStatusCode.BadRequest, "Join request expired."), (again.StatusCode, await again.Content.ReadAsStringAsync()));
+
+        await PostAsync(host, "/host/stop", "");
+        await UntilAsync(guest, "/lobbies", text => !text.Contains("Evening run"));
+    }
+
+    [Fact]
+    public async Task GuestCarriesTheLedgerThroughTheGateAndLeaves()
+    {
+        // The host's side: its gate, with the ledger its server writes for the guest's account.
+        string hostRun = TempDir();
+        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", hostRun);
+        var hostFiles = new CoopTransfer(GameFolder.Find());
+        string token = Convert.ToHexString(Guid.NewGuid().ToByteArray());
+        bool left = false;
+        CoopGate gate = null!;
+        gate = new CoopGate
+        {
+            Ledger = hostFiles.ReadLedger, Answers = hostFiles.AppendAnswers, IsOffline = _ => left,
+            Leave = t => { gate.Retire(t, "left"); left = true; return Task.CompletedTask; },
+        };
+        m_open.Add(gate);
+        gate.Allow(token, "HOACGUEST");
+        gate.Start(FreePort());
+        Directory.CreateDirectory(Path.Combine(hostRun, "coop"));
+        File.WriteAllText(Path.Combine(hostRun, "coop", "ledger-HOACGUEST.out"), "17\tgold 5\n");
+
+        // The guest's side: a join saved by an earlier run, which the agent carries on at start.
+        string guestRun = TempDir();
+        string coop = Path.Combine(guestRun, "coop");
+        Directory.CreateDirectory(coop);
+        File.WriteAllText(Path.Combine(coop, "join-ME.json"),
+            $"{{\"who\":\"me\",\"state\":\"joined\",\"address\":\"127.0.0.1:{gate.Port}\",\"token\":\"{token}\"," +
+            "\"user\":\"HOACGUEST\",\"account\":\"PLAYER\",\"name\":\"Bran\",\"guid\":\"7\",\"seq\":0,\"direct\":true}");
+        var (guest, _) = StartAgent(guestRun);
+
+        // The guest's server can't apply the entry yet, so it comes again, and then it can.
+        Assert.Matches("^from\tPLAYER\t[0-9A-F]{32}\tBran\n17\tgold 5\n$", await ServeLedgerAsync(coop, "17\tretry\n"));
+        Assert.EndsWith("\tBran\n17\tgold 5\n", await ServeLedgerAsync(coop, "17\tok\n"));
+        string answers = Path.Combine(hostRun, "coop", "ledger-HOACGUEST.answers");
+        await Until(() => Task.FromResult(File.Exists(answers) && File.ReadAllText(answers).Contains("17\tok")));
+
+        var ask = await m_http.PostAsync(guest + "/ask?who=me", new StringContent("id=X"));
+        Assert.Equal("You're still in a co-op game. Leave it first.", await ask.Content.ReadAsStringAsync());
+
+        await PostAsync(guest, "/join/leave?who=me", "");
+        Assert.Equal("state\thome\t\n", await UntilAsync(guest, "/join?who=me", text => !text.Contains("returning")));
+        Assert.True(left);
+        Assert.False(File.Exists(Path.Combine(coop, "join-ME.json")));
+    }
+
+    [Fact]
+    public async Task GateRefusesUnknownTokensAndRetiredUploadsButLetsTheLedgerBeCollected()
+    {
+        var gate = new CoopGate { Ledger = (_, _) => "", IsOffline = _ => true };
+        m_open.Add(gate);
+        string token = Convert.ToHexString(Guid.NewGuid().ToByteArray());
+        gate.Allow(token, "HOACGUEST");
+        gate.Start(FreePort());
+
+        Assert.Equal("HOA1 PONG", await AskGateAsync(gate, "HOA1 PING\n"));
+        Assert.Equal("HOA1 NO", await AskGateAsync(gate, $"HOA1 {new string('0', 32)} LEDGER\n0\n"));
+        gate.Retire(token, "ended");
+        Assert.Equal("HOA1 NO", await AskGateAsync(gate, $"HOA1 {token} UPLOAD\n"));
+        Assert.Equal("HOA1 END ended", await AskGateAsync(gate, $"HOA1 {token} LEDGER\n0\n"));
+    }
+
+    /// <summary>An agent on a free port with its own coop folder; its address and folder.</summary>
+    private (string Url, string Run) StartAgent(string? run = null)
+    {
+        run ??= TempDir();
+        int port = FreePort();
+        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", run);
+        Environment.SetEnvironmentVariable("SOLMEZO_COOP_PORT", port.ToString());
+        var agent = new CoopAgent(GameFolder.Find());
+        agent.Start();
+        m_open.Add(agent);
+        return ($"http://127.0.0.1:{port}", run);
+    }
+
+    /// <summary>Answers the agent's next ledger.in as the game's server would, and returns it.</summary>
+    private static async Task<string> ServeLedgerAsync(string coop, string answer)
+    {
+        string inbox = Path.Combine(coop, "ledger.in");
+        await Until(() => Task.FromResult(File.Exists(inbox)));
+        string entries = File.ReadAllText(inbox);
+        File.Delete(inbox);
+        File.WriteAllText(Path.Combine(coop, "ledger.answer"), answer);
+        return entries;
+    }
+
+    private static async Task<string> AskGateAsync(CoopGate gate, string request)
+    {
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, gate.Port);
+        await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(request));
+        return await CoopGate.ReadLineAsync(client.GetStream());
+    }
+
+    private async Task PostAsync(string agent, string path, string form)
+    {
+        var reply = await m_http.PostAsync(agent + path, new StringContent(form));
+        Assert.True(reply.IsSuccessStatusCode, await reply.Content.ReadAsStringAsync());
+    }
+
+    private async Task<string> UntilAsync(string agent, string path, Func<string, bool> done)
+    {
+        string text = "";
+        await Until(async () => done(text = await m_http.GetStringAsync(agent + path)));
+        return text;
+    }
+
+    private static async Task Until(Func<Task<bool>> done)
+    {
+        for (var stop = DateTime.UtcNow.AddSeconds(20); !await done(); await Task.Delay(200))
+            Assert.True(DateTime.UtcNow < stop, "timed out");
+    }
+
+    private string TempDir()
+    {
+        string dir = Directory.CreateTempSubdirectory("coop-").FullName;
+        m_dirs.Add(dir);
+        return dir;
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
