@@ -16,7 +16,7 @@ internal static class LogBundle
     private const int NewestCrashEvents = 10;
     private static readonly string[] SkippedLogs = new[] { "Chat.log", "WoWChatLog.txt" };
     private static readonly string[] GamePrograms =
-        new[] { "mangosd.exe", "realmd.exe", "mariadbd.exe", "DalteNor.exe", "HoALauncher.exe", "WoW.exe" };
+        new[] { "mangosd.exe", "realmd.exe", "mariadbd.exe", "DalteNor.exe", "ElvoBex.exe", "DalteNorLauncher.exe", "WoW.exe" };
     private static readonly string[] PrivateEventLines = new[] { "User:", "User Name:", "Computer:" };
 
     public static string Save(GameFolder folder)
