@@ -114,6 +114,13 @@ internal static class GameConfig
             [LanguageSetting] = code,
         });
 
+    // The login the game signs in with: the account chosen in the launcher.
+    public static void WriteAccount(GameFolder folder, string login)
+        => Write(folder, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["accountName"] = login,
+        });
+
     /// <summary>
     /// An unknown code gives a default tuple with a null Name, which falls back to the first
     /// entry's name.
