@@ -46,3 +46,37 @@ public class AccountsTests : IDisposable
         Assert.Equal("player3", Accounts.Load(m_folder).Chosen.Login);
     }
 }
+
+/// <summary>The server's accounts follow the list at Play (issue 7).</summary>
+[Collection("MariaDB")]
+public class AccountsSyncTests(InstalledGame game)
+{
+    [Fact]
+    public async Task PlayMakesNewAccountsAndRemovesDeletedOnes()
+    {
+        var accounts = Accounts.Load(game.Folder);
+        accounts.Add("Alt");
+        try
+        {
+            await game.Server.StartAsync(new Progress<string>(), CancellationToken.None);
+            await accounts.SyncAsync(game.Server);
+            Assert.Equal("1", await game.QueryAsync("realmd", "SELECT COUNT(*) FROM account WHERE username = 'PLAYER2'"));
+            await game.Server.QueryAsync("characters",
+                "INSERT INTO characters (guid, account, name) SELECT 5, id, 'Rexxar' FROM realmd.account WHERE username = 'PLAYER2'");
+            await accounts.CountCharactersAsync(game.Server);
+            Assert.Equal(new int?[] { 0, 1 }, accounts.List.Select(a => a.Characters));
+
+            accounts.Delete(accounts.Chosen);
+            await accounts.SyncAsync(game.Server);
+            Assert.Equal("0", await game.QueryAsync("realmd", "SELECT COUNT(*) FROM account WHERE username = 'PLAYER2'"));
+            Assert.Equal("1", await game.QueryAsync("realmd", "SELECT COUNT(*) FROM account WHERE username = 'PLAYER'"));
+            Assert.DoesNotContain("deleted=", File.ReadAllText(Path.Combine(game.Folder.LauncherData, Accounts.FileName)));
+        }
+        finally
+        {
+            await game.Server.QueryAsync("characters", "DELETE FROM characters");
+            await game.Server.StopAsync();
+            File.Delete(Path.Combine(game.Folder.LauncherData, Accounts.FileName));
+        }
+    }
+}

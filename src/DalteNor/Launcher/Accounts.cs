@@ -23,7 +23,7 @@ internal sealed class Accounts
 
     private Accounts(string path) => m_path = path;
 
-    // Lines: "chosen=<login>", "account=<login> <shown name>", "deleted=<login>".
+    // Lines: "chosen=<login>", "account=<login> <shown name>", "characters=<login> <count>", "deleted=<login>".
     public static Accounts Load(GameFolder folder)
     {
         var accounts = new Accounts(Path.Combine(folder.LauncherData, FileName));
@@ -37,6 +37,9 @@ internal sealed class Accounts
                     accounts.m_deleted.Add(pair[1]);
                 else if (pair[0] == "account" && pair[1].Split(' ', 2) is [var login, var name])
                     accounts.m_list.Add(new Account { Login = login, Name = name });
+                else if (pair[0] == "characters" && pair[1].Split(' ') is [var owner, var count]
+                         && accounts.m_list.FirstOrDefault(a => a.Login == owner) is { } counted)
+                    counted.Characters = int.Parse(count);
             }
         if (accounts.m_list.Count == 0)
             accounts.m_list.Add(new Account { Login = FirstLogin, Name = FirstLogin });
@@ -99,6 +102,45 @@ internal sealed class Accounts
         return null;
     }
 
+    /// <summary>
+    /// Makes the server's accounts follow the list, through the world server's console: deleted ones are
+    /// removed and new ones made (password the same as the login, like the install's), then each is checked.
+    /// </summary>
+    public async Task SyncAsync(LocalServer server)
+    {
+        HashSet<string> logins = await LoginsAsync(server);
+        foreach (string login in m_deleted.Where(logins.Contains))
+            await server.RunConsoleAsync("account delete " + login);
+        foreach (Account account in m_list.Where(a => !logins.Contains(a.Login)))
+            await server.RunConsoleAsync($"account create {account.Login} {account.Login}");
+
+        logins = await LoginsAsync(server);
+        // One the server still has is deleted again at the next Play.
+        m_deleted.RemoveAll(login => !logins.Contains(login));
+        Save();
+        Account? missing = m_list.FirstOrDefault(a => !logins.Contains(a.Login));
+        if (missing != null)
+            throw new InvalidOperationException(Loc.T("The account {0} couldn't be created. See server/logs/Server.log.", missing.Name));
+    }
+
+    /// <summary>Reads each account's number of characters while the database runs, for the pill's menu.</summary>
+    public async Task CountCharactersAsync(LocalServer server)
+    {
+        // Every account's count in one query, so no value goes into the SQL.
+        var counts = (await server.QueryAsync("realmd",
+                "SELECT a.username, COUNT(c.guid) FROM account a LEFT JOIN characters.characters c ON c.account = a.id GROUP BY a.id, a.username"))
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(row => row.Split('\t'))
+            .ToDictionary(row => row[0], row => int.Parse(row[1]), StringComparer.OrdinalIgnoreCase);
+        foreach (Account account in m_list)
+            account.Characters = counts.GetValueOrDefault(account.Login);
+        Save();
+    }
+
+    // The server keeps logins in capitals; these compare without regard to case.
+    private static async Task<HashSet<string>> LoginsAsync(LocalServer server) =>
+        new((await server.QueryAsync("realmd", "SELECT username FROM account")).Split('\n').Select(row => row.Trim()),
+            StringComparer.OrdinalIgnoreCase);
+
     /// <summary>"no characters yet", "1 character" or "{0} characters".</summary>
     public static string CountText(int count) => count switch
     {
@@ -112,6 +154,7 @@ internal sealed class Accounts
         Directory.CreateDirectory(Path.GetDirectoryName(m_path)!);
         File.WriteAllLines(m_path, new[] { "chosen=" + Chosen.Login }
             .Concat(m_list.Select(a => "account=" + a.Login + " " + a.Name))
+            .Concat(m_list.Where(a => a.Characters != null).Select(a => "characters=" + a.Login + " " + a.Characters))
             .Concat(m_deleted.Select(login => "deleted=" + login)));
     }
 }
@@ -120,4 +163,6 @@ internal sealed class Account
 {
     public string Login = "";
     public string Name = "";
+    // As last read from the database; null until then.
+    public int? Characters;
 }
