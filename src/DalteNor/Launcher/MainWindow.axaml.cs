@@ -57,6 +57,7 @@ public partial class MainWindow : Window
         if (Platform.HasTray)
             MakeTray();
 
+        JoinReports();
         Loc.Apply(this);
         ShowTexts();
     }
@@ -73,6 +74,7 @@ public partial class MainWindow : Window
     {
         LanguageButton.Content = GameConfig.LanguageName(GameConfig.ReadLanguage(m_folder));
         ShowState();
+        ShowAccounts();
         if (m_tray?.Menu is { } trayMenu)
         {
             ((NativeMenuItem)trayMenu.Items[0]).Header = Loc.T("Open launcher");
@@ -120,7 +122,11 @@ public partial class MainWindow : Window
 
     private void KeepInTray_Click(object? sender, RoutedEventArgs e) => Toggle(KeepInTrayItem, ref m_settings.KeepInTray);
 
-    private void SendRunData_Click(object? sender, RoutedEventArgs e) => Toggle(SendRunDataItem, ref m_settings.SendRunData);
+    private void SendRunData_Click(object? sender, RoutedEventArgs e)
+    {
+        Toggle(SendRunDataItem, ref m_settings.SendRunData);
+        RunDataSwitched();
+    }
 
     private void AskToSendCrashes_Click(object? sender, RoutedEventArgs e) =>
         Toggle(AskToSendCrashesItem, ref m_settings.AskToSendCrashes);
