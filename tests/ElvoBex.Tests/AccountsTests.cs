@@ -1,3 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using DalteNor.Launcher;
 using Xunit;
 
@@ -78,5 +83,48 @@ public class AccountsSyncTests(InstalledGame game)
             await game.Server.StopAsync();
             File.Delete(Path.Combine(game.Folder.LauncherData, Accounts.FileName));
         }
+    }
+}
+
+/// <summary>The PLAY AS pill in the window (issue 7).</summary>
+public class AccountPillTests
+{
+    [AvaloniaFact]
+    public void PillMenuAddsAnAccountAfterRefusingATakenName()
+    {
+        string file = Path.Combine(GameFolder.Find().LauncherData, Accounts.FileName);
+        var window = new MainWindow();
+        window.Show();
+        try
+        {
+            var items = window.FindControl<ContextMenu>("AccountMenu")!.Items.OfType<MenuItem>().ToList();
+            Assert.Equal(new[] { "player", "Add an account…", "Rename player…", "Delete player…" }, items.Select(i => (string)i.Header!));
+            Assert.False(items[3].IsEnabled);
+
+            items[1].RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Answer(window, "Player");
+            Assert.Equal("There is already an account called Player.", Answer(window, null));
+            Answer(window, "Alt");
+            Assert.Equal("Alt", window.FindControl<TextBlock>("AccountName")!.Text);
+            Assert.Equal("player2", Accounts.Load(GameFolder.Find()).Chosen.Login);
+        }
+        finally
+        {
+            window.Close();
+            File.Delete(file);
+        }
+    }
+
+    /// <summary>Fills in the open dialog's name (when given) and accepts it; returns what it said.</summary>
+    private static string Answer(Window owner, string? name)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var dialog = Assert.Single(owner.OwnedWindows);
+        if (name != null)
+            dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = name;
+        string said = dialog.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
+        dialog.GetLogicalDescendants().OfType<Button>().First().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        return said;
     }
 }
