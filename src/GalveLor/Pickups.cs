@@ -147,7 +147,7 @@ static class Pickups
         displays.Records.Add(newDisplay);
     }
 
-    private static byte[] Require(ClientData client, string name)
+    internal static byte[] Require(ClientData client, string name)
         => client.Read(name) is { } data ? data : throw new FileNotFoundException(name + " is not in the client's archives.");
 
     public static byte[] ReadTicket(ClientData client) => Require(client, TicketModel + ".m2");

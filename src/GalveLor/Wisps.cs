@@ -24,14 +24,14 @@ static class Wisps
 
         // The model row names the file as .mdx; the archive holds it as .m2.
         string source = MpqPath.WithoutExtension(models.GetString(model[ModelPathField])) + ".m2";
-        byte[] m2 = Require(client, source);
+        byte[] m2 = Pickups.Require(client, source);
 
         // Every texture the model names by path gets a light blue copy of its own, and the model is pointed at them.
         var swaps = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (string texture in TextureNames(m2))
         {
             string to = Folder + Name + MpqPath.FileName(texture);
-            files[to] = Blp.Recolour(Require(client, texture), LightBlue);
+            files[to] = Blp.Recolour(Pickups.Require(client, texture), LightBlue);
             swaps[texture] = to;
         }
         files[Folder + Name + ".m2"] = Pickups.SwapTextures(m2, swaps);
@@ -84,7 +84,4 @@ static class Wisps
         }
         return names;
     }
-
-    private static byte[] Require(ClientData client, string name)
-        => client.Read(name) ?? throw new FileNotFoundException(name + " is not in the client's archives.");
 }
