@@ -65,7 +65,8 @@ internal sealed class UpdateCheck
         {
             return File.Exists(CachedManifest) ? Parse(File.ReadAllText(CachedManifest)) : null;
         }
-        catch (Exception e) when (e is IOException or ArgumentException or InvalidOperationException or JsonException)
+        catch (Exception e) when (e is IOException or ArgumentException or InvalidOperationException or JsonException
+                                  or KeyNotFoundException or InvalidCastException or FormatException)
         {
             return null;
         }
