@@ -77,10 +77,22 @@ public partial class MainWindow
         GameConfig.WriteAccount(m_folder, m_accounts.Chosen.Login);
     }
 
+    /// <summary>After a restore, while the database runs: the list as the backup held it.</summary>
+    private async Task ReloadAccountsAsync(LocalServer server)
+    {
+        m_accounts = Accounts.Load(m_folder);
+        await CountCharactersAsync(server);
+    }
+
     /// <summary>While the database runs (after the game, before it stops): the characters each account now has.</summary>
     private async Task CountCharactersAsync(LocalServer server)
     {
-        await m_accounts!.CountCharactersAsync(server);
+        // Only the menu's counts hang on it, so a failure doesn't keep the server from stopping.
+        try { await m_accounts!.CountCharactersAsync(server); }
+        catch (Exception e) when (e is InvalidOperationException or TimeoutException or IOException)
+        {
+            LauncherLog.Write(m_folder, "Counting characters: " + e.Message);
+        }
         ShowAccounts();
     }
 }

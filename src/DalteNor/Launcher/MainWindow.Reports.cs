@@ -13,23 +13,19 @@ public partial class MainWindow
     // The collection under way, so a slow upload and the next tick never overlap.
     private Task m_collection = Task.CompletedTask;
 
-    /// <summary>
-    /// At start: what needs the stats service is hidden when there is none, the log items are hooked
-    /// up, and once the window shows the run-data question is asked and crashes are looked for (in a
-    /// game folder only: elsewhere there is nothing to report, and nothing is written).
-    /// </summary>
+    /// <summary>What needs the stats service is hidden when there is none; the log items are hooked up.</summary>
     private void JoinReports()
     {
         SendRunDataItem.IsVisible = AskToSendCrashesItem.IsVisible = RunUpload.IsConfigured;
         SaveLogsItem.Click += SaveLogs_Click;
         ReportBugLink.Click += ReportBug_Click;
-        Opened += async (_, _) =>
-        {
-            if (!m_folder.HasClient)
-                return;
-            await AskRunDataOnceAsync();
-            await OfferCrashReportAsync();
-        };
+    }
+
+    /// <summary>At start, with the game's client there: the run-data question once, then the crash check.</summary>
+    private async Task ReportsAtStartAsync()
+    {
+        await AskRunDataOnceAsync();
+        await OfferCrashReportAsync();
     }
 
     private async Task AskRunDataOnceAsync()
