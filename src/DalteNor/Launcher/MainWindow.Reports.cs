@@ -106,6 +106,8 @@ public partial class MainWindow
         if (since == 0 || crashed.Count == 0 || !m_settings.AskToSendCrashes || !RunUpload.IsConfigured)
             return;
         string names = string.Join(Loc.T(" and "), crashed.Select(name => Loc.T(name)));
+        // The names open the sentence: "The game and the launcher crashed last time."
+        names = char.ToUpperInvariant(names[0]) + names[1..];
         if (!await AskWindow.AskAsync(this, Loc.T("{0} crashed last time. Send a crash report to the developer?\n\nIt holds the game's server and client logs, your character names and your game settings. You'll get a reference to put in your bug report.", names)))
             return;
         try
