@@ -21,7 +21,7 @@ public partial class MainWindow
         ReportBugLink.Click += ReportBug_Click;
     }
 
-    /// <summary>At start, with the game's client there: the run-data question once, then the crash check.</summary>
+    /// <summary>At start, with the stock client there: the run-data question once, then the crash check.</summary>
     private async Task ReportsAtStartAsync()
     {
         await AskRunDataOnceAsync();
