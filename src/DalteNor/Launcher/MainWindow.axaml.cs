@@ -820,8 +820,12 @@ public partial class MainWindow : Window
             FileTypeFilter = [new FilePickerFileType(Loc.T("Save backups")) { Patterns = ["*.zip"] }],
             SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(m_backups.Folder),
         });
-        if (files.Count == 0 || files[0].TryGetLocalPath() is not { } zip)
-            return;
+        if (files.Count > 0 && files[0].TryGetLocalPath() is { } zip)
+            await RestoreAsync(zip);
+    }
+
+    private async Task RestoreAsync(string zip)
+    {
         string name = Path.GetFileName(zip);
         if (!await AskWindow.AskAsync(this, Loc.T("Restore {0}?\n\nEvery account's characters, gold, unlocks and settings go back to how they were in that backup. The launcher backs up how things are now first.", name), "Restore", "Cancel"))
             return;
@@ -843,7 +847,7 @@ public partial class MainWindow : Window
     /// <summary>The restore item's description, with the time of the newest backup.</summary>
     private void ShowLastBackup()
     {
-        var last = m_stockClient ? m_backups.LastBackupTime : null;
+        var last = m_backups.LastBackupTime;
         ToolTip.SetTip(RestoreItem, last is { } time
             ? Loc.T("Puts back the save data from a backup file. Last backup: {0}.", time.ToString(Loc.T("d MMMM, HH:mm"), CultureInfo.InvariantCulture))
             : Loc.T("Puts back the save data from a backup file."));
