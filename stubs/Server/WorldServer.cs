@@ -1,6 +1,7 @@
 // Stands in for the game's world server, mangosd: checks its databases, listens on 8085, and runs
 // its console on standard input and output ("mangos>" prompt, no newline) for the commands the
-// launcher gives it: account create NAME PASSWORD, account delete NAME, server shutdown.
+// launcher gives it: account create NAME PASSWORD, account delete NAME, server shutdown; and the
+// co-op request files in its run folder's coop/ (CoopFiles.cs).
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
@@ -39,10 +40,13 @@ internal static class WorldServer
             return 1;
         }
 
-        var listener = new TcpListener(IPAddress.Any, Port);
+        // WorldServerPort moves it, so two game folders' servers can run on one machine.
+        int port = int.Parse(config.Get("WorldServerPort", Port.ToString()));
+        var listener = new TcpListener(IPAddress.Any, port);
         listener.Start();
         _ = AcceptAsync(listener);
-        config.Log("Server.log", $"World server ready on port {Port}");
+        _ = CoopFiles.RunAsync(config);
+        config.Log("Server.log", $"World server ready on port {port}");
 
         while (true)
         {
