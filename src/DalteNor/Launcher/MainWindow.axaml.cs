@@ -59,6 +59,7 @@ public partial class MainWindow : Window
 
         Loc.Apply(this);
         ShowTexts();
+        StartCoop();
     }
 
     private static string Metadata(string key) =>
@@ -240,6 +241,7 @@ public partial class MainWindow : Window
     {
         m_quitting = true;
         m_tray?.Dispose();
+        StopCoop();
         if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.Shutdown();
         else
