@@ -605,6 +605,7 @@ public partial class MainWindow : Window
 
         SetBusy("Closing…");
         SetStatus(Loc.T("Closing"), Loc.T("saving and stopping the game's server"));
+        await EndCoopAsync();
         await m_server.StopAsync();
         if (CrashReports.GameCrashedInVulkanDriver(m_folder, since))
         {
