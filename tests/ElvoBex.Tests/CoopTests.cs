@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Avalonia.Headless.XUnit;
 using DalteNor.Launcher;
 using Xunit;
 
@@ -87,6 +88,7 @@ public sealed class CoopTests : IDisposable, IClassFixture<CoopTests.Lobby>
         string hostRun = TempDir();
         Environment.SetEnvironmentVariable("HOA_SERVER_RUN", hostRun);
         var hostFiles = new CoopTransfer(GameFolder.Find());
+        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", null);
         string token = Convert.ToHexString(Guid.NewGuid().ToByteArray());
         bool left = false;
         CoopGate gate = null!;
@@ -141,6 +143,20 @@ public sealed class CoopTests : IDisposable, IClassFixture<CoopTests.Lobby>
         Assert.Equal("HOA1 END ended", await AskGateAsync(gate, $"HOA1 {token} LEDGER\n0\n"));
     }
 
+    [AvaloniaFact]
+    public async Task TheWindowRunsTheAgentUntilTheLauncherQuits()
+    {
+        int port = FreePort();
+        Environment.SetEnvironmentVariable("SOLMEZO_COOP_PORT", port.ToString());
+        var window = new MainWindow();
+        Environment.SetEnvironmentVariable("SOLMEZO_COOP_PORT", null);
+        window.Show();
+        Assert.Equal("state\toff\n", await m_http.GetStringAsync($"http://127.0.0.1:{port}/host"));
+
+        window.Close();
+        await Assert.ThrowsAsync<HttpRequestException>(() => m_http.GetStringAsync($"http://127.0.0.1:{port}/host"));
+    }
+
     /// <summary>An agent on a free port with its own coop folder; its address and folder.</summary>
     private (string Url, string Run) StartAgent(string? run = null)
     {
@@ -151,6 +167,9 @@ public sealed class CoopTests : IDisposable, IClassFixture<CoopTests.Lobby>
         var agent = new CoopAgent(GameFolder.Find());
         agent.Start();
         m_open.Add(agent);
+        // Unset again at once, so the window other tests open keeps its own folder and port.
+        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", null);
+        Environment.SetEnvironmentVariable("SOLMEZO_COOP_PORT", null);
         return ($"http://127.0.0.1:{port}", run);
     }
 
