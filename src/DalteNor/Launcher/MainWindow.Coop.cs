@@ -7,7 +7,9 @@ namespace DalteNor.Launcher;
 
 /// <summary>
 /// The window's part in co-op: the agent the game talks to runs as long as the launcher does,
-/// its joins end with the game, and joins still open at quit go on in a detached agent.
+/// its joins end with the game, and joins still open at quit go on in a detached agent. The agent
+/// works off the window's thread, as it does alone, so its waits never hold up the window or
+/// wait on it.
 /// </summary>
 public partial class MainWindow
 {
@@ -24,7 +26,7 @@ public partial class MainWindow
         m_coop = new CoopAgent(m_folder);
         try
         {
-            m_coop.Start();
+            Task.Run(m_coop.Start).GetAwaiter().GetResult();
             m_coopRunning = true;
         }
         catch (SocketException error)
@@ -34,7 +36,7 @@ public partial class MainWindow
     }
 
     /// <summary>Ends every join and closes a hosted game; after the game exits, before the server stops.</summary>
-    private Task EndCoopAsync() => m_coop?.EndAllAsync() ?? Task.CompletedTask;
+    private Task EndCoopAsync() => m_coop == null ? Task.CompletedTask : Task.Run(m_coop.EndAllAsync);
 
     /// <summary>The hosted game in the launcher's log, so a log bundle tells of it.</summary>
     private void NoteCoop()
@@ -49,7 +51,8 @@ public partial class MainWindow
     /// </summary>
     private void StopCoop()
     {
-        m_coop?.Dispose();
+        if (m_coop != null)
+            Task.Run(m_coop.Dispose).Wait();
         if (m_coopRunning && new CoopTransfer(m_folder).SavedJoins().Any())
             Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--coop-agent") { UseShellExecute = false, CreateNoWindow = true });
     }
