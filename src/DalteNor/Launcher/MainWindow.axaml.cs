@@ -124,6 +124,7 @@ public partial class MainWindow : Window
 
         Loc.Apply(this);
         ShowTexts();
+        StartCoop();
         _ = StartAsync();
     }
 
@@ -604,6 +605,7 @@ public partial class MainWindow : Window
 
         SetBusy("Closing…");
         SetStatus(Loc.T("Closing"), Loc.T("saving and stopping the game's server"));
+        await EndCoopAsync();
         await m_server.StopAsync();
         if (CrashReports.GameCrashedInVulkanDriver(m_folder, since))
         {
@@ -1039,6 +1041,7 @@ public partial class MainWindow : Window
         m_quitting = true;
         m_quit.Cancel();
         m_tray?.Dispose();
+        StopCoop();
         if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.Shutdown();
         else
