@@ -156,6 +156,7 @@ public partial class MainWindow
     {
         try
         {
+            NoteCoop();
             return await Task.Run(() => LogBundle.Save(m_folder));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
