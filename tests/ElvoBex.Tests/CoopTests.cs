@@ -24,13 +24,20 @@ public sealed class CoopTests : IDisposable, IClassFixture<CoopTests.Lobby>
     {
         private readonly Process m_process;
 
-        public Lobby()
+        /// Set before any test makes an agent: an agent reads the lobby's address once per process,
+        /// and the window tests make agents too.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void SetUp()
         {
-            int port = FreePort();
-            Environment.SetEnvironmentVariable("SOLMEZO_LOBBY_URL", $"http://127.0.0.1:{port}");
+            Environment.SetEnvironmentVariable("SOLMEZO_LOBBY_URL", $"http://127.0.0.1:{FreePort()}");
             Environment.SetEnvironmentVariable("SOLMEZO_COOP_SKIP_UPNP", "1");
             Environment.SetEnvironmentVariable("SOLMEZO_ROUTE_ADDRESS", "127.0.0.1");
             Environment.SetEnvironmentVariable("SOLMEZO_COOP_GATE_PORT", FreePort().ToString());
+        }
+
+        public Lobby()
+        {
+            int port = new Uri(Environment.GetEnvironmentVariable("SOLMEZO_LOBBY_URL")!).Port;
             m_process = Process.Start(new ProcessStartInfo("dotnet", $"Lobby.dll {port}")
             {
                 WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, UseShellExecute = false,
