@@ -98,12 +98,10 @@ public partial class MainWindow
     /// <summary>At start and after each game: offers to send a report of what crashed since the last look.</summary>
     private async Task OfferCrashReportAsync()
     {
-        long since = m_settings.CrashCheckedAt;
-        List<string> crashed = CrashReports.CrashedSince(m_folder, DateTimeOffset.FromUnixTimeSeconds(since).UtcDateTime);
+        List<string> crashed = CrashReports.CrashedSince(m_folder, DateTimeOffset.FromUnixTimeSeconds(m_settings.CrashCheckedAt).UtcDateTime);
         m_settings.CrashCheckedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         m_settings.Save();
-        // A first look only sets the mark: a client played before keeps crash files that aren't this game's.
-        if (since == 0 || crashed.Count == 0 || !m_settings.AskToSendCrashes || !RunUpload.IsConfigured)
+        if (crashed.Count == 0 || !m_settings.AskToSendCrashes || !RunUpload.IsConfigured)
             return;
         string names = string.Join(Loc.T(" and "), crashed.Select(name => Loc.T(name)));
         // The names open the sentence: "The game and the launcher crashed last time."
