@@ -57,30 +57,18 @@ internal sealed class AskWindow : Window
     public static async Task<bool> AskAsync(Window? owner, string text, string yes = "Yes", string no = "No")
     {
         var window = new AskWindow(text, yes, no, null);
-        await ShowAsync(window, owner);
+        await BuildSpeedWindow.ShowAsync(window, owner);
         return window.m_accepted;
     }
 
     /// <summary>Tells the player something, with an OK button.</summary>
-    public static Task TellAsync(Window? owner, string text) => ShowAsync(new AskWindow(text, "OK", null, null), owner);
+    public static Task TellAsync(Window? owner, string text) => BuildSpeedWindow.ShowAsync(new AskWindow(text, "OK", null, null), owner);
 
     /// <summary>Asks for a name: what was typed, or null when cancelled.</summary>
     public static async Task<string?> AskTextAsync(Window? owner, string text, string value, string accept)
     {
         var window = new AskWindow(text, accept, "Cancel", value);
-        await ShowAsync(window, owner);
+        await BuildSpeedWindow.ShowAsync(window, owner);
         return window.m_accepted ? window.m_field!.Text?.Trim() ?? "" : null;
-    }
-
-    private static Task ShowAsync(AskWindow window, Window? owner)
-    {
-        // As BuildSpeedWindow: a dialog needs a visible owner, else the window opens on its own.
-        if (owner is { IsVisible: true, WindowState: not WindowState.Minimized })
-            return window.ShowDialog(owner);
-        window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        var closed = new TaskCompletionSource<bool>();
-        window.Closed += (_, _) => closed.TrySetResult(true);
-        window.Show();
-        return closed.Task;
     }
 }

@@ -39,10 +39,11 @@ public partial class BuildSpeedWindow : Window
         Select(BackgroundAll, BackgroundHalf, settings.BackgroundCores);
     }
 
-    internal static Task AskAsync(Window? owner, LauncherSettings settings)
-    {
-        var window = new BuildSpeedWindow(settings);
+    internal static Task AskAsync(Window? owner, LauncherSettings settings) => ShowAsync(new BuildSpeedWindow(settings), owner);
 
+    /// <summary>Shows a dialog over the owner; the launcher's other dialog (AskWindow) is shown the same way.</summary>
+    internal static Task ShowAsync(Window window, Window? owner)
+    {
         // A dialog needs a visible, non-minimized owner; otherwise the window opens on its own and
         // the returned task still completes only on close.
         if (owner is { IsVisible: true, WindowState: not WindowState.Minimized })
