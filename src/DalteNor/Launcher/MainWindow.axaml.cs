@@ -883,11 +883,7 @@ public partial class MainWindow : Window
 
     // ---- The account pill, the language chooser, the patch notes and the bottom bar ----
 
-    private void AccountPill_Click(object? sender, RoutedEventArgs e)
-    {
-        if (AccountMenu.Items.Count > 0)
-            AccountMenu.Open(AccountPill);
-    }
+    private void AccountPill_Click(object? sender, RoutedEventArgs e) => AccountMenu.Open(AccountPill);
 
     private void Language_Click(object? sender, RoutedEventArgs e) => LanguageMenu.Open(LanguageButton);
 
