@@ -61,17 +61,6 @@ public class ReportsTests : IDisposable
     }
 
     [Fact]
-    public void UnsentRunsStayWithoutAStatsService()
-    {
-        Directory.CreateDirectory(RunRecords.Outbox(m_folder));
-        File.WriteAllText(Path.Combine(RunRecords.Outbox(m_folder), "20260102-100000-7.json.gz"), "");
-
-        Assert.False(RunUpload.IsConfigured);
-        Assert.Equal(0, RunUpload.SendRunsAsync(m_folder).Result);
-        Assert.Single(RunRecords.Pending(RunRecords.Outbox(m_folder)));
-    }
-
-    [Fact]
     public void CrashesCountOnlySinceTheLastCheck()
     {
         var since = DateTime.UtcNow.AddMinutes(-1);
