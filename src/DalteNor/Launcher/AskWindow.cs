@@ -31,7 +31,7 @@ internal sealed class AskWindow : Window
         panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 13, LineHeight = 19 });
         if (field != null)
         {
-            m_field = new TextBox { Text = field, MaxLength = 32 };
+            m_field = new TextBox { Text = field };
             panel.Children.Add(m_field);
         }
 
@@ -69,6 +69,6 @@ internal sealed class AskWindow : Window
     {
         var window = new AskWindow(text, accept, "Cancel", value);
         await BuildSpeedWindow.ShowAsync(window, owner);
-        return window.m_accepted ? window.m_field!.Text?.Trim() ?? "" : null;
+        return window.m_accepted ? window.m_field!.Text ?? "" : null;
     }
 }
