@@ -671,12 +671,10 @@ public partial class MainWindow : Window
         if (groups.Count > 0)
         {
             bool ready = groups.All(g => g.Download != null);
-            string[] body = ready
-                ? [Loc.T("Every zone gets a map of where creatures can walk, climb and fit. Monsters use it to chase you around trees, up ramps and through doorways instead of running into walls, and the horde uses it to spawn only where it can reach you, never inside a rock or on a rooftop."),
-                   Loc.T("They come ready-made, a {0} MB download for every zone.", manifest.NavGroups.Sum(g => g.Download?.Size ?? 0) / 1048576)]
-                : [Loc.T("Every zone gets a map of where creatures can walk, climb and fit. Monsters use it to chase you around trees, up ramps and through doorways instead of running into walls, and the horde uses it to spawn only where it can reach you, never inside a rock or on a rooftop."),
-                   Loc.T("It's worked out from your own game files, one 533-yard square at a time. Westfall, The Barrens and Duskwood come first; the harder zones finish in the background while you play."),
-                   Loc.T("This is heavy work and only happens once. Your processor can sit at 100% and your fans may spin up until it's done. To use fewer cores, open the ••• menu next to Play and choose Monster path build speed.")];
+            string[] body = [Loc.T("Every zone gets a map of where creatures can walk, climb and fit. Monsters use it to chase you around trees, up ramps and through doorways instead of running into walls, and the horde uses it to spawn only where it can reach you, never inside a rock or on a rooftop."), .. ready
+                ? new[] { Loc.T("They come ready-made, a {0} MB download for every zone.", manifest.NavGroups.Sum(g => g.Download?.Size ?? 0) / 1048576) }
+                : new[] { Loc.T("It's worked out from your own game files, one 533-yard square at a time. Westfall, The Barrens and Duskwood come first; the harder zones finish in the background while you play."),
+                   Loc.T("This is heavy work and only happens once. Your processor can sit at 100% and your fans may spin up until it's done. To use fewer cores, open the ••• menu next to Play and choose Monster path build speed.") }];
             ShowProgress("Monster paths", Loc.T("Teaching monsters to find their way"), body, [], null);
             SetStatus(Loc.T("Teaching monsters to find their way"), "");
             try
