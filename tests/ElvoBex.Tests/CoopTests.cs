@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Avalonia.Headless.XUnit;
 using DalteNor.Launcher;
 using Xunit;
@@ -9,11 +10,13 @@ using Xunit;
 namespace ElvoBex.Tests;
 
 /// <summary>
-/// Co-op between agents on this machine: hosting and asking through the lobby stand-in, and a
-/// guest's agent carrying its ledger and leaving through a real gate. Each agent keeps its coop
-/// files in its own temporary folder (HOA_SERVER_RUN), where the test plays the game's server.
+/// Co-op between agents on this machine: hosting and asking through the lobby stand-in, a guest's
+/// character taken to the host and home again on the installed game's server, and a guest's agent
+/// carrying its ledger and leaving through a real gate. Other agents keep their coop files in their
+/// own temporary folder (HOA_SERVER_RUN), where the test plays the game's server.
 /// </summary>
-public sealed class CoopTests : IDisposable, IClassFixture<CoopTests.Lobby>
+[Collection("MariaDB")]
+public sealed class CoopTests(InstalledGame game) : IDisposable, IClassFixture<CoopTests.Lobby>
 {
     private readonly List<IDisposable> m_open = new();
     private readonly List<string> m_dirs = new();
@@ -86,6 +89,43 @@ public sealed class CoopTests : IDisposable, IClassFixture<CoopTests.Lobby>
 
         await PostAsync(host, "/host/stop", "");
         await UntilAsync(guest, "/lobbies", text => !text.Contains("Evening run"));
+    }
+
+    [Fact]
+    public async Task AnAcceptedGuestsCharacterPlaysAtTheHostAndComesHomeWithWhatItEarned()
+    {
+        // Both agents in the installed game, host and guest on its one server.
+        try
+        {
+            await game.Server.StartAsync(new Progress<string>(), CancellationToken.None);
+            await game.QueryAsync("characters", "INSERT INTO characters (guid, account, name, level) SELECT 501, id, 'Bran', 5 FROM realmd.account WHERE username = 'PLAYER'");
+            var (host, _) = StartAgent(game.Folder.ServerRun, game.Folder);
+            var (guest, _) = StartAgent(game.Folder.ServerRun, game.Folder);
+            await PostAsync(host, "/host", "name=Night+run&host_name=Aria&host_class=Mage");
+            string code = (await UntilAsync(host, "/host", text => text.StartsWith("state\thosting"))).Split('\n')[1].Split('\t')[2];
+
+            await PostAsync(guest, "/ask?who=me", $"code={code}&name=Bran&class=Warrior&account=PLAYER");
+            string hostView = await UntilAsync(host, "/host", text => text.Contains("\nrequest\t"));
+            await PostAsync(host, "/host/answer", $"ask={hostView.Split('\n').First(line => line.StartsWith("request\t")).Split('\t')[1]}&accept=1");
+            string joined = await UntilAsync(guest, "/join?who=me", text => !Regex.IsMatch(text, "^state\t(asking|waiting|transferring)"));
+            Assert.StartsWith("state\taccepted\t127.0.0.1:", joined);
+
+            // The copy under the guest's new account levels up at the host and the level comes home.
+            string copy = await game.QueryAsync("characters", "SELECT c.guid FROM characters c JOIN realmd.account a ON a.id = c.account " +
+                $"WHERE a.username = '{joined.Split('\t')[4]}' AND c.name = 'Bran' AND c.level = 5");
+            Assert.NotEqual("", copy);
+            await game.QueryAsync("characters", $"UPDATE characters SET online = 1, level = 9 WHERE guid = {copy}");
+            await Until(async () => await game.QueryAsync("characters", "SELECT level FROM characters WHERE guid = 501") == "9");
+
+            await PostAsync(guest, "/join/leave?who=me", "");
+            Assert.Equal("state\thome\t\n", await UntilAsync(guest, "/join?who=me", text => !text.Contains("returning")));
+            Assert.Equal("0", await game.QueryAsync("characters", $"SELECT online FROM characters WHERE guid = {copy}"));
+        }
+        finally
+        {
+            try { await game.QueryAsync("characters", "DELETE FROM characters; DELETE FROM realmd.account WHERE username LIKE 'HOAC%'"); }
+            finally { await game.Server.StopAsync(); }
+        }
     }
 
     [Fact]
@@ -165,13 +205,13 @@ public sealed class CoopTests : IDisposable, IClassFixture<CoopTests.Lobby>
     }
 
     /// <summary>An agent on a free port with its own coop folder; its address and folder.</summary>
-    private (string Url, string Run) StartAgent(string? run = null)
+    private (string Url, string Run) StartAgent(string? run = null, GameFolder? folder = null)
     {
         run ??= TempDir();
         int port = FreePort();
         Environment.SetEnvironmentVariable("HOA_SERVER_RUN", run);
         Environment.SetEnvironmentVariable("SOLMEZO_COOP_PORT", port.ToString());
-        var agent = new CoopAgent(GameFolder.Find());
+        var agent = new CoopAgent(folder ?? GameFolder.Find());
         agent.Start();
         m_open.Add(agent);
         // Unset again at once, so the window other tests open keeps its own folder and port.
