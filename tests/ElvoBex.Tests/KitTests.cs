@@ -4,6 +4,9 @@ using Xunit;
 
 namespace ElvoBex.Tests;
 
+// With the install's own Kit.Build, not beside it: Kit keeps its skipped looks in one static list and
+// the test reads the build's report from the console.
+[Collection("MariaDB")]
 public sealed class KitTests : IDisposable
 {
     private readonly string m_root = Directory.CreateTempSubdirectory("kit-").FullName;
