@@ -6,9 +6,10 @@ using DalteNor.Launcher;
 
 namespace ElvoBex.Tests;
 
-/// <summary>The launcher's own App (its themes and brushes) on the headless platform, for window tests.</summary>
+/// <summary>The launcher's own App (its themes and brushes) on the headless platform, for window tests; Skia
+/// reads real font files, as the client's fonts need.</summary>
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
