@@ -14,7 +14,8 @@ public class MariaDbCollection : ICollectionFixture<InstalledGame> { }
 /// </summary>
 public sealed class InstalledGame : IAsyncLifetime
 {
-    private string m_top = "";
+    private string m_top = "", m_script = "";
+    internal string Release = "";
     internal GameFolder Folder = null!;
     internal LocalServer Server = null!;
     internal Installer Installer = null!;
@@ -25,8 +26,9 @@ public sealed class InstalledGame : IAsyncLifetime
         string repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "ElvoBex.slnx")))
             repo = Path.GetDirectoryName(repo)!;
-        string root = Path.Combine(m_top, "game"), release = Path.Combine(m_top, "release");
-        Run("bash", Path.Combine(repo, "stubs", "Server", "make-release.sh"), release);
+        string root = Path.Combine(m_top, "game"), release = Release = Path.Combine(m_top, "release");
+        m_script = Path.Combine(repo, "stubs", "Server", "make-release.sh");
+        Run("bash", m_script, release);
         Run("dotnet", "run", "--project", Path.Combine(repo, "stubs", "GameFolder"), "--", root);
 
         Folder = (GameFolder)Activator.CreateInstance(typeof(GameFolder), BindingFlags.NonPublic | BindingFlags.Instance, null, [root], null)!;
@@ -41,10 +43,25 @@ public sealed class InstalledGame : IAsyncLifetime
         finally { UpdateCheck.LocalSource = null; }
     }
 
+    /// <summary>The stand-in release at this version, made as the installed one was.</summary>
+    internal string MakeRelease(string version)
+    {
+        string release = Path.Combine(m_top, "release-" + version);
+        Run("bash", m_script, release, version);
+        return release;
+    }
+
     public async Task DisposeAsync()
     {
         await Server.StopAsync();
         Directory.Delete(m_top, recursive: true);
+    }
+
+    /// <summary>The release's manifest, as the window fetches it; the release stays the source of the downloads until reset.</summary>
+    internal Task<Manifest> FetchAsync(string release)
+    {
+        UpdateCheck.LocalSource = release;
+        return new UpdateCheck(Folder).FetchAsync();
     }
 
     /// <summary>One value, or a row of values joined by tabs.</summary>
