@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using DalteNor.Launcher;
 using Xunit;
 
@@ -31,7 +30,7 @@ public sealed class InstalledGame : IAsyncLifetime
         Run("bash", m_script, release);
         Run("dotnet", "run", "--project", Path.Combine(repo, "stubs", "GameFolder"), "--", root);
 
-        Folder = (GameFolder)Activator.CreateInstance(typeof(GameFolder), BindingFlags.NonPublic | BindingFlags.Instance, null, [root], null)!;
+        Folder = ReportsTests.NewFolder(root);
         Server = new LocalServer(Folder);
         Installer = new Installer(Folder, Server);
         // Begun behind Installer.IsStockClient, which the stand-in WoW.exe doesn't pass.
