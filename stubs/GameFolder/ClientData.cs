@@ -62,8 +62,6 @@ static partial class Program
         @"Spells\FrostTrap_Impact_Base", @"Spells\ManaTideInfuse_Base", @"Spells\Consecration_Impact_Base",
     ];
 
-    static partial void AddClientData(string folder) => WriteClientData(folder);
-
     internal static void WriteClientData(string folder)
     {
         string data = Path.Combine(folder, "Data");

@@ -22,7 +22,7 @@ static partial class Program
         File.WriteAllText(Path.Combine(folder, "WoW.exe"), "Stand-in for WoW.exe; not the game client.\n");
         if (!WriteFonts(data))
             return 1;
-        AddClientData(folder);
+        WriteClientData(folder);
         Console.WriteLine($"Made a stand-in game folder in {folder}.");
         return 0;
     }
@@ -48,7 +48,4 @@ static partial class Program
         MpqWriter.Write(Path.Combine(data, "fonts.MPQ"), files);
         return true;
     }
-
-    /// <summary>The client's tables, models and textures that Kit.Build reads; written in another file.</summary>
-    static partial void AddClientData(string folder);
 }
