@@ -9,7 +9,7 @@ static partial class Program
 {
     private const string FontDir = "/usr/share/fonts/truetype/dejavu";
 
-    static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         if (args.Length != 1)
         {

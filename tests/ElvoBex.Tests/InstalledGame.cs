@@ -28,7 +28,9 @@ public sealed class InstalledGame : IAsyncLifetime
         string root = Path.Combine(m_top, "game"), release = Release = Path.Combine(m_top, "release");
         m_script = Path.Combine(repo, "stubs", "Server", "make-release.sh");
         Run("bash", m_script, release);
-        Run("dotnet", "run", "--project", Path.Combine(repo, "stubs", "GameFolder"), "--", root);
+        // MakeGameFolder is built with the tests; its Main makes the folder here.
+        if (Program.Main([root]) != 0)
+            throw new InvalidOperationException("MakeGameFolder couldn't make the stand-in game folder.");
 
         Folder = ReportsTests.NewFolder(root);
         Server = new LocalServer(Folder);
