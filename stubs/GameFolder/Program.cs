@@ -28,7 +28,7 @@ static partial class Program
     }
 
     /// <summary>Data/fonts.MPQ with the title face (MORPHEUS) and the text face (FRIZQT__).</summary>
-    private static bool WriteFonts(string data)
+    internal static bool WriteFonts(string data)
     {
         var fonts = new Dictionary<string, string>
         {

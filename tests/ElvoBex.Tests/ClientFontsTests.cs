@@ -1,6 +1,5 @@
 using Avalonia.Headless.XUnit;
 using DalteNor.Launcher;
-using GalveLor;
 using Xunit;
 
 namespace ElvoBex.Tests;
@@ -13,12 +12,8 @@ public class ClientFontsTests
         string root = Directory.CreateTempSubdirectory("fonts-").FullName;
         try
         {
-            const string Fonts = "/usr/share/fonts/truetype/dejavu/";
-            MpqWriter.Write(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "Data")).FullName, "fonts.MPQ"), new Dictionary<string, byte[]>
-            {
-                [@"Fonts\MORPHEUS.TTF"] = File.ReadAllBytes(Fonts + "DejaVuSerif.ttf"),
-                [@"Fonts\FRIZQT__.TTF"] = File.ReadAllBytes(Fonts + "DejaVuSans.ttf"),
-            });
+            // The stand-in game folder's Data/fonts.MPQ.
+            Assert.True(Program.WriteFonts(Directory.CreateDirectory(Path.Combine(root, "Data")).FullName));
 
             ClientFonts.Load(ReportsTests.NewFolder(root));
 
