@@ -36,10 +36,9 @@ public sealed class InstalledGame : IAsyncLifetime
         Server = new LocalServer(Folder);
         Installer = new Installer(Folder, Server);
         // Begun behind Installer.IsStockClient, which the stand-in WoW.exe doesn't pass.
-        UpdateCheck.LocalSource = release;
         try
         {
-            await Installer.InstallAsync(await new UpdateCheck(Folder).FetchAsync(), new Progress<InstallProgress>(), CancellationToken.None);
+            await Installer.InstallAsync(await FetchAsync(release), new Progress<InstallProgress>(), CancellationToken.None);
         }
         finally { UpdateCheck.LocalSource = null; }
     }
