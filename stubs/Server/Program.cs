@@ -3,7 +3,7 @@
 using DalteNor.StandIns;
 
 string name = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "");
-// "--as NAME" runs a part without a copy of its own, as the tests and a checkout do.
+// "--as NAME" runs a part without a copy of its own, as stubs/Lobby/try-coop.sh does from a checkout.
 if (args.Length >= 2 && args[0] == "--as")
     (name, args) = (args[1], args[2..]);
 
