@@ -13,14 +13,6 @@ public partial class MainWindow
     // The collection under way, so a slow upload and the next tick never overlap.
     private Task m_collection = Task.CompletedTask;
 
-    /// <summary>What needs the stats service is hidden when there is none; the log items are hooked up.</summary>
-    private void JoinReports()
-    {
-        SendRunDataItem.IsVisible = AskToSendCrashesItem.IsVisible = RunUpload.IsConfigured;
-        SaveLogsItem.Click += SaveLogs_Click;
-        ReportBugLink.Click += ReportBug_Click;
-    }
-
     /// <summary>At start, with the stock client there: the run-data question once, then the crash check.</summary>
     private async Task ReportsAtStartAsync()
     {

@@ -107,6 +107,8 @@ public partial class MainWindow : Window
         DiscordButton.IsVisible = DiscordUrl.Length > 0;
         CoffeeButton.IsVisible = CoffeeUrl.Length > 0;
         KeepInTrayItem.IsVisible = Platform.HasTray;
+        // What needs the stats service is hidden when there is none.
+        SendRunDataItem.IsVisible = AskToSendCrashesItem.IsVisible = RunUpload.IsConfigured;
         BuildWhilePlayingItem.IsChecked = m_settings.BuildWhilePlaying;
         KeepInTrayItem.IsChecked = m_settings.KeepInTray;
         SendRunDataItem.IsChecked = m_settings.SendRunData;
@@ -122,7 +124,6 @@ public partial class MainWindow : Window
         if (Platform.HasTray)
             MakeTray();
 
-        JoinReports();
         Loc.Apply(this);
         ShowTexts();
         StartCoop();
