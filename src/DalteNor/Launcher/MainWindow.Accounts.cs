@@ -70,25 +70,25 @@ public partial class MainWindow
     }
 
     /// <summary>Before the game starts: the server's accounts follow the list, and the game signs in as the chosen one.</summary>
-    private async Task SyncAccountsAsync(LocalServer server)
+    private async Task SyncAccountsAsync()
     {
-        await m_accounts!.SyncAsync(server);
-        await CountCharactersAsync(server);
+        await m_accounts!.SyncAsync(m_server);
+        await CountCharactersAsync();
         GameConfig.WriteAccount(m_folder, m_accounts.Chosen.Login);
     }
 
     /// <summary>After a restore, while the database runs: the list as the backup held it.</summary>
-    private async Task ReloadAccountsAsync(LocalServer server)
+    private async Task ReloadAccountsAsync()
     {
         m_accounts = Accounts.Load(m_folder);
-        await CountCharactersAsync(server);
+        await CountCharactersAsync();
     }
 
     /// <summary>While the database runs (after the game, before it stops): the characters each account now has.</summary>
-    private async Task CountCharactersAsync(LocalServer server)
+    private async Task CountCharactersAsync()
     {
         // Only the menu's counts hang on it, so a failure doesn't keep the server from stopping.
-        try { await m_accounts!.CountCharactersAsync(server); }
+        try { await m_accounts!.CountCharactersAsync(m_server); }
         catch (Exception e) when (e is InvalidOperationException or TimeoutException or IOException)
         {
             LauncherLog.Write(m_folder, "Counting characters: " + e.Message);

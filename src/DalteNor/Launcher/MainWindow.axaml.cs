@@ -611,7 +611,7 @@ public partial class MainWindow : Window
         SetBusy("Closing…");
         SetStatus(Loc.T("Closing"), Loc.T("saving and stopping the game's server"));
         await EndCoopAsync();
-        await CountCharactersAsync(m_server);
+        await CountCharactersAsync();
         await m_server.StopAsync();
         await StopRunCollectionAsync();
         if (CrashReports.GameCrashedInVulkanDriver(m_folder, since))
@@ -632,7 +632,7 @@ public partial class MainWindow : Window
 
     private async Task<Process> StartGameAsync()
     {
-        await SyncAccountsAsync(m_server);
+        await SyncAccountsAsync();
         SetStatus(Loc.T("Starting the game"), "");
         if (!File.Exists(m_folder.GameExe))
             throw new InvalidOperationException(Loc.T("{0} is missing. {1}", m_folder.GameExeName, LocalServer.RepairAdvice));
@@ -848,7 +848,7 @@ public partial class MainWindow : Window
             try
             {
                 await m_backups.RestoreAsync(zip, cancel);
-                await ReloadAccountsAsync(m_server);
+                await ReloadAccountsAsync();
             }
             finally
             {
