@@ -127,9 +127,9 @@ internal sealed class Accounts
     public async Task CountCharactersAsync(LocalServer server)
     {
         // Every account's count in one query, so no value goes into the SQL.
-        var counts = (await server.QueryAsync("realmd",
+        var counts = Installer.Lines(await server.QueryAsync("realmd",
                 "SELECT a.username, COUNT(c.guid) FROM account a LEFT JOIN characters.characters c ON c.account = a.id GROUP BY a.id, a.username"))
-            .Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(row => row.Split('\t'))
+            .Select(row => row.Split('\t'))
             .ToDictionary(row => row[0], row => int.Parse(row[1]), StringComparer.OrdinalIgnoreCase);
         foreach (Account account in m_list)
             account.Characters = counts.GetValueOrDefault(account.Login);
@@ -138,8 +138,7 @@ internal sealed class Accounts
 
     // The server keeps logins in capitals; these compare without regard to case.
     private static async Task<HashSet<string>> LoginsAsync(LocalServer server) =>
-        new((await server.QueryAsync("realmd", "SELECT username FROM account")).Split('\n').Select(row => row.Trim()),
-            StringComparer.OrdinalIgnoreCase);
+        new(Installer.Lines(await server.QueryAsync("realmd", "SELECT username FROM account")), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>"no characters yet", "1 character" or "{0} characters".</summary>
     public static string CountText(int count) => count switch

@@ -1173,7 +1173,7 @@ sealed class Installer(GameFolder folder, LocalServer server)
 	async Task<bool> PlayerAccountExistsAsync() =>
 		(await server.QueryAsync("realmd", "SELECT COUNT(*) FROM account WHERE username = 'PLAYER'")).Trim() != "0";
 
-	static IEnumerable<string> Lines(string text) =>
+	internal static IEnumerable<string> Lines(string text) =>
 		from l in text.Split('\n')
 		select l.Trim() into t
 		where t.Length > 0
