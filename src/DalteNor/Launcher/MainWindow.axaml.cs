@@ -107,6 +107,8 @@ public partial class MainWindow : Window
         DiscordButton.IsVisible = DiscordUrl.Length > 0;
         CoffeeButton.IsVisible = CoffeeUrl.Length > 0;
         KeepInTrayItem.IsVisible = Platform.HasTray;
+        // What needs the stats service is hidden when there is none.
+        SendRunDataItem.IsVisible = AskToSendCrashesItem.IsVisible = RunUpload.IsConfigured;
         BuildWhilePlayingItem.IsChecked = m_settings.BuildWhilePlaying;
         KeepInTrayItem.IsChecked = m_settings.KeepInTray;
         SendRunDataItem.IsChecked = m_settings.SendRunData;
@@ -122,7 +124,6 @@ public partial class MainWindow : Window
         if (Platform.HasTray)
             MakeTray();
 
-        JoinReports();
         Loc.Apply(this);
         ShowTexts();
         StartCoop();
@@ -610,7 +611,7 @@ public partial class MainWindow : Window
         SetBusy("Closing…");
         SetStatus(Loc.T("Closing"), Loc.T("saving and stopping the game's server"));
         await EndCoopAsync();
-        await CountCharactersAsync(m_server);
+        await CountCharactersAsync();
         await m_server.StopAsync();
         await StopRunCollectionAsync();
         if (CrashReports.GameCrashedInVulkanDriver(m_folder, since))
@@ -631,7 +632,7 @@ public partial class MainWindow : Window
 
     private async Task<Process> StartGameAsync()
     {
-        await SyncAccountsAsync(m_server);
+        await SyncAccountsAsync();
         SetStatus(Loc.T("Starting the game"), "");
         if (!File.Exists(m_folder.GameExe))
             throw new InvalidOperationException(Loc.T("{0} is missing. {1}", m_folder.GameExeName, LocalServer.RepairAdvice));
@@ -847,7 +848,7 @@ public partial class MainWindow : Window
             try
             {
                 await m_backups.RestoreAsync(zip, cancel);
-                await ReloadAccountsAsync(m_server);
+                await ReloadAccountsAsync();
             }
             finally
             {
