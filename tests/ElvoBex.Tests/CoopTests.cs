@@ -190,6 +190,49 @@ public sealed class CoopTests(InstalledGame game) : IDisposable, IClassFixture<C
         Assert.Equal("HOA1 END ended", await AskGateAsync(gate, $"HOA1 {token} LEDGER\n0\n"));
     }
 
+    [Fact]
+    public async Task AnImportIntoAServerRunWithoutItsCoopFolderMakesTheFolder()
+    {
+        string run = TempDir();
+        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", run);
+        var files = new CoopTransfer(GameFolder.Find());
+        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", null);
+        Task<string> import = files.ImportAsync("HOACGUEST", new CoopCharacter { Name = "Bran", Dump = [1], Account = [2] }, null);
+        string request = Path.Combine(run, "coop", "transfer.req");
+        await Until(() => Task.FromResult(import.IsCompleted || File.Exists(request)));
+        Assert.False(import.IsFaulted, import.Exception?.InnerException?.Message);
+        File.WriteAllText(Path.Combine(run, "coop", "transfer.done"), "ok 7 Brann");
+        Assert.Equal("Brann", await import);
+    }
+
+    [Fact]
+    public async Task StreamsOpenedFromBothEndsOfALinkCarryTheirOwnData()
+    {
+        // Two punches through the lobby stand-in's reflector, one link between them, and at each end
+        // a tunnel to open streams and a gate that the peer's streams are joined to.
+        string reflector = "127.0.0.1:" + new Uri(Environment.GetEnvironmentVariable("SOLMEZO_LOBBY_URL")!).Port;
+        using CoopPunch a = (await CoopPunch.StartAsync(reflector))!, b = (await CoopPunch.StartAsync(reflector))!;
+        ulong session = CoopPunch.NewSession();
+        CoopLink atA = a.Open(session, b.PublicEndPoint), atB = b.Open(session, a.PublicEndPoint);
+        var gateA = new TcpListener(IPAddress.Loopback, 0);
+        var gateB = new TcpListener(IPAddress.Loopback, 0);
+        gateA.Start();
+        gateB.Start();
+        atA.StreamOpened = id => CoopLinkStream.ToGate(atA, id, ((IPEndPoint)gateA.LocalEndpoint).Port);
+        atB.StreamOpened = id => CoopLinkStream.ToGate(atB, id, ((IPEndPoint)gateB.LocalEndpoint).Port);
+        Assert.True(await atA.Connected);
+        using var tunnelA = new CoopTunnel(atA);
+        using var tunnelB = new CoopTunnel(atB);
+
+        using TcpClient fromA = await ConnectAsync(tunnelA.Address), atGateB = await gateB.AcceptTcpClientAsync();
+        using TcpClient fromB = await ConnectAsync(tunnelB.Address), atGateA = await gateA.AcceptTcpClientAsync();
+        Assert.Equal("a to b", await CarryAsync(fromA, atGateB, "a to b"));
+        Assert.Equal("b to a", await CarryAsync(fromB, atGateA, "b to a"));
+        Assert.Equal("back to a", await CarryAsync(atGateB, fromA, "back to a"));
+        gateA.Stop();
+        gateB.Stop();
+    }
+
     [AvaloniaFact]
     public async Task TheWindowRunsTheAgentUntilTheLauncherQuits()
     {
@@ -229,6 +272,23 @@ public sealed class CoopTests(InstalledGame game) : IDisposable, IClassFixture<C
         File.Delete(inbox);
         File.WriteAllText(Path.Combine(coop, "ledger.answer"), answer);
         return entries;
+    }
+
+    private static async Task<TcpClient> ConnectAsync(string address)
+    {
+        var client = new TcpClient();
+        await client.ConnectAsync(IPEndPoint.Parse(address));
+        return client;
+    }
+
+    /// <summary>Writes the text at one end and reads what arrives at the other within five seconds.</summary>
+    private static async Task<string> CarryAsync(TcpClient from, TcpClient to, string text)
+    {
+        await from.GetStream().WriteAsync(Encoding.ASCII.GetBytes(text));
+        var buffer = new byte[64];
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        int read = await to.GetStream().ReadAsync(buffer, timeout.Token);
+        return Encoding.ASCII.GetString(buffer, 0, read);
     }
 
     private static async Task<string> AskGateAsync(CoopGate gate, string request)

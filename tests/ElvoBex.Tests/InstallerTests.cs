@@ -47,12 +47,12 @@ public class InstallerTests(InstalledGame game)
         {
             Assert.True(await game.Installer.RepairAsync(await game.FetchAsync(game.Release), thorough: true, Quiet, CancellationToken.None));
             Assert.Equal(stock, File.ReadAllBytes(file));
+            // The database the repair started is stopped again.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => game.Server.QueryAsync("mysql", "SELECT 1"));
         }
         finally
         {
             UpdateCheck.LocalSource = null;
-            // The repair leaves the database running.
-            await game.Server.StopAsync();
         }
     }
 }

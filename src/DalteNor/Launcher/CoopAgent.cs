@@ -1704,9 +1704,9 @@ internal sealed class CoopAgent : IDisposable
                         Seconds = r?["seconds"]?.ToString(),
                         Punch = r?["punch"]?.ToString() ?? "",
                     })
-                    .Where(r => !host.Answered.Contains(r.Ask))
                     .ToList();
-                lock (m_lock) host.Requests = requests;
+                // Answered is read under the lock that Answer adds to it under.
+                lock (m_lock) host.Requests = requests = requests.Where(r => !host.Answered.Contains(r.Ask)).ToList();
                 if (host.Settings.GetValueOrDefault("auto") == "1")
                     foreach (Request request in requests) Answer(request.Ask, true);
                 // Heartbeats run every thirty seconds or sooner when the party or the game's host

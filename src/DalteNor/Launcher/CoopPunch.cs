@@ -214,6 +214,7 @@ internal sealed class CoopLink
     private const byte FrameOpen = 1;
     private const byte FrameData = 2;
     private const byte FrameClose = 3;
+    private const uint PeerStreamBit = 0x80000000;
     // The most one data frame carries: with its headers, 1171 bytes in all, under what a home router
     // will pass without fragmenting.
     public const int FramePayload = 1150;
@@ -237,6 +238,7 @@ internal sealed class CoopLink
     // True once the peer is first heard from; false if the link closes before that.
     private readonly TaskCompletionSource<bool> m_heard = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly CancellationTokenSource m_stop = new();
+    private CancellationTokenRegistration m_stopRegistration;
 
     public event Action Closed;
 
@@ -279,7 +281,7 @@ internal sealed class CoopLink
     internal void Start(CancellationToken stop)
     {
         m_started = DateTime.UtcNow;
-        _ = stop.Register(() => Close());
+        m_stopRegistration = stop.Register(() => Close());
         _ = TickLoopAsync();
     }
 
@@ -314,7 +316,9 @@ internal sealed class CoopLink
         byte[] packet = new byte[21 + data.Length];
         WriteHeader(packet, TypeData);
         packet[16] = frame;
-        BinaryPrimitives.WriteUInt32LittleEndian(packet.AsSpan(17), stream);
+        // Both ends number the streams they open from one, so the number goes out with its top bit
+        // flipped: the peer keeps the streams this end opens apart from its own.
+        BinaryPrimitives.WriteUInt32LittleEndian(packet.AsSpan(17), stream ^ PeerStreamBit);
         data.Span.CopyTo(packet.AsSpan(21));
 
         lock (m_lock)
@@ -560,6 +564,8 @@ internal sealed class CoopLink
         if (m_heard.Task.IsCompleted)
             SendControl(TypeBye);
         _ = m_heard.TrySetResult(false);
+        // A closed link is no longer held by the punch's token.
+        _ = m_stopRegistration.Unregister();
         m_stop.Cancel();
         foreach (CoopLinkStream it in m_streams.Values.ToArray())
             it.RemoteClosed();

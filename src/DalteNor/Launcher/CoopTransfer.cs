@@ -72,6 +72,7 @@ sealed class CoopTransfer
         {
             // Both blobs must be in place before the request file appears, since the server may
             // act on the request as soon as it sees it.
+            Directory.CreateDirectory(m_dir);
             await File.WriteAllBytesAsync(FilePath(".dump"), character.Dump);
             await File.WriteAllBytesAsync(FilePath(".account"), character.Account);
 

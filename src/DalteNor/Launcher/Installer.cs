@@ -296,14 +296,23 @@ sealed class Installer(GameFolder folder, LocalServer server)
 		}
 
 		progress.Report(new InstallProgress { Step = RepairSteps[5] });
-		// A full repair reloads the world, so the characters are copied first; a folder without a
-		// database has nothing to copy.
-		if (thorough && server.DatabaseExists)
+		try
 		{
-			progress.Report(new InstallProgress { Step = RepairSteps[5], Detail = Loc.T("backing up your characters") });
-			await BackUpAsync("Repair", cancel);
+			// A full repair reloads the world, so the characters are copied first; a folder without a
+			// database has nothing to copy.
+			if (thorough && server.DatabaseExists)
+			{
+				progress.Report(new InstallProgress { Step = RepairSteps[5], Detail = Loc.T("backing up your characters") });
+				await BackUpAsync("Repair", cancel);
+			}
+			await EnsureDatabaseAsync(manifest, reloadWorld: thorough, progress, RepairSteps[5], cancel);
 		}
-		await EnsureDatabaseAsync(manifest, reloadWorld: thorough, progress, RepairSteps[5], cancel);
+		finally
+		{
+			// The database is started by the backup and by the database step; it is stopped even
+			// when a step throws, so no server is left running.
+			await server.StopAsync();
+		}
 		FinishVersion();
 		return progress.FixedSomething;
 	}

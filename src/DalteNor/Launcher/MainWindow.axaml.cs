@@ -420,15 +420,7 @@ public partial class MainWindow : Window
                 [Loc.T("The launcher checks every game file, puts back the ones that are missing or damaged and reloads the world. Your characters and unlocks are backed up first and stay as they are.")],
                 Installer.RepairSteps, null);
             SetStatus(Loc.T("Repairing DalteNor"), "");
-            try
-            {
-                await m_installer.RepairAsync(manifest, thorough: true, Reporter(), cancel);
-            }
-            finally
-            {
-                // The repair leaves the database running.
-                await m_server.StopAsync();
-            }
+            await m_installer.RepairAsync(manifest, thorough: true, Reporter(), cancel);
             return Loc.T("the game is repaired");
         });
     }
@@ -459,7 +451,6 @@ public partial class MainWindow : Window
         }
         finally
         {
-            await m_server.StopAsync();
             HideProgress();
         }
     }
