@@ -476,9 +476,10 @@ internal static class FelFire
             builder.TextureCopies[texture] = null;
             return null;
             }
-        // Example: Spells\Fire.blp in the fel pass becomes Spells\Fel\Spells_Fire.blp; flattening
-        // the path keeps copies from different folders apart.
-        string copy = builder.Folder + texture.Replace('\\', '_');
+        // Example: Spells\Fire.blp in the fel pass becomes Spells\Fel\FelSpells_Fire.blp; flattening
+        // the path keeps copies from different folders apart, and the prefix those of passes that
+        // share a folder.
+        string copy = builder.Folder + builder.Prefix + texture.Replace('\\', '_');
         builder.Files[copy] = Blp.Recolour(data, builder.Rule);
         builder.TextureCopies[texture] = copy;
         return copy;

@@ -128,11 +128,13 @@ internal static class M2
             foreach (var time in times) writer.Write(time);
 
             scaleVecs = Begin(writer);
+            // The first key holds the start size, as in the plain grow below.
+            float start = Math.Max(quad.GrowFrom, quad.GrowAlongX ? 0.001f : 0.02f);
             for (int i = 0; i < keyCount; i++)
             {
-                float s = i == 0 ? 0.02f : 1.0f;
-                // X, Y and Z per key.
-                writer.Write(s); writer.Write(s); writer.Write(1.0f);
+                float s = i == 0 ? start : 1.0f;
+                // X, Y and Z per key; growing along X leaves Y at full size from the start.
+                writer.Write(s); writer.Write(quad.GrowAlongX ? 1.0f : s); writer.Write(1.0f);
             }
         }
         else if (quad.GrowMs > 0)
@@ -148,6 +150,13 @@ internal static class M2
             writer.Write(0u);            // one range
             // A single range from key 0 to the last key.
             writer.Write(keyCount - 1u);
+            if (quad.SpinMs > 0)
+            {
+                // A spin writes a hold sequence too, which stays at full size: the last key.
+                sequenceCount = 2;
+                writer.Write(keyCount - 1u);
+                writer.Write(keyCount - 1u);
+            }
             scaleTimes = Begin(writer);
             foreach (var time in times) writer.Write(time);
             scaleVecs = Begin(writer);
@@ -264,11 +273,11 @@ internal static class M2
         writer.Write(textureName);
         arrays["textures"] = Pair(1, at);
 
-        // A spinning quad takes precedence over a hold here, matching the order of the sequence
-        // choice above.
+        // A hold takes precedence over a spin here, matching the order of the sequence choice
+        // above.
         arrays["transparency"] = Pair(1,
-            quad.SpinMs > 0 ? WriteOpaqueOverSequences(writer, SpinHoldStartMs) :
             holdOver ? WriteOpaqueOverSequences(writer, spinHoldMs) :
+            quad.SpinMs > 0 ? WriteOpaqueOverSequences(writer, SpinHoldStartMs) :
             WriteOpaque(writer));
         arrays["texReplace"] = Pair(1, WriteShorts(writer, 0));
         at = Begin(writer);
@@ -284,7 +293,7 @@ internal static class M2
         arrays["transparencyLookup"] = Pair(1, WriteShorts(writer, 0));
         if (quad.SpinMs > 0)
         {
-            arrays["uvAnimations"] = Pair(1, WriteSpin(writer, quad.SpinMs));
+            arrays["uvAnimations"] = Pair(1, WriteSpin(writer, quad.SpinMs, holdOver ? spinHoldMs : SpinHoldStartMs));
             arrays["uvAnimationLookup"] = Pair(1, WriteShorts(writer, 0));
         }
         else
@@ -453,10 +462,10 @@ internal static class M2
     }
 
     /// <summary>
-    /// Texture rotation: a still key for the stand sequence, then one full turn every spinMs over the hold,
-    /// sampled at SpinKeys + 1 keys.
+    /// Texture rotation: a still key for the stand sequence, then one full turn every spinMs over the hold
+    /// that starts at holdStartMs, sampled at SpinKeys + 1 keys.
     /// </summary>
-    private static uint WriteSpin(BinaryWriter writer, uint spinMs)
+    private static uint WriteSpin(BinaryWriter writer, uint spinMs, uint holdStartMs)
     {
         const int keys = SpinKeys;
         uint keyCount = keys + 2;
@@ -466,7 +475,7 @@ internal static class M2
         uint keyTimes = Begin(writer);
         writer.Write(0u);
         for (int key = 0; key <= keys; key++)
-            writer.Write(SpinHoldStartMs + (uint)(spinMs * key / keys));
+            writer.Write(holdStartMs + (uint)(spinMs * key / keys));
 
         uint thetas = Begin(writer);
         writer.Write(0f); writer.Write(0f); writer.Write(0f); writer.Write(1.0f);

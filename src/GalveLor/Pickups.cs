@@ -117,9 +117,9 @@ static class Pickups
             uint[] newDisplay = (uint[])display.Clone();
             newDisplay[0] = displayId;
             newDisplay[1] = modelId;
-            // The display scale is 1 as raw float bits, since the row is stored as uints; the size
-            // difference is carried by the box scaling instead.
-            newDisplay[DisplayScaleField] = BitConverter.ToUInt32(BitConverter.GetBytes(1f), 0);
+            // The jewel's display scale as raw float bits, since the row is stored as uints; the
+            // boxes were shrunk above by as much as this scale grows them.
+            newDisplay[DisplayScaleField] = BitConverter.ToUInt32(BitConverter.GetBytes(jewel.Scale), 0);
             newDisplay[6] = newDisplay[7] = newDisplay[8] = 0;   // no texture variations
             displays.Records.Add(newDisplay);
         }

@@ -112,6 +112,16 @@ public sealed class KitTests : IDisposable
     }
 
     [Fact]
+    public void AGrowingSpinningQuadScalesOverEachOfItsSequences()
+    {
+        var quad = new Quad { MinX = -1, MaxX = 1, MinY = -1, MaxY = 1, Texture = "Quad.blp", GrowMs = 500, SpinMs = 3000 };
+        byte[] m2 = M2.Write("Quad", quad, new byte[640]);
+        // The header's count of sequences, and the range count of the scale track 72 bytes into the one bone.
+        int bone = (int)BitConverter.ToUInt32(m2, 56);
+        Assert.Equal(BitConverter.ToUInt32(m2, 28), BitConverter.ToUInt32(m2, bone + 72));
+    }
+
+    [Fact]
     public void WispsAndTrapsWithoutTheirArtThrowFileNotFound()
     {
         Program.WriteClientData(m_root);
