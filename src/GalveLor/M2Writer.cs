@@ -110,6 +110,9 @@ internal static class M2
         // Scale ranges come one pair per sequence, so a track needs as many ranges as there are
         // sequences.
         uint sequenceCount = 1;
+        // Scale never starts below a small floor, thinner for X-only growth, so the quad is
+        // never zero sized.
+        float start = Math.Max(quad.GrowFrom, quad.GrowAlongX ? 0.001f : 0.02f);
         if (holdOver)
         {
             // Grow over the stand sequence, then stay full size over the hold.
@@ -128,10 +131,9 @@ internal static class M2
             foreach (var time in times) writer.Write(time);
 
             scaleVecs = Begin(writer);
-            // The first key holds the start size, as in the plain grow below.
-            float start = Math.Max(quad.GrowFrom, quad.GrowAlongX ? 0.001f : 0.02f);
             for (int i = 0; i < keyCount; i++)
             {
+                // The first key holds the start size, the rest full size.
                 float s = i == 0 ? start : 1.0f;
                 // X, Y and Z per key; growing along X leaves Y at full size from the start.
                 writer.Write(s); writer.Write(quad.GrowAlongX ? 1.0f : s); writer.Write(1.0f);
@@ -160,9 +162,6 @@ internal static class M2
             scaleTimes = Begin(writer);
             foreach (var time in times) writer.Write(time);
             scaleVecs = Begin(writer);
-            // Scale never starts below a small floor, thinner for X-only growth, so the quad is
-            // never zero sized.
-            float start = Math.Max(quad.GrowFrom, quad.GrowAlongX ? 0.001f : 0.02f);
             for (int i = 0; i < keyCount; i++)
             {
                 // The last two keys, full size reached and end of hold, are 1; every earlier key

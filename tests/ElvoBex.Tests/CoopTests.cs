@@ -133,9 +133,7 @@ public sealed class CoopTests(InstalledGame game) : IDisposable, IClassFixture<C
     {
         // The host's side: its gate, with the ledger its server writes for the guest's account.
         string hostRun = TempDir();
-        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", hostRun);
-        var hostFiles = new CoopTransfer(GameFolder.Find());
-        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", null);
+        var hostFiles = FilesIn(hostRun);
         string token = Convert.ToHexString(Guid.NewGuid().ToByteArray());
         bool left = false;
         CoopGate gate = null!;
@@ -194,10 +192,7 @@ public sealed class CoopTests(InstalledGame game) : IDisposable, IClassFixture<C
     public async Task AnImportIntoAServerRunWithoutItsCoopFolderMakesTheFolder()
     {
         string run = TempDir();
-        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", run);
-        var files = new CoopTransfer(GameFolder.Find());
-        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", null);
-        Task<string> import = files.ImportAsync("HOACGUEST", new CoopCharacter { Name = "Bran", Dump = [1], Account = [2] }, null);
+        Task<string> import = FilesIn(run).ImportAsync("HOACGUEST", new CoopCharacter { Name = "Bran", Dump = [1], Account = [2] }, null);
         string request = Path.Combine(run, "coop", "transfer.req");
         await Until(() => Task.FromResult(import.IsCompleted || File.Exists(request)));
         Assert.False(import.IsFaulted, import.Exception?.InnerException?.Message);
@@ -214,8 +209,8 @@ public sealed class CoopTests(InstalledGame game) : IDisposable, IClassFixture<C
         using CoopPunch a = (await CoopPunch.StartAsync(reflector))!, b = (await CoopPunch.StartAsync(reflector))!;
         ulong session = CoopPunch.NewSession();
         CoopLink atA = a.Open(session, b.PublicEndPoint), atB = b.Open(session, a.PublicEndPoint);
-        var gateA = new TcpListener(IPAddress.Loopback, 0);
-        var gateB = new TcpListener(IPAddress.Loopback, 0);
+        using var gateA = new TcpListener(IPAddress.Loopback, 0);
+        using var gateB = new TcpListener(IPAddress.Loopback, 0);
         gateA.Start();
         gateB.Start();
         atA.StreamOpened = id => CoopLinkStream.ToGate(atA, id, ((IPEndPoint)gateA.LocalEndpoint).Port);
@@ -229,8 +224,6 @@ public sealed class CoopTests(InstalledGame game) : IDisposable, IClassFixture<C
         Assert.Equal("a to b", await CarryAsync(fromA, atGateB, "a to b"));
         Assert.Equal("b to a", await CarryAsync(fromB, atGateA, "b to a"));
         Assert.Equal("back to a", await CarryAsync(atGateB, fromA, "back to a"));
-        gateA.Stop();
-        gateB.Stop();
     }
 
     [AvaloniaFact]
@@ -261,6 +254,15 @@ public sealed class CoopTests(InstalledGame game) : IDisposable, IClassFixture<C
         Environment.SetEnvironmentVariable("HOA_SERVER_RUN", null);
         Environment.SetEnvironmentVariable("SOLMEZO_COOP_PORT", null);
         return ($"http://127.0.0.1:{port}", run);
+    }
+
+    /// <summary>The coop files of a server run in this folder (HOA_SERVER_RUN), as the game's server's side reads them.</summary>
+    private static CoopTransfer FilesIn(string run)
+    {
+        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", run);
+        var files = new CoopTransfer(GameFolder.Find());
+        Environment.SetEnvironmentVariable("HOA_SERVER_RUN", null);
+        return files;
     }
 
     /// <summary>Answers the agent's next ledger.in as the game's server would, and returns it.</summary>
