@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ElvoBex.Tests;
 
-/// <summary>The launcher's account list (issue 7).</summary>
+/// <summary>The launcher's account list.</summary>
 public class AccountsTests : IDisposable
 {
     private readonly string m_root = Path.Combine(Path.GetTempPath(), "elvobex-accounts-" + Guid.NewGuid().ToString("N"));
@@ -52,7 +52,7 @@ public class AccountsTests : IDisposable
     }
 }
 
-/// <summary>The server's accounts follow the list at Play (issue 7).</summary>
+/// <summary>The server's accounts follow the list at Play.</summary>
 [Collection("MariaDB")]
 public class AccountsSyncTests(InstalledGame game)
 {
@@ -86,7 +86,7 @@ public class AccountsSyncTests(InstalledGame game)
     }
 }
 
-/// <summary>The PLAY AS pill in the window (issue 7).</summary>
+/// <summary>The PLAY AS pill in the window.</summary>
 public class AccountPillTests
 {
     [AvaloniaFact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ElvoBex.Tests;
 
-/// <summary>Deleting and moving folders (issue 4).</summary>
+/// <summary>Deleting and moving folders.</summary>
 public class FoldersTests : IDisposable
 {
     private readonly string m_root = Path.Combine(Path.GetTempPath(), "elvobex-folders-" + Guid.NewGuid().ToString("N"));

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ElvoBex.Tests;
 
-/// <summary>Update and repair of the installed stand-in game, as the window runs them (issue 5).</summary>
+/// <summary>Update and repair of the installed stand-in game, as the window runs them.</summary>
 [Collection("MariaDB")]
 public class InstallerTests(InstalledGame game)
 {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ElvoBex.Tests;
 
-/// <summary>The first install's database step and the local server, against a real MariaDB (issue 4).</summary>
+/// <summary>The first install's database step and the local server, against a real MariaDB.</summary>
 [Collection("MariaDB")]
 public class LocalServerTests(InstalledGame game)
 {

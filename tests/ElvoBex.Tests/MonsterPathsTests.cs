@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ElvoBex.Tests;
 
-/// <summary>Monster paths built here for a group that has no download (issue 6).</summary>
+/// <summary>Monster paths built here for a group that has no download.</summary>
 [Collection("MariaDB")]
 public class MonsterPathsTests(InstalledGame game)
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ElvoBex.Tests;
 
-/// <summary>Run data, the board file, crash checks and log bundles (issue 8).</summary>
+/// <summary>Run data, the board file, crash checks and log bundles.</summary>
 public class ReportsTests : IDisposable
 {
     private readonly string m_root = Path.Combine(Path.GetTempPath(), "elvobex-reports-" + Guid.NewGuid().ToString("N"));

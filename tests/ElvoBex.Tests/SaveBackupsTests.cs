@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ElvoBex.Tests;
 
-/// <summary>Save backups: what a backup holds comes back on restore (issue 4).</summary>
+/// <summary>Save backups: what a backup holds comes back on restore.</summary>
 [Collection("MariaDB")]
 public class SaveBackupsTests(InstalledGame game)
 {
