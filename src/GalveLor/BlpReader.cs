@@ -6,7 +6,7 @@ using System.IO;
 /// <summary>Decodes the first mip level of a DXT compressed BLP2 texture.</summary>
 static class BlpReader
 {
-    const int DirectCompression = 2;
+    const int DxtCompression = 2;
 
     public static Image Decode(byte[] blp)
     {
@@ -21,7 +21,7 @@ static class BlpReader
         int height = BitConverter.ToInt32(blp, 16);
         // Only the first mip's offset is used, so smaller mips are ignored.
         int offset = BitConverter.ToInt32(blp, 20);
-        if (compression != DirectCompression)
+        if (compression != DxtCompression)
             throw new InvalidDataException("Only DXT compressed BLP2 textures are supported.");
         // Alpha depth 0 or 1 is read as DXT1 with 8-byte blocks; otherwise alpha type 7 means DXT5
         // and anything else DXT3, both 16 bytes.

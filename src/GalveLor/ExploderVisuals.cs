@@ -51,8 +51,6 @@ static class ExploderVisuals
         spell[ToolTipField] = spells.AddString("Blows up when it reaches you.");
         spells.Records.Add(spell);
 
-        var notes = new List<string>();
-        notes.Add($"spell {LitFuseSpell} (Lit Fuse): visual {VisualId}, state kit {KitId} (kit {DynamiteKit}'s lit dynamite, no animation)");
-        return notes;
+        return [$"spell {LitFuseSpell} (Lit Fuse): visual {VisualId}, state kit {KitId} (kit {DynamiteKit}'s lit dynamite, no animation)"];
     }
 }

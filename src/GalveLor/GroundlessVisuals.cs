@@ -33,21 +33,21 @@ internal static class GroundlessVisuals
                 || (source[VisualAreaModelField] == 0 && source[VisualAreaKitField] == 0))
                 throw new InvalidDataException(
                     $"Spell {id}'s visual {original} leaves nothing on the ground.");
-            uint copy = next++;
-            if (visuals.Find(copy) != null)
-                throw new InvalidOperationException($"Spell visual {copy} is taken.");
+            uint copyId = next++;
+            if (visuals.Find(copyId) != null)
+                throw new InvalidOperationException($"Spell visual {copyId} is taken.");
             var clone = (uint[])source.Clone();
-            clone[0] = copy;
+            clone[0] = copyId;
             // The flag at field 11 is cleared together with the ground model and the area kit, so
             // all three ground fields end up empty.
             clone[VisualHasAreaEffectField] = 0;
             clone[VisualAreaModelField] = 0;
             clone[VisualAreaKitField] = 0;
             visuals.Records.Add(clone);
-            spell[SpellVisualField] = copy;
+            spell[SpellVisualField] = copyId;
             // The source record still holds the old ids, since only the clone was changed, so the
             // manifest line can name what was removed.
-            manifest.Add($"spell {id}: visual {original} -> {copy} "
+            manifest.Add($"spell {id}: visual {original} -> {copyId} "
                 + $"(no ground model {source[VisualAreaModelField]}, "
                 + $"no area kit {source[VisualAreaKitField]})");
             }

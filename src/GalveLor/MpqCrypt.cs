@@ -68,11 +68,11 @@ internal static class MpqCrypt
         for (int i = 0; i < data.Length; i++)
         {
             seed += Table[0x400 + (key & 0xFF)];
-            uint cipher = data[i];
-            data[i] = cipher ^ (key + seed);
+            uint plain = data[i];
+            data[i] = plain ^ (key + seed);
             key = ((~key << 21) + 0x11111111) | (key >> 11);
             // The seed advances with the plain word, as in Decrypt, so the two stay inverse.
-            seed = cipher + seed + (seed << 5) + 3;
+            seed = plain + seed + (seed << 5) + 3;
         }
     }
 }

@@ -18,7 +18,7 @@ internal sealed class MpqReader : IDisposable
     internal const uint FileSectorCrc = 0x04000000;
     internal const uint FileExists = 0x80000000;
     internal const byte ZlibMask = 0x02;
-    private const uint EmptySlot = 0xFFFFFFFF;
+    internal const uint EmptySlot = 0xFFFFFFFF;
 
     private readonly FileStream m_stream;
     private readonly long m_archiveStart;

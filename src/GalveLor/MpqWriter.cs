@@ -27,7 +27,7 @@ internal static class MpqWriter
         while (hashCount < entries.Count * 2)
             hashCount *= 2;
         var hashTable = new uint[hashCount * 4];
-        Array.Fill(hashTable, 0xFFFFFFFF);
+        Array.Fill(hashTable, MpqReader.EmptySlot);
         var blockTable = new uint[entries.Count * 4];
 
         using var stream = new FileStream(path, FileMode.Create, FileAccess.Write);
@@ -101,7 +101,7 @@ internal static class MpqWriter
         uint nameA = MpqCrypt.Hash(name, 1);
         uint nameB = MpqCrypt.Hash(name, 2);
         uint index = MpqCrypt.Hash(name, 0) & (hashCount - 1);
-        while (hashTable[index * 4 + 3] != 0xFFFFFFFF
+        while (hashTable[index * 4 + 3] != MpqReader.EmptySlot
                && (hashTable[index * 4] != nameA || hashTable[index * 4 + 1] != nameB))
             index = (index + 1) & (hashCount - 1);
         hashTable[index * 4] = nameA;

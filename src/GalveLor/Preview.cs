@@ -10,9 +10,9 @@ static class Preview
     public static void Save(byte[] blp, string path)
     {
         // The width, height and first mip offset follow the first 12 bytes of the header.
-        using var file = new BinaryReader(new MemoryStream(blp)) { BaseStream = { Position = 12 } };
-        int width = (int)file.ReadUInt32(), height = (int)file.ReadUInt32();
-        uint mipTable = file.ReadUInt32();   // where the first mip starts
+        using var reader = new BinaryReader(new MemoryStream(blp)) { BaseStream = { Position = 12 } };
+        int width = (int)reader.ReadUInt32(), height = (int)reader.ReadUInt32();
+        uint firstMipOffset = reader.ReadUInt32();   // where the first mip starts
         var rgb = new byte[width * height * 3];
         // Partial blocks are rounded up: a width of 10 gives 3 blocks across, and pixels past the
         // edge are skipped.
@@ -21,9 +21,9 @@ static class Preview
         for (int by = 0; by < (height + 3) / 4; by++)
             for (int bx = 0; bx < blocksAcross; bx++)
             {
-                int at = (int)mipTable + (by * blocksAcross + bx) * 16;
+                int at = (int)firstMipOffset + (by * blocksAcross + bx) * 16;
                 ushort c0 = BitConverter.ToUInt16(blp, at + 8), c1 = BitConverter.ToUInt16(blp, at + 10);
-                uint index = BitConverter.ToUInt32(blp, at + 12);
+                uint indices = BitConverter.ToUInt32(blp, at + 12);
                 var palette = new[] { Color565(c0), Color565(c1), null, null };
                 // The two mixed entries lie a third and two thirds between the end colours, as
                 // four-colour DXT blocks do.
@@ -35,7 +35,7 @@ static class Preview
                     if (x >= width || y >= height) continue;
                     // Each alpha byte holds two pixels, the even pixel in the low nibble.
                     float alpha = (blp[at + px / 2] >> (px % 2 * 4) & 15) / 15f;
-                    var colour = palette[(int)(index >> (px * 2)) & 3];
+                    var colour = palette[(int)(indices >> (px * 2)) & 3];
                     var backdrop = new[] { .3f, .38f, .18f };
                     // Alpha blends each pixel over the fixed green backdrop, so transparent parts
                     // show the backdrop colour.

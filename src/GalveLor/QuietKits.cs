@@ -28,7 +28,7 @@ static class QuietKits
 
     public static List<string> AddAreaFreeCopies(Dbc kits)
     {
-        var kept = new List<string>();
+        var lines = new List<string>();
         foreach (var kit in AreaFreeKits)
         {
             uint from = kit[0], to = kit[1];
@@ -40,14 +40,14 @@ static class QuietKits
             // NoEffect is all bits set rather than 0, marking no area model.
             copy[KitSpecialEffectField] = NoEffect;
             kits.Records.Add(copy);
-            kept.Add($"kit {to}: copy of kit {from} without its area model {source[KitSpecialEffectField]}");
+            lines.Add($"kit {to}: copy of kit {from} without its area model {source[KitSpecialEffectField]}");
         }
-        return kept;
+        return lines;
     }
 
     public static List<string> AddStillClawCopies(Dbc kits)
     {
-        var kept = new List<string>();
+        var lines = new List<string>();
         foreach (var kit in StillClawKits)
         {
             uint from = kit[0], to = kit[1];
@@ -59,9 +59,9 @@ static class QuietKits
             // The sound field is cleared with 0 while animation uses all bits set.
             copy[KitSoundField] = 0;
             kits.Records.Add(copy);
-            kept.Add($"kit {to}: copy of claw kit {from} with its ghost model but no body animation or sound");
+            lines.Add($"kit {to}: copy of claw kit {from} with its ghost model but no body animation or sound");
         }
-        return kept;
+        return lines;
     }
 
     // Pairs of kit copied, then the id of its copy.
@@ -75,7 +75,7 @@ static class QuietKits
 
     public static List<string> AddQuietCopies(Dbc kits)
     {
-        var kept = new List<string>();
+        var lines = new List<string>();
         // Copy ids are handed out in order from 7400, one per shaking kit: 7400 and 7401.
         uint next = FirstKitId;
         foreach (uint from in ShakingKits)
@@ -86,9 +86,9 @@ static class QuietKits
             copy[0] = next;
             copy[KitShakeField] = 0;
             kits.Records.Add(copy);
-            kept.Add($"kit {next}: copy of kit {from} without its camera shake {source[KitShakeField]}");
+            lines.Add($"kit {next}: copy of kit {from} without its camera shake {source[KitShakeField]}");
             next++;
         }
-        return kept;
+        return lines;
     }
 }

@@ -26,7 +26,7 @@ static class SoundKits
 
     public static List<string> AddSoundKits(Dbc kits)
     {
-        var kept = new List<string>();
+        var lines = new List<string>();
         foreach (var kit in ClawSounds)
         {
             uint from = kit[0], to = kit[1];
@@ -41,8 +41,8 @@ static class SoundKits
                 copy[field] = None;
             copy[KitShakeField] = 0;
             kits.Records.Add(copy);
-            kept.Add($"kit {to}: claw kit {from}'s sound {source[KitSoundField]} alone, no animation or effects");
+            lines.Add($"kit {to}: claw kit {from}'s sound {source[KitSoundField]} alone, no animation or effects");
         }
-        return kept;
+        return lines;
     }
 }
