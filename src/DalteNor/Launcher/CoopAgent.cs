@@ -87,7 +87,7 @@ internal sealed class CoopAgent : IDisposable
         public int Ending;
         public string Ask;
         public string OwnGuid;
-        public CancellationTokenSource Sync;
+        public CancellationTokenSource LedgerStop;
         public bool EnterOnLogin;
         public long LedgerSeq;
         public string LedgerProblem;
@@ -140,7 +140,7 @@ internal sealed class CoopAgent : IDisposable
     const int CoopProtocol = 2;
     private TcpListener m_listener;
     private HostState m_host;
-    private bool m_listing;
+    private bool m_refreshingList;
 
     private const string HostUnreachable = "Couldn't connect to the host. Their router doesn't accept direct connections, and the backup connection between your two networks failed too. The host can forward TCP port 3725, you can host the game yourself if your port is forwarded, or you can both join the same VPN, such as Radmin VPN, ZeroTier or Hamachi.";
 
@@ -379,7 +379,7 @@ internal sealed class CoopAgent : IDisposable
             ("POST", "/join/cancel") => Task.FromResult(CancelAsk(who)),
             ("POST", "/join/done") => Task.FromResult(MarkJoined(who)),
             ("POST", "/join/leave") => Task.FromResult(Leave(who)),
-            ("POST", "/join/removed") => Task.FromResult(Removed()),
+            ("POST", "/join/removed") => Task.FromResult(MarkRemoved()),
             ("POST", "/join/rejoin") => Task.FromResult(Rejoin(who)),
             ("POST", "/join/entered") => Task.FromResult(Entered(who)),
             ("POST", "/host") => Task.FromResult(StartHosting(form)),
@@ -494,9 +494,9 @@ internal sealed class CoopAgent : IDisposable
         var addresses = new List<string>();
         try
         {
-            foreach (var adapter in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+            foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (adapter.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
+                if (adapter.OperationalStatus != OperationalStatus.Up) continue;
                 bool named = VpnAdapterWords.Any(word => adapter.Description.Contains(word, StringComparison.OrdinalIgnoreCase)
                     || adapter.Name.Contains(word, StringComparison.OrdinalIgnoreCase));
                 foreach (var address in adapter.GetIPProperties().UnicastAddresses)
@@ -577,10 +577,10 @@ internal sealed class CoopAgent : IDisposable
         bool refresh;
         lock (m_lock)
         {
-            // m_listing and the age check sit under one lock, so two requests at the same moment
+            // m_refreshingList and the age check sit under one lock, so two requests at the same moment
             // start only one refresh.
-            refresh = !m_listing && DateTime.UtcNow - m_listAt > ListMaxAge;
-            if (refresh) m_listing = true;
+            refresh = !m_refreshingList && DateTime.UtcNow - m_listAt > ListMaxAge;
+            if (refresh) m_refreshingList = true;
         }
         if (refresh) RefreshListAsync();
 
@@ -592,10 +592,10 @@ internal sealed class CoopAgent : IDisposable
             if (m_listAt == DateTime.MinValue && m_listError.Length == 0)
                 text.Append(Line("loading"));
             if (m_listError.Length > 0) text.Append(Line("error", m_listError));
-            foreach (var l in m_list)
-                text.Append(Line("lobby", l["id"], l["name"], l["host"], l["host_class"],
-                    l["classes"], l["difficulty"], l["players"], l["max"], l["locked"], l["mastery_limit"],
-                    l["members"], l["same_class"], l["min_mythic"], l["pause"], l["xp"], l["playing"], l["lan"]));
+            foreach (var lobby in m_list)
+                text.Append(Line("lobby", lobby["id"], lobby["name"], lobby["host"], lobby["host_class"],
+                    lobby["classes"], lobby["difficulty"], lobby["players"], lobby["max"], lobby["locked"], lobby["mastery_limit"],
+                    lobby["members"], lobby["same_class"], lobby["min_mythic"], lobby["pause"], lobby["xp"], lobby["playing"], lobby["lan"]));
         }
         return text.ToString();
     }
@@ -630,7 +630,7 @@ internal sealed class CoopAgent : IDisposable
             lock (m_lock) { m_list = list; m_listError = ""; m_listAt = DateTime.UtcNow; }
         }
         catch (Exception error) { lock (m_lock) { m_listError = error.Message; m_listAt = DateTime.UtcNow; } }
-        finally { lock (m_lock) m_listing = false; }
+        finally { lock (m_lock) m_refreshingList = false; }
     }
 
     private async Task RequireRegularAccountAsync(Dictionary<string, string> form, string doing)
@@ -665,7 +665,7 @@ internal sealed class CoopAgent : IDisposable
         };
         m_joins[who] = join;
         // Returns at once; the front end polls /join to follow the state.
-        SendAskAsync(join, form);   // this call returns at once; the lobby answer is waited on in the background
+        SendAskAsync(join, form);
         return Task.FromResult(JoinStatus(who));
     }
 
@@ -694,9 +694,6 @@ internal sealed class CoopAgent : IDisposable
             // lobby by now, hence the cancel sent there.
             if (join.Cancelled)
             {
-                // Cancelled while the lobby was still being asked: the request
-                // exists now and only the lobby knows the name, so close it there
-                // rather than leaving the host to answer a dead join.
                 join.EndNetwork();
                 await CancelAtLobbyAsync(join);
                 return;
@@ -795,8 +792,6 @@ internal sealed class CoopAgent : IDisposable
         if (join.Cancelled) { join.EndNetwork(); return; }
         try
         {
-            // brackets around an IPv6 address, so the port isn't mistaken for
-            // part of it
             string address = details?["address"]?.ToString() ?? "";
             // Without the brackets the colons in an IPv6 address run into the port added after it.
             if (address.Contains(':')) address = "[" + address + "]";
@@ -808,10 +803,10 @@ internal sealed class CoopAgent : IDisposable
             // alone while the character is on its way.
             join.State = "transferring";    // nothing else may start a join now
             // A host reachable over a shared VPN is used before the relay.
-            string gateway = await FirstVpnGateAsync(details);
-            if (gateway != null)
+            string vpnGate = await FirstVpnGateAsync(details);
+            if (vpnGate != null)
             {
-                join.Address = gateway;
+                join.Address = vpnGate;
                 join.EndNetwork();                       // the relay isn't needed on a network the host can reach directly
             }
             else
@@ -987,7 +982,7 @@ internal sealed class CoopAgent : IDisposable
 
     /// <summary>Connects to the host's gate and names the join and what this
     /// connection is for.</summary>
-    private static async Task<TcpClient> DialHostAsync(JoinState join, string leg)
+    private static async Task<TcpClient> DialHostAsync(JoinState join, string request)
     {
         // The last colon splits off the port, so a bracketed IPv6 address with colons inside still
         // parses.
@@ -1001,7 +996,7 @@ internal sealed class CoopAgent : IDisposable
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             await client.ConnectAsync(host, port, timeout.Token);
-            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"HOA1 {join.Token} {leg}\n"), timeout.Token);
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"HOA1 {join.Token} {request}\n"), timeout.Token);
             return client;
         }
         catch (Exception error) when (error is OperationCanceledException or SocketException or IOException)
@@ -1018,8 +1013,8 @@ internal sealed class CoopAgent : IDisposable
 
     private void StartLedgerLoop(JoinState join)
     {
-        join.Sync = new CancellationTokenSource();
-        LedgerLoopAsync(join, join.Sync.Token);
+        join.LedgerStop = new CancellationTokenSource();
+        LedgerLoopAsync(join, join.LedgerStop.Token);
     }
 
     private async Task LedgerLoopAsync(JoinState join, CancellationToken cancel)
@@ -1180,7 +1175,7 @@ internal sealed class CoopAgent : IDisposable
         // Only the first caller goes on: the ledger loop and a leave can both end the same join,
         // and the spool must be applied and the player brought home once.
         if (Interlocked.Exchange(ref join.Ending, 1) == 1) return;
-        join.Sync?.Cancel();
+        join.LedgerStop?.Cancel();
         try { await ApplySpoolAsync(join); }
         catch (Exception error) { Log("Co-op ledger: rewards wait for your game's server: " + error.Message); }
         FinishHome(join, ReasonText(reason));
@@ -1378,7 +1373,7 @@ internal sealed class CoopAgent : IDisposable
         return gone.Count > 0;
     }
 
-    private string Removed()
+    private string MarkRemoved()
     {
         foreach (var pair in m_joins.ToArray())
             if (pair.Value.State == "joined" || pair.Value.State == "accepted")
@@ -1453,7 +1448,7 @@ internal sealed class CoopAgent : IDisposable
     /// ledger and brings the player home.</summary>
     private async Task ReturnCharacterAsync(JoinState join)
     {
-        join.Sync?.Cancel();
+        join.LedgerStop?.Cancel();
         bool told = false;
         try { told = await TellHostLeavingAsync(join); }
         catch (Exception error) { Log("Co-op: couldn't tell the host about the leave: " + error.Message); }
@@ -1491,8 +1486,8 @@ internal sealed class CoopAgent : IDisposable
         if (member == null) throw new InvalidOperationException("That join has ended.");
         try
         {
-            // Wrong with a missing member; the join ended before the character arrived, and the
-            // gate passes this message back to the guest.
+            // A missing member means the join ended before the character arrived; the gate passes
+            // that message back to the guest.
             string name = await m_transfer.ImportAsync(member.GuestUser, character, null);
             lock (m_lock)
             {
