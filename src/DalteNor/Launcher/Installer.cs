@@ -358,7 +358,7 @@ sealed class Installer(GameFolder folder, LocalServer server)
 	/// <summary>Empties everything in the world database, including what was added after it was last loaded.</summary>
 	async Task ClearWorldDatabaseAsync()
 	{
-		var views = Lines(await server.QueryAsync("mysql", $"""
+		var views = Lines(await server.QueryAsync("mysql", """
 			SELECT CONCAT('`', table_name, '`')
 				FROM information_schema.tables
 				WHERE table_schema = 'mangos' AND table_type = 'VIEW'
@@ -366,7 +366,7 @@ sealed class Installer(GameFolder folder, LocalServer server)
 		if (views.Count > 0)
 			await server.QueryAsync("mangos", "DROP VIEW IF EXISTS " + string.Join(", ", views));
 
-		var tables = Lines(await server.QueryAsync("mysql", $"""
+		var tables = Lines(await server.QueryAsync("mysql", """
 			SELECT CONCAT('`', table_name, '`')
 				FROM information_schema.tables
 				WHERE table_schema = 'mangos' AND table_type = 'BASE TABLE'
@@ -508,10 +508,10 @@ sealed class Installer(GameFolder folder, LocalServer server)
 	bool IsIntact(PackageFile file, bool compareContents)
 	{
 		// a VERSION file from an update that hasn't finished is waiting at PendingVersion
-		bool recordedVersion = file.Path == VersionEntry && File.Exists(PendingVersion);
+		bool checkPending = file.Path == VersionEntry && File.Exists(PendingVersion);
 		// When a pending VERSION exists it is checked instead of the one in the game folder, which
 		// still holds the older version.
-		string target = recordedVersion
+		string target = checkPending
 			? PendingVersion
 			: Path.Combine(folder.Root, file.Path.Replace('/', Path.DirectorySeparatorChar));
 		FileInfo info = new(target);
@@ -602,11 +602,11 @@ sealed class Installer(GameFolder folder, LocalServer server)
 	{
 		var pairs = new Dictionary<string, string>();
 		if (File.Exists(file))
-			foreach (string[] line in from l in File.ReadAllLines(file)
+			foreach (string[] pair in from l in File.ReadAllLines(file)
 									  let p = l.Split('=', 2)
 									  where p.Length == 2
 									  select p)
-				pairs[line[0]] = line[1];
+				pairs[pair[0]] = pair[1];
 		return pairs;
 	}
 
@@ -782,16 +782,16 @@ sealed class Installer(GameFolder folder, LocalServer server)
 	/// </summary>
 	public static void RemoveOldLauncher()
 	{
-		string folder = Path.GetDirectoryName(RunningExe)!;
+		string launcherFolder = Path.GetDirectoryName(RunningExe)!;
 		var leftovers = new List<string> { RunningExe + ".old" };
-		leftovers.AddRange(Directory.GetFiles(folder, Path.GetFileName(RunningExe) + ".*.old"));
+		leftovers.AddRange(Directory.GetFiles(launcherFolder, Path.GetFileName(RunningExe) + ".*.old"));
 
 		// once the launcher runs under its current name, copies under an older name are leftovers
 		if (string.Equals(Path.GetFileName(RunningExe), LauncherFileName, StringComparison.OrdinalIgnoreCase))
 			foreach (string retired in RetiredLauncherNames)
 			{
-				leftovers.Add(Path.Combine(folder, retired));
-				leftovers.Add(Path.Combine(folder, retired + ".old"));
+				leftovers.Add(Path.Combine(launcherFolder, retired));
+				leftovers.Add(Path.Combine(launcherFolder, retired + ".old"));
 			}
 
 		foreach (string file in leftovers)
@@ -876,7 +876,7 @@ sealed class Installer(GameFolder folder, LocalServer server)
 			return;
 		string retired = GameFiles.Child(folder.Data, "patch-3.MPQ");
 		if (File.Exists(retired))
-			TryDelete(() => File.Delete(retired));
+			TryDelete(retired);
 		applied[RetiredPatchApplied] = "patch-3.MPQ";
 		WritePairs(AppliedFile, applied);
 	}
@@ -887,8 +887,8 @@ sealed class Installer(GameFolder folder, LocalServer server)
 		if (folder.IsDevelopmentTree || !Platform.IsWindows)
 			return;
 		foreach (string file in RetiredClientFiles)
-			TryDelete(() => File.Delete(Path.Combine(folder.Root,
-				file.Replace('/', Path.DirectorySeparatorChar))));
+			TryDelete(Path.Combine(folder.Root,
+				file.Replace('/', Path.DirectorySeparatorChar)));
 		foreach (string retired in RetiredClientFolders)
 		{
 			string path = Path.Combine(folder.Root, retired.Replace('/', Path.DirectorySeparatorChar));
@@ -1062,7 +1062,7 @@ sealed class Installer(GameFolder folder, LocalServer server)
 	}
 
 	async Task<HashSet<string>> TablesAsync() =>
-		new(Lines(await server.QueryAsync("information_schema", $"""
+		new(Lines(await server.QueryAsync("information_schema", """
 			SELECT CONCAT(TABLE_SCHEMA, '.', TABLE_NAME)
 				FROM TABLES WHERE TABLE_SCHEMA IN ('realmd', 'logs', 'characters', 'mangos')
 			""")), StringComparer.OrdinalIgnoreCase);
@@ -1128,27 +1128,26 @@ sealed class Installer(GameFolder folder, LocalServer server)
 	/// </summary>
 	public async Task ApplyMigrationsAsync(IProgress<InstallProgress> progress, string step)
 	{
-		string folder = Path.Combine(SqlDir, "migrations");
-		if (!Directory.Exists(folder))
+		string migrations = Path.Combine(SqlDir, "migrations");
+		if (!Directory.Exists(migrations))
 			return;
 
 		// One query over all three migrations tables; a missing migrations table in any of them
 		// fails the whole query.
 		string query = string.Join(" UNION ALL ", MigrationDatabases.Values
 			.Select(db => $"SELECT CONCAT('{db}.', id) FROM {db}.migrations"));
-		string applied = await server.QueryAsync("realmd", query);
-		var done = new HashSet<string>(Lines(applied));
+		var done = new HashSet<string>(Lines(await server.QueryAsync("realmd", query)));
 
 		// In filename order. A migration can depend on one before it having been applied.
-		foreach (string file in Directory.GetFiles(folder, "*.sql")
+		foreach (string file in Directory.GetFiles(migrations, "*.sql")
 				.OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal))
 		{
 			// A name is "<id>_<set>", such as "0042_characters"; a file with any other shape, or
 			// an unknown set, is skipped.
-			string[] names = Path.GetFileNameWithoutExtension(file).Split('_');
-			if (names.Length != 2 || !MigrationDatabases.TryGetValue(names[1], out string? database))
+			string[] parts = Path.GetFileNameWithoutExtension(file).Split('_');
+			if (parts.Length != 2 || !MigrationDatabases.TryGetValue(parts[1], out string? database))
 				continue;
-			if (done.Contains(database + "." + names[0]))
+			if (done.Contains(database + "." + parts[0]))
 				continue;
 			progress.Report(new InstallProgress { Step = step, Detail = Loc.T("applying updates to your characters"), Fraction = 0.75, Fixing = true });
 			await server.RunSqlFileAsync(database, file);

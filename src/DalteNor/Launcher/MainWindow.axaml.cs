@@ -852,8 +852,7 @@ public partial class MainWindow : Window
     /// <summary>The restore item's description, with the time of the newest backup.</summary>
     private void ShowLastBackup()
     {
-        var last = m_backups.LastBackupTime;
-        ToolTip.SetTip(RestoreItem, last is { } time
+        ToolTip.SetTip(RestoreItem, m_backups.LastBackupTime is { } time
             ? Loc.T("Puts back the save data from a backup file. Last backup: {0}.", time.ToString(Loc.T("d MMMM, HH:mm"), CultureInfo.InvariantCulture))
             : Loc.T("Puts back the save data from a backup file."));
     }
