@@ -6,7 +6,7 @@ using System.Text;
 namespace DalteNor.Launcher;
 
 /// <summary>
-/// LAUNCH-1 - listens on the host's port and carries everything that follows for
+/// Listens on the host's port and carries everything that follows for
 /// a co-op character, so the player's session only ever joins the local service.
 /// </summary>
 internal sealed class CoopGate : IDisposable
@@ -15,7 +15,7 @@ internal sealed class CoopGate : IDisposable
     private static readonly TimeSpan BlockTime = TimeSpan.FromMinutes(1);
 
     /// <summary>
-    /// LAUNCH-2 - a retired token may still collect its ledger and leave for
+    /// A retired token may still collect its ledger and leave for
     /// this long before the gate forgets it.
     /// </summary>
     public static readonly TimeSpan CollectWindow = TimeSpan.FromMinutes(5);
@@ -44,7 +44,7 @@ internal sealed class CoopGate : IDisposable
         public string User;
         public bool Retired => Reason != null;
         public DateTime RetiredAt;
-        public string Reason;       // why the ledger had to go; CO-3
+        public string Reason;       // why the ledger had to go
         public DateTime Seen = DateTime.UtcNow;     // the player's program is there
         public CancellationTokenSource Links = new();
         public bool Drained;        // its character has saved and signed off
@@ -105,7 +105,7 @@ internal sealed class CoopGate : IDisposable
     }
 
     /// <summary>
-    /// LV-2 - cuts the front door's links to a departing character's session
+    /// Cuts the front door's links to a departing character's session
     /// without touching the ledger held for his save. Refusing admission is not
     /// enough: a session already joined rides its link end to end.
     /// </summary>
@@ -149,8 +149,8 @@ internal sealed class CoopGate : IDisposable
 
         // Cancelling every pass's links ends all running relays, since each relay's token is
         // linked to both m_stop and its pass.
-        foreach (var entry in m_passes.Values)
-            entry.Links.Cancel();
+        foreach (var pass in m_passes.Values)
+            pass.Links.Cancel();
     }
 
     private Pass Find(string token)
@@ -275,7 +275,7 @@ internal sealed class CoopGate : IDisposable
             {
                 await server.ConnectAsync(IPAddress.Loopback, port);
             }
-            catch (SocketException e)
+            catch (SocketException)
             {
                 await WriteAsync(stream, "HOA1 DOWN\n");
                 return;
@@ -331,11 +331,11 @@ internal sealed class CoopGate : IDisposable
             // A missing or unparsable offset reads the ledger from the start.
             var offset = long.TryParse(await ReadGateLineAsync(stream), out var parsed) ? parsed : 0;
             // With no IsOffline set, a retired user is treated as offline.
-            var retiredOnly = pass.Retired && (IsOffline?.Invoke(pass.User) ?? true);
+            var retiredAndOffline = pass.Retired && (IsOffline?.Invoke(pass.User) ?? true);
             var lines = Ledger(pass.User, offset);
             // END is sent, and the pass marked drained, only when retired, offline and nothing is
             // left past the offset; otherwise an empty DATA blob is sent.
-            if (lines.Length == 0 && retiredOnly)
+            if (lines.Length == 0 && retiredAndOffline)
             {
                 // A retired character has nothing left to write once he is
                 // offline and his ledger reads back empty.

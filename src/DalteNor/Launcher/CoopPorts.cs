@@ -3,7 +3,7 @@ using Mono.Nat;
 namespace DalteNor.Launcher;
 
 /// <summary>
-/// LV-0 - asks the router to forward one TCP port straight through to this
+/// Asks the router to forward one TCP port straight through to this
 /// computer, using whichever of UPnP or NAT-PMP answers first. The mapping is
 /// removed when co-op work ends.
 /// </summary>
@@ -58,7 +58,7 @@ internal sealed class CoopPorts
     }
 
     /// <summary>
-    /// Removes the mapping. LAUNCH-2: nothing else clears it, so co-op work
+    /// Removes the mapping. Nothing else clears it, so co-op work
     /// calls this when it finishes.
     /// </summary>
     public async Task CloseAsync()

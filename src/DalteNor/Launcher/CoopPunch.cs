@@ -415,8 +415,8 @@ internal sealed class CoopLink
         BinaryPrimitives.WriteUInt32LittleEndian(ack.AsSpan(16), bitmap);
         Transmit(ack);
 
-        foreach (byte[] frame2 in ready)
-            Deliver(frame2);
+        foreach (byte[] readyFrame in ready)
+            Deliver(readyFrame);
     }
 
     private void Deliver(byte[] frame)
@@ -425,15 +425,15 @@ internal sealed class CoopLink
         uint stream = BinaryPrimitives.ReadUInt32LittleEndian(frame.AsSpan(1));
         if (kind == FrameOpen)
         {
-            if (StreamOpened?.Invoke(stream) is { } it)
-                m_streams[stream] = it;
+            if (StreamOpened?.Invoke(stream) is { } opened)
+                m_streams[stream] = opened;
             else
                 _ = SendFrameAsync(FrameClose, stream, ReadOnlyMemory<byte>.Empty);
         }
         else if (kind == FrameData && m_streams.TryGetValue(stream, out CoopLinkStream receiver))
             receiver.Incoming(frame.AsMemory(5));
-        else if (kind == FrameClose && m_streams.TryRemove(stream, out CoopLinkStream it2))
-            it2.RemoteClosed();
+        else if (kind == FrameClose && m_streams.TryRemove(stream, out CoopLinkStream closing))
+            closing.RemoteClosed();
     }
 
     private void ReceiveAck(uint next, uint bitmap)
@@ -567,8 +567,8 @@ internal sealed class CoopLink
         // A closed link is no longer held by the punch's token.
         _ = m_stopRegistration.Unregister();
         m_stop.Cancel();
-        foreach (CoopLinkStream it in m_streams.Values.ToArray())
-            it.RemoteClosed();
+        foreach (CoopLinkStream stream in m_streams.Values.ToArray())
+            stream.RemoteClosed();
         m_streams.Clear();
         Closed?.Invoke();
     }

@@ -20,7 +20,7 @@ sealed class CoopTransfer
     /// Serialises the handshakes sharing the transfer.* and ledger.* files: a second request would
     /// overwrite the first's .req or delete its .done before it was read.
     /// </summary>
-    readonly SemaphoreSlim m_one = new(1, 1);
+    readonly SemaphoreSlim m_handshakeLock = new(1, 1);
     /// <summary>
     /// Guards appends to leave.req within this process; another process holding the file shows up
     /// as an IOException and is retried.
@@ -31,17 +31,17 @@ sealed class CoopTransfer
     {
         // A set HOA_SERVER_RUN takes the place of the game folder's server run directory; an empty
         // value counts as unset.
-        var override_ = Environment.GetEnvironmentVariable("HOA_SERVER_RUN");
-        m_dir = Path.Combine(string.IsNullOrEmpty(override_) ? folder.ServerRun : override_, "coop");
+        var customRun = Environment.GetEnvironmentVariable("HOA_SERVER_RUN");
+        m_dir = Path.Combine(string.IsNullOrEmpty(customRun) ? folder.ServerRun : customRun, "coop");
     }
 
     string FilePath(string extension) => Path.Combine(m_dir, "transfer" + extension);
 
-    /// A character read from the game, ready to pack into a file: the server's verdict on the name,
-    /// and the two blobs it came out as.
-    public async Task<(string VerdictName, CoopCharacter Character)> ExportAsync(string name)
+    /// A character read from the game, ready to pack into a file: its guid on the server, and the
+    /// two blobs it came out as.
+    public async Task<(string Guid, CoopCharacter Character)> ExportAsync(string name)
     {
-        await m_one.WaitAsync();
+        await m_handshakeLock.WaitAsync();
 
         try
         {
@@ -58,7 +58,7 @@ sealed class CoopTransfer
         }
         finally
         {
-            m_one.Release();
+            m_handshakeLock.Release();
         }
     }
 
@@ -66,7 +66,7 @@ sealed class CoopTransfer
     /// there before. Returns the name it came out as.
     public async Task<string> ImportAsync(string username, CoopCharacter character, string? replaceGuid)
     {
-        await m_one.WaitAsync();
+        await m_handshakeLock.WaitAsync();
 
         try
         {
@@ -83,7 +83,7 @@ sealed class CoopTransfer
         }
         finally
         {
-            m_one.Release();
+            m_handshakeLock.Release();
         }
     }
 
@@ -308,7 +308,7 @@ sealed class CoopTransfer
     /// empty when the file can't be read.
     public Dictionary<string, string> ReadHostSettings()
     {
-        var answers = new Dictionary<string, string>();
+        var settings = new Dictionary<string, string>();
 
         try
         {
@@ -317,14 +317,14 @@ sealed class CoopTransfer
                 var tab = line.IndexOf('\t');
 
                 if (tab > 0)
-                    answers[line[..tab]] = line[(tab + 1)..];
+                    settings[line[..tab]] = line[(tab + 1)..];
             }
         }
         catch (IOException)
         {
         }
 
-        return answers;
+        return settings;
     }
 
     public void MarkAway(string account)
@@ -432,7 +432,7 @@ sealed class CoopTransfer
     /// for a server that is no longer answering at all.
     public async Task<string> ApplyLedgerAsync(string ownAccount, string game, string character, string entries)
     {
-        await m_one.WaitAsync();
+        await m_handshakeLock.WaitAsync();
 
         try
         {
@@ -479,7 +479,7 @@ sealed class CoopTransfer
         }
         finally
         {
-            m_one.Release();
+            m_handshakeLock.Release();
         }
     }
 

@@ -25,9 +25,9 @@ internal sealed class CoopLinkStream
     // The receiving end: connects to the local gate port and pumps the stream through it.
     public static CoopLinkStream ToGate(CoopLink link, uint id, int gatePort)
     {
-        CoopLinkStream it = new(link, id);
-        _ = it.ConnectGateAsync(gatePort);
-        return it;
+        CoopLinkStream stream = new(link, id);
+        _ = stream.ConnectGateAsync(gatePort);
+        return stream;
     }
 
     private async Task ConnectGateAsync(int gatePort)

@@ -32,7 +32,7 @@ internal static class CoopWire
         return await ReadExactlyAsync(stream, length, cancel);
     }
 
-    // SC-17 - one ceiling for a gate transfer actually in progress.
+    // One ceiling for a gate transfer actually in progress.
     public static readonly TimeSpan TransferTimeout = TimeSpan.FromSeconds(60);
 
     private static async Task<byte[]> ReadExactlyAsync(NetworkStream stream, int count, CancellationToken cancel)

@@ -74,7 +74,7 @@ internal static class PortOwners
         int size = 0;
         // This first call is made with no buffer and only fills in size. Its return value is
         // ignored.
-        GetExtendedTcpTable(IntPtr.Zero, ref size, false, family, ListenersWithOwner, NoError);   // first call reports how much room it needs
+        GetExtendedTcpTable(IntPtr.Zero, ref size, false, family, ListenersWithOwner, 0);   // first call reports how much room it needs
         if (size <= 0) return ids;
 
         IntPtr table = Marshal.AllocHGlobal(size);
@@ -82,7 +82,7 @@ internal static class PortOwners
         {
             // If the table grows between the two calls, this call fails and the family reports no
             // listeners.
-            if (GetExtendedTcpTable(table, ref size, false, family, ListenersWithOwner, NoError) != NoError)
+            if (GetExtendedTcpTable(table, ref size, false, family, ListenersWithOwner, 0) != NoError)
                 return ids;
             int count = Marshal.ReadInt32(table);                           // a table is its row count, then its rows
             for (int i = 0; i < count; i++)
