@@ -161,9 +161,9 @@ internal static class GameConfig
         // Only the windowed, non-maximized state is removed; anything else the player saved stays.
         var current = Read(folder);
         // Both conditions must hold; a maximized or fullscreen window keeps all three rows.
-        var removed = current.TryGetValue("gxWindow", out var window) && window == "1"
+        var windowedNotMaximized = current.TryGetValue("gxWindow", out var window) && window == "1"
             && current.TryGetValue("gxMaximize", out var maximize) && maximize == "0";
-        if (removed)
+        if (windowedNotMaximized)
             Remove(folder, LauncherWindowRows);
 
         // The marker is written even when nothing was removed, so the check runs only once per

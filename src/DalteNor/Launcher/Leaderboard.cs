@@ -74,17 +74,17 @@ namespace DalteNor.Launcher
             foreach (string line in ServerBoard(folder).Split('\n'))
             {
                 var tokens = line.Trim().Split('~');
-                // The second field is the class for solo lines and the group size for group lines.
+                // The third field is the class for solo lines and the group size for group lines.
                 // Lines whose numbers don't parse are skipped, and a later line for the same key
                 // wins.
                 if (tokens.Length == 5 && tokens[0] == "cutoff"
-                    && int.TryParse(tokens[2], out int cls) && int.TryParse(tokens[3], out int level) && int.TryParse(tokens[4], out int ms))
+                    && int.TryParse(tokens[2], out int key) && int.TryParse(tokens[3], out int level) && int.TryParse(tokens[4], out int ms))
                 {
                     BoardScore score = new BoardScore { Level = level, Ms = ms };
                     if (tokens[1] == "solo")
-                        cut.Solo[cls] = score;
+                        cut.Solo[key] = score;
                     else if (tokens[1] == "group")
-                        cut.Group[cls] = score;
+                        cut.Group[key] = score;
                 }
             }
             return cut;
@@ -114,7 +114,7 @@ namespace DalteNor.Launcher
             // higher of the two for the length check to cover both.
             return fields.Length > msField && int.TryParse(fields[levelField], out int level) && int.TryParse(fields[msField], out int ms)
                 ? new BoardScore { Level = level, Ms = ms }
-                : (BoardScore?)null;
+                : null;
         }
 
         // Keeps a board line as this season's best for its key unless the stored one is at least as good.
@@ -145,8 +145,8 @@ namespace DalteNor.Launcher
             // final newline.
             if (text.Length > 0 && text[text.Length - 1] != '\n')
                 text.Append('\n');
-            foreach (string bot in ReadSeasonBests(folder).Values)
-                text.Append(bot).Append('\n');
+            foreach (string line in ReadSeasonBests(folder).Values)
+                text.Append(line).Append('\n');
             text.Append("sync~").Append(reached ? "ok" : "failed")
                 .Append('~').Append(SyncedText(settings.BoardSyncedAt))
                 .Append('~').Append(pending).Append('\n');

@@ -108,9 +108,9 @@ namespace DalteNor.Launcher
             {
                 foreach (object? item in items.Items)
                 {
-                    if (item is Control item_)
+                    if (item is Control itemControl)
                     {
-                        inside.Add(item_);
+                        inside.Add(itemControl);
                     }
                 }
             }
@@ -139,10 +139,7 @@ namespace DalteNor.Launcher
 
             var originals = Originals.GetOrCreateValue(target);
             // Looked up BEFORE the translation below stores its own result over the same entry.
-            if (!originals.TryGetValue(property, out Shown? stored))
-            {
-                stored = null;
-            }
+            originals.TryGetValue(property, out Shown? stored);
             // If the property still shows what was last set, the stored English is reused, so
             // applying twice or switching language translates from the English and not from a
             // translation. Text changed since then is taken as new English.

@@ -56,8 +56,8 @@ internal sealed class LocalServer
     {
         // Run by the install after MariaDB's own tables are made, so root has the password the
         // launcher and the servers sign in with from every host it is made for.
-        string rootPassword = Path.Combine(Path.GetTempPath(), $"daltenor-root-{Guid.NewGuid():N}.sql");
-        File.WriteAllText(rootPassword,
+        string rootPasswordScript = Path.Combine(Path.GetTempPath(), $"daltenor-root-{Guid.NewGuid():N}.sql");
+        File.WriteAllText(rootPasswordScript,
             "UPDATE mysql.global_priv SET priv = JSON_SET(priv, '$.plugin', 'mysql_native_password', " +
             "'$.authentication_string', PASSWORD('root')) WHERE User = 'root';\n");
         try
@@ -66,7 +66,7 @@ internal sealed class LocalServer
             var result = await RunAsync(exe, [
                 "--no-defaults", "--basedir=" + m_folder.MariaDb, "--datadir=" + m_folder.MariaDbData,
                 "--auth-root-authentication-method=normal", "--skip-test-db", "--force",
-                "--extra-file=" + rootPassword, .. RunAs()], null, ClientTimeout);
+                "--extra-file=" + rootPasswordScript, .. RunAs()], null, ClientTimeout);
             if (!result.Finished || result.ExitCode != 0)
             {
                 // A half-made folder would pass for a database next time.
@@ -74,7 +74,7 @@ internal sealed class LocalServer
                 Check(Path.GetFileName(exe), result);
             }
         }
-        finally { File.Delete(rootPassword); }
+        finally { File.Delete(rootPasswordScript); }
     }
 
     /// <summary>

@@ -115,11 +115,10 @@ internal static class LogBundle
         {
             return null;
         }
-        var name = "wevtutil";
         string text;
         try
         {
-            using var result = Process.Start(new ProcessStartInfo(name, "qe Application \"/q:*[System[Provider[@Name='Application Error'] and (EventID=1000)]]\" /c:200 /rd:true /f:text")
+            using var process = Process.Start(new ProcessStartInfo("wevtutil", "qe Application \"/q:*[System[Provider[@Name='Application Error'] and (EventID=1000)]]\" /c:200 /rd:true /f:text")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -127,8 +126,8 @@ internal static class LogBundle
             });
             // Output is read to the end before waiting, so a full pipe cannot block the child
             // while we wait on it.
-            text = result.StandardOutput.ReadToEnd();
-            result.WaitForExit(10000);
+            text = process.StandardOutput.ReadToEnd();
+            process.WaitForExit(10000);
         }
         catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
         {
@@ -195,9 +194,9 @@ internal static class LogBundle
     private static void AddText(ZipArchive archive, string name, string text)
     {
         // UTF-8 without a byte order mark keeps the text entries plain.
-        using (var stream = new StreamWriter(archive.CreateEntry(name).Open(), new UTF8Encoding(false)))
+        using (var writer = new StreamWriter(archive.CreateEntry(name).Open(), new UTF8Encoding(false)))
         {
-            stream.Write(text);
+            writer.Write(text);
         }
     }
 

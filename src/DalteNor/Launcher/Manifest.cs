@@ -52,7 +52,7 @@ internal sealed class NavGroup
     /// Pairs are used rather than a dictionary, so order is kept and duplicate names are not
     /// rejected here.
     /// </summary>
-    public List<KeyValuePair<string, string>> Tiles = new(); // tile file name, hash
+    public List<KeyValuePair<string, string>> Tiles = new(); // map, tile
 }
 
 internal sealed class Manifest

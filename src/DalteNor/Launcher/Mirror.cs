@@ -19,7 +19,7 @@ internal static class Mirror
     /// Set by the first GitHub failure and never cleared, so the mirror stays first for the rest of
     /// the run. It is written from whichever thread ran the download, without a lock.
     /// </summary>
-    private static bool PrimaryFailed;
+    private static bool s_primaryFailed;
 
     // Set when the launcher is built, as the assembly metadata "MirrorUrl". Left empty, GitHub is the
     // only place we look.
@@ -45,12 +45,12 @@ internal static class Mirror
     /// <summary>
     /// True once the mirror looks better to use than GitHub on this computer
     /// </summary>
-    private static bool PreferMirror => InChina || PrimaryFailed;
+    private static bool PreferMirror => InChina || s_primaryFailed;
 
     private static string ReleasesUrl => $"https://github.com/{UpdateCheck.Repository}/releases/";
 
     /// <summary>
-    /// Where the changelog board is read from on the mirror; empty when no mirror is configured.
+    /// Where the leaderboard is read from on the mirror; empty when no mirror is configured.
     /// </summary>
     public static string BoardUrl => BaseUrl.Length > 0 ? BaseUrl + "/board/board.txt" : "";
 
@@ -115,7 +115,7 @@ internal static class Mirror
                 // Only the GitHub address counts as the primary failing. A mirror failure never
                 // changes the order.
                 if (source == url)                  // GitHub failed: prefer the mirror for the rest of this run
-                    PrimaryFailed = true;
+                    s_primaryFailed = true;
             }
         }
         // Reached only after every source failed with a network problem, so firstProblem is set.

@@ -71,7 +71,7 @@ internal sealed class NavBuilder
         // Tiles not recorded as built and not already in the mmaps folder.
         var tiles = Missing(group);
         // Example: 100 tiles and 2 whole maps give a total of 102. If 30 tiles are already
-        // present, done starts at 72.
+        // present, done starts at 30.
         int total = group.Tiles.Count + group.WholeMaps.Count;
         // Everything this group doesn't come to build (reused tiles, whole maps already here) already
         // counts: if every file is here, the bar is already full without MoveMapGenerator running at all.
@@ -151,7 +151,7 @@ internal sealed class NavBuilder
     private bool IsBuilt(string key)
     {
         lock (m_recordLock)
-            {
+        {
             // Loaded from disk once, on first use. Later changes to the file by anything else are
             // not seen.
             m_built ??= new HashSet<string>(File.Exists(RecordFile) ? File.ReadAllLines(RecordFile) : []);

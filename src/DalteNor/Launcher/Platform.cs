@@ -61,34 +61,34 @@ internal static class Platform
     {
         if (IsWindows)
         {
-                    // Explorer selects the file in its folder. If it can't start, the folder is
-                    // opened instead.
-                    if (!TryStart(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{file}\""){UseShellExecute = true}))
+            // Explorer selects the file in its folder. If it can't start, the folder is
+            // opened instead.
+            if (!TryStart(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{file}\""){UseShellExecute = true}))
             {
-                            Open(System.IO.Path.GetDirectoryName(file)!);
+                Open(System.IO.Path.GetDirectoryName(file)!);
             }
         }
         else
-            {
-                    Open(System.IO.Path.GetDirectoryName(file)!);
-            }
+        {
+            Open(System.IO.Path.GetDirectoryName(file)!);
+        }
     }
 
     private static void Open(string target)
     {
         if (IsWindows)
         {
-                    // The shell opens folders, files and addresses with their default program; explorer.exe is the fallback.
+            // The shell opens folders, files and addresses with their default program; explorer.exe is the fallback.
             if (!TryStart(new System.Diagnostics.ProcessStartInfo(target){UseShellExecute = true}))
             {
-                            TryStart(new System.Diagnostics.ProcessStartInfo("explorer.exe"){ArgumentList = { target }, UseShellExecute = false});
+                TryStart(new System.Diagnostics.ProcessStartInfo("explorer.exe"){ArgumentList = { target }, UseShellExecute = false});
             }
         }
         else
         {
-                    // On Linux, everything is handed to xdg-open. A missing xdg-open is logged and
-                    // not thrown.
-                    TryStart(new System.Diagnostics.ProcessStartInfo("xdg-open"){ArgumentList = { target }, UseShellExecute = false});
+            // On Linux, everything is handed to xdg-open. A missing xdg-open is logged and
+            // not thrown.
+            TryStart(new System.Diagnostics.ProcessStartInfo("xdg-open"){ArgumentList = { target }, UseShellExecute = false});
         }
     }
 

@@ -21,11 +21,11 @@ internal static class ServerLogTrim
         {
             // Paths are compared in full and case-insensitively so differently written paths to
             // the same log still match.
-            bool levelUps = string.Equals(Path.GetFullPath(file), Path.GetFullPath(levelUpLog), StringComparison.OrdinalIgnoreCase);
+            bool isLevelUpLog = string.Equals(Path.GetFullPath(file), Path.GetFullPath(levelUpLog), StringComparison.OrdinalIgnoreCase);
             // Other logs pass long.MaxValue so the unread-range rule never applies and they keep
             // only their last 8 MiB.
-            long removed = TrimFile(file, levelUps ? runLogOffset : long.MaxValue);
-            if (levelUps)
+            long removed = TrimFile(file, isLevelUpLog ? runLogOffset : long.MaxValue);
+            if (isLevelUpLog)
                 runLogOffset = Math.Max(0, runLogOffset - removed);
         }
         return runLogOffset;
@@ -45,14 +45,14 @@ internal static class ServerLogTrim
             // The unread tail is kept whole only if it is longer than the plain 8 MiB tail and
             // still no more than 32 MiB. E.g. size 40 MiB, offset 20 MiB: 20 MiB are kept from
             // byte 20 MiB.
-            bool taken = unreadFrom < size - KeepBytes && size - unreadFrom <= TrimAboveBytes;
-            long keepFrom = taken ? unreadFrom : size - KeepBytes;
+            bool keepUnread = unreadFrom < size - KeepBytes && size - unreadFrom <= TrimAboveBytes;
+            long keepFrom = keepUnread ? unreadFrom : size - KeepBytes;
             byte[] kept = new byte[size - keepFrom];
             log.Seek(keepFrom, SeekOrigin.Begin);
             log.ReadExactly(kept);
 
             // Cutting at an arbitrary byte could split a line, so the kept tail starts at the next whole one.
-            int firstWholeLine = taken ? 0 : Array.IndexOf(kept, (byte)'\n') + 1;
+            int firstWholeLine = keepUnread ? 0 : Array.IndexOf(kept, (byte)'\n') + 1;
             log.SetLength(0);
             log.Write(kept, firstWholeLine, kept.Length - firstWholeLine);
             // The returned count matches what was removed, so the reader's offset lands on the

@@ -135,17 +135,17 @@ internal sealed class UpdateCheck
         }
 
         if (root.TryGetValue("thirdParty", out object? thirdParty) && thirdParty is object[] thirdPartyArray)
-            foreach (var dependant in thirdPartyArray.OfType<Dictionary<string, object?>>())
+            foreach (var entry in thirdPartyArray.OfType<Dictionary<string, object?>>())
             {
                 // A third-party entry with no "install" object gets null targets and
                 // StripTopFolder false.
-                var install = dependant.TryGetValue("install", out object? value) ? value as Dictionary<string, object?> : null;
+                var install = entry.TryGetValue("install", out object? value) ? value as Dictionary<string, object?> : null;
                 manifest.ThirdParty.Add(new ThirdPartyEntry
                 {
-                    Name = (string)dependant["name"]!,
-                    Url = (string)dependant["url"]!,
-                    Sha256 = (string)dependant["sha256"]!,
-                    Size = Convert.ToInt64(dependant["size"]),
+                    Name = (string)entry["name"]!,
+                    Url = (string)entry["url"]!,
+                    Sha256 = (string)entry["sha256"]!,
+                    Size = Convert.ToInt64(entry["size"]),
                     UnzipTo = install != null && install.TryGetValue("unzipTo", out object? unzip) ? (string?)unzip : null,
                     StripTopFolder = install != null && install.TryGetValue("stripTopFolder", out object? strip) && strip is true,
                     CopyTo = install != null && install.TryGetValue("copyTo", out object? copy) ? (string?)copy : null,

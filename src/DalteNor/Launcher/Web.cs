@@ -57,7 +57,7 @@ internal static class Web
         // A user cancellation and a local disk failure are never retried. Retrying a full disk or
         // a locked file would fail the same way.
         if (cancel.IsCancellationRequested || e is LocalFileException) return false;
-        if (e is HttpRequestException http) return IsPassingStatus(http.StatusCode);
+        if (e is HttpRequestException http) return IsRetryableStatus(http.StatusCode);
         return e is IOException or OperationCanceledException or TimeoutException;
     }
 
@@ -65,7 +65,7 @@ internal static class Web
     /// No status code means the connection itself failed. 5xx, 408 and 429 are worth retrying;
     /// other 4xx answers won't change on a retry.
     /// </summary>
-    private static bool IsPassingStatus(HttpStatusCode? status) =>
+    private static bool IsRetryableStatus(HttpStatusCode? status) =>
         status is null or >= HttpStatusCode.InternalServerError
                or HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests;
 
