@@ -144,14 +144,14 @@ static class AuraLooks
                 //A new visual copied from the state visual template, with only its state kit set.
                 if (visuals.Find(nextVisual) != null)
                     throw new InvalidOperationException($"Spell visual {nextVisual} is taken.");
-                var row2 = (uint[])stateVisual.Clone();
-                row2[0] = nextVisual;
+                var visualRow = (uint[])stateVisual.Clone();
+                visualRow[0] = nextVisual;
                 // Only the state kit remains, so the look shows while the aura lasts and nothing
                 // on cast or impact.
-                row2[VisualPrecastKitField] = row2[VisualCastKitField] = row2[VisualImpactKitField] = 0;
-                row2[VisualChannelKitField] = 0;
-                row2[VisualStateKitField] = look.StateKit;
-                visuals.Records.Add(row2);
+                visualRow[VisualPrecastKitField] = visualRow[VisualCastKitField] = visualRow[VisualImpactKitField] = 0;
+                visualRow[VisualChannelKitField] = 0;
+                visualRow[VisualStateKitField] = look.StateKit;
+                visuals.Records.Add(visualRow);
                 row[SpellVisualField] = nextVisual;
                 report.Add($"spell {look.SpellId} ({look.Name}): visual {nextVisual}, state kit {look.StateKit}");
                 // Visual IDs advance only for state-kit looks, from 8350 in list order.

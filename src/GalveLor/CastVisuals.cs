@@ -19,10 +19,10 @@ internal static class CastVisuals {
 	};
 
 	// spells whose visual keeps neither a precast nor a cast kit
-	private static readonly System.Collections.Generic.HashSet<uint> FiredFromShotSources
-		= new System.Collections.Generic.HashSet<uint> { 403 };
+	private static readonly HashSet<uint> NoCastKitSpells
+		= new HashSet<uint> { 403 };
 
-	// <paramref name="spells"/> is Spell.dbc and a visual is shared
+	// spells is Spell.dbc and a visual is shared
 	// by every spell that uses it, so one gets one of its own
 	public static List<string> AddCastVisuals(Dbc spells, Dbc visuals, Dbc kits)
 	{
@@ -49,7 +49,7 @@ internal static class CastVisuals {
 			if (kit == null || kit[KitAnimField] == 0 || kit[KitAnimField] == None)
 				throw new System.IO.InvalidDataException("Spell " + spellId + "'s visual " + visualId + " plays no cast animation.");
 
-			bool shotAfterthought = FiredFromShotSources.Contains(spellId);
+			bool noCastKit = NoCastKitSpells.Contains(spellId);
 			if (!visualCopies.TryGetValue(visualId, out uint copy)) {
 				if (!kitCopies.TryGetValue(kitId, out uint kitCopy)) {
 					// Copies take ids upward from 7000 for kits and 8000 for visuals, in the order
@@ -75,7 +75,7 @@ internal static class CastVisuals {
 				copiedVisual[VisualCastKitField] = kitCopy;
 				// Cleared after the kit copy is made, so such a spell still adds a kit copy; a
 				// later visual with the same cast kit reuses it.
-				if (shotAfterthought) {
+				if (noCastKit) {
 					// no precast or cast kit
 					copiedVisual[VisualPrecastKitField] = 0;
 					copiedVisual[VisualCastKitField] = 0;
@@ -87,7 +87,7 @@ internal static class CastVisuals {
 
 			// Changes the spell's row in place, so the table written out carries the new visual.
 			spell[SpellVisualField] = copy;
-			log.Add(shotAfterthought
+			log.Add(noCastKit
 				? "spell " + spellId + ": visual " + visualId + " -> " + copy + " (no precast or cast kit, the server sends the hero's cast kit)"
 				: "spell " + spellId + ": visual " + visualId + " -> " + copy
 					+ " (cast kit " + kitId + " -> " + kitCopies[kitId] + ", no animation)");

@@ -28,8 +28,8 @@ internal static class ChestLooks {
 
 	// Each claims a spell, a visual and a kit id upward from the first ones
 	private static readonly Look[] Looks = {
-		new Look { Name = "Valor Chest Glow", Effect = 717 },
-		new Look { Name = "Free Chest Glow", Effect = 3230 },
+		new Look { Name = "Valor Chest Glow", Effect = GhostEffect },
+		new Look { Name = "Free Chest Glow", Effect = GoldGhostEffect },
 		new Look { Name = "Valor Pouch Glow", Effect = 123 },
 	};
 
@@ -37,7 +37,7 @@ internal static class ChestLooks {
 	/// The gold ghost effect is added first, so effect 3230, used by the second look, exists when
 	/// the looks check their effects.
 	/// </summary>
-	public static List<string> AddChestLooks(ClientData client, System.Collections.Generic.IDictionary<string, byte[]> files,
+	public static List<string> AddChestLooks(ClientData client, IDictionary<string, byte[]> files,
 		Dbc spells, Dbc visuals, Dbc kits, Dbc effects)
 	{
 		var log = new List<string> { AddGoldGhost(client, files, effects) };
@@ -85,7 +85,7 @@ internal static class ChestLooks {
 
 	// Adds a copy of the ghost model whose particle colours are
 	// turned gold, and an effect that plays it.
-	private static string AddGoldGhost(ClientData client, System.Collections.Generic.IDictionary<string, byte[]> files, Dbc effects)
+	private static string AddGoldGhost(ClientData client, IDictionary<string, byte[]> files, Dbc effects)
 	{
 		byte[] ghost = client.Read(GhostModel);
 		uint[] ghostEffect = effects.Find(GhostEffect);

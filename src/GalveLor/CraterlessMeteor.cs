@@ -32,7 +32,7 @@ internal static class CraterlessMeteor {
 		},
 	};
 
-	public static List<string> Add(ClientData client, System.Collections.Generic.IDictionary<string, byte[]> files,
+	public static List<string> Add(ClientData client, IDictionary<string, byte[]> files,
 		Dbc spells, Dbc visuals, Dbc effects)
 	{
 		var log = new List<string>();
@@ -42,7 +42,7 @@ internal static class CraterlessMeteor {
 		return log;
 	}
 
-	private static List<string> AddImpact(ClientData client, System.Collections.Generic.IDictionary<string, byte[]> files,
+	private static List<string> AddImpact(ClientData client, IDictionary<string, byte[]> files,
 		Dbc spells, Dbc visuals, Dbc effects, Impact impact, uint newEffectId, uint newVisualId)
 	{
 		byte[] model = client.Read(impact.Model);

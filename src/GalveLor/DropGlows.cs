@@ -59,14 +59,14 @@ static class DropGlows
         // The three beam sets take separate first ids so their spells, visuals, kits and effects
         // do not overlap; the core set starts two after the pools, which holds only while there
         // are two pools.
-        var n = LootBeams.AddBeams(client, files, spells, visuals, kits, effects, Pools, FirstPoolSpellId, FirstPoolVisualId, FirstPoolKitId, FirstPoolEffectId);
-        n.AddRange(LootBeams.AddBeams(client, files, spells, visuals, kits, effects, Cores, FirstCoreSpellId, FirstCoreVisualId, FirstCoreKitId, FirstCoreEffectId));
-        n.AddRange(LootBeams.AddBeams(client, files, spells, visuals, kits, effects, Downed, DownedSpellId, DownedVisualId, DownedKitId, DownedEffectId));
+        var report = LootBeams.AddBeams(client, files, spells, visuals, kits, effects, Pools, FirstPoolSpellId, FirstPoolVisualId, FirstPoolKitId, FirstPoolEffectId);
+        report.AddRange(LootBeams.AddBeams(client, files, spells, visuals, kits, effects, Cores, FirstCoreSpellId, FirstCoreVisualId, FirstCoreKitId, FirstCoreEffectId));
+        report.AddRange(LootBeams.AddBeams(client, files, spells, visuals, kits, effects, Downed, DownedSpellId, DownedVisualId, DownedKitId, DownedEffectId));
         // The purple swirl effect must exist before AddSwirls, which throws if an effect of a
         // swirl is not yet in the table.
-        n.Add(AddPurpleSwirl(client, files, effects));
-        n.AddRange(AddSwirls(spells, visuals, kits, effects));
-        return n;
+        report.Add(AddPurpleSwirl(client, files, effects));
+        report.AddRange(AddSwirls(spells, visuals, kits, effects));
+        return report;
     }
 
     static string AddPurpleSwirl(ClientData client, IDictionary<string, byte[]> files, Dbc effects)

@@ -91,8 +91,8 @@ internal static class HearthRings
 
 		files[Folder + OutlineName + ".m2"] = M2.Write("BonkTelegraph" + OutlineName, Disc(OutlineTexture), playableLookup);
 
-		/// A fill for every duration and resume point: it grows over what is
-		/// left of its duration, starting from the part already done.
+		// A fill for every duration and resume point: it grows over what is
+		// left of its duration, starting from the part already done.
 		var fills = Fills();
 
 		for (int i = 0; i < fills.Count; i++)

@@ -45,7 +45,7 @@ internal static class HearthTide
 	private const int BoneScale = 68;
 
 	/// The bone's tracks whose times are retimed.
-	private static readonly int[] AnimationTimes = { BoneTranslation, BoneRotation, BoneScale };
+	private static readonly int[] BoneTracks = { BoneTranslation, BoneRotation, BoneScale };
 
 	/// The transparency tracks' count and offset, and a track's layout:
 	/// 28 bytes, its timestamps' count and offset, then its values' count
@@ -62,13 +62,12 @@ internal static class HearthTide
 	public static string Add(ClientData client, IDictionary<string, byte[]> files, Dbc displays, Dbc models)
 	{
 		byte[] source = client.Read(Source)
-
 			?? throw new FileNotFoundException(Source + " is not in the client's archives.");
 
 		// Edits go into a copy, leaving the bytes read from the client untouched.
 		var m2 = (byte[])source.Clone();
 
-		/// The layout it must be: one animation, one bone.
+		// The layout it must be: one animation, one bone.
 		if (U32(m2, AnimationsCountOffset) != 1 || U32(m2, BonesCountOffset) != 1)
 		{
 			throw new InvalidDataException(Source + " is not the one-bone, one-sequence swirl 1.12 has.");
@@ -81,24 +80,24 @@ internal static class HearthTide
 		uint end = U32(m2, animations + AnimationEnd);
 		int bone = (int)U32(m2, BonesOffset);
 
-		foreach (int track in AnimationTimes)
+		foreach (int track in BoneTracks)
 		{
 			// Every time at or after the start is mapped onto the new turn; times before the start
 			// keep their value.
 			Retime(m2, bone + track, start, end);
 		}
 
-		/// One size for the scale track's every value.
+		// One size for the scale track's every value.
 		SetFloats(m2, bone + BoneScale, Size);
 
-		/// Its transparency's keyframes, retimed the same way, then each of
-		/// them held at Opacity.
+		// Its transparency's keyframes, retimed the same way, then each of
+		// them held at Opacity.
 		uint transparencyCount = U32(m2, TransparencyCountOffset);
 		uint transparencyOffset = U32(m2, TransparencyOffset);
 
-		for (uint keyframe = 0; keyframe < transparencyCount; keyframe++)
+		for (uint i = 0; i < transparencyCount; i++)
 		{
-			int track = (int)transparencyOffset + ((int)keyframe * TrackSize);
+			int track = (int)transparencyOffset + ((int)i * TrackSize);
 
 			Retime(m2, track, start, end);
 			// Transparency values are 16-bit fixed point with short.MaxValue as fully opaque; 0.5
@@ -106,7 +105,7 @@ internal static class HearthTide
 			SetShorts(m2, track, (short)(short.MaxValue * Opacity));
 		}
 
-		/// One animation, one turn long.
+		// One animation, one turn long.
 		Write(m2, animations + AnimationEnd, start + TurnMs);
 		files[Folder + Name + ".m2"] = m2;
 

@@ -64,35 +64,35 @@ internal static class LootBeams
         var beamTexture = Require(client, BeamTexture);
         var circleTexture = Require(client, CircleTexture);
         var made = new List<string>();
-        for (uint who = 0; who < beams.Length; who++)
+        for (uint i = 0; i < beams.Length; i++)
         {
-            var beam = beams[who];
+            var beam = beams[i];
             // Ids run consecutively from each first id, one per rarity: with the defaults the
             // third entry, Epic, gets spell 33458, visual 8462, kit 7462 and effect 3202.
-            uint spell = firstSpellId + who, visual = firstVisualId + who, kit = firstKitId + who, effect = firstEffectId + who;
+            uint spell = firstSpellId + i, visual = firstVisualId + i, kit = firstKitId + i, effect = firstEffectId + i;
             // Any id already present stops the whole run rather than overwrite a client record;
             // beams added before the clash stay added.
             if (spells.Find(spell) != null || visuals.Find(visual) != null || kits.Find(kit) != null || effects.Find(effect) != null)
                 throw new InvalidOperationException("Loot beam ids for " + beam.Name + " are taken.");
             var colourRule = Tint(beam);
-            var folder = Folder + "BonkLootBeam" + beam.Name;
+            var path = Folder + "BonkLootBeam" + beam.Name;
             // Keys are the texture paths exactly as the source model names them, compared without
             // case; Recolour requires every key to be found.
             var renames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
-                [BeamTexture] = folder + ".blp",
-                [CircleTexture] = folder + "Circle.blp",
+                [BeamTexture] = path + ".blp",
+                [CircleTexture] = path + "Circle.blp",
             };
-            files[folder + ".blp"] = Blp.Recolour(beamTexture, colourRule);
-            files[folder + "Circle.blp"] = Blp.Recolour(circleTexture, colourRule);
-            files[folder + ".m2"] = Recolour(spotModel, renames, colourRule, beam.Width, beam.Height);
+            files[path + ".blp"] = Blp.Recolour(beamTexture, colourRule);
+            files[path + "Circle.blp"] = Blp.Recolour(circleTexture, colourRule);
+            files[path + ".m2"] = Recolour(spotModel, renames, colourRule, beam.Width, beam.Height);
             // Each row is cloned so the template keeps its own ids; only the id column and the
             // link to the next row down are changed.
             var newEffect = (uint[])spotEffect.Clone();
             newEffect[0] = effect;
             // The effect row names the model with an .mdx extension while the file itself is
             // written as .m2.
-            newEffect[EffectModelField] = effects.AddString(folder + ".mdx");
+            newEffect[EffectModelField] = effects.AddString(path + ".mdx");
             effects.Records.Add(newEffect);
             var newKit = (uint[])spotKit.Clone();
             newKit[0] = kit;
@@ -107,7 +107,7 @@ internal static class LootBeams
             newSpell[SpellVisualField] = visual;
             newSpell[NameField] = spells.AddString(beam.Name + " Beam");
             spells.Records.Add(newSpell);
-            made.Add($"spell {spell} ({beam.Name} Beam): visual {visual}, state kit {kit}, effect {effect}, {folder}.m2");
+            made.Add($"spell {spell} ({beam.Name} Beam): visual {visual}, state kit {kit}, effect {effect}, {path}.m2");
         }
         return made;
     }
@@ -127,8 +127,7 @@ internal static class LootBeams
 
     private static byte[] Require(ClientData client, string name)
     {
-        var bytes = client.Read(name);
-        return bytes ?? throw new FileNotFoundException(name + " is not in the client's archives.");
+        return client.Read(name) ?? throw new FileNotFoundException(name + " is not in the client's archives.");
     }
 
     /// <summary>
@@ -144,16 +143,16 @@ internal static class LootBeams
         stream.Write(source, 0, source.Length);
         var m2 = stream.GetBuffer();
         if (BitConverter.ToUInt32(m2, 4) != 0x00000100)
-            throw new InvalidDataException(Folder + "MoonBeam_Impact_Base.m2 is not a version 256 model.");
+            throw new InvalidDataException(BeamModel + " is not a version 256 model.");
 
         var count = BitConverter.ToUInt32(m2, TexturesCountOffset);
-        var array = BitConverter.ToUInt32(m2, TexturesOffset);
+        var texturesOffset = BitConverter.ToUInt32(m2, TexturesOffset);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        for (uint who = 0; who < count; who++)
+        for (uint i = 0; i < count; i++)
         {
             // Each texture record is 16 bytes, with the name's length at +8 and its offset at +12;
             // the length counts the trailing zero, hence length - 1 when reading.
-            var record = (int)array + (int)who * 16;
+            var record = (int)texturesOffset + (int)i * 16;
             var length = BitConverter.ToUInt32(m2, record + 8);
             if (length == 0) continue;
             var start = BitConverter.ToUInt32(m2, record + 12);
@@ -176,17 +175,17 @@ internal static class LootBeams
         // Every texture in the map must have been renamed at least once, otherwise the beam would
         // still show the original's colours.
         if (seen.Count != textures.Count)
-            throw new InvalidDataException(Folder + "MoonBeam_Impact_Base.m2 does not name the textures expected.");
+            throw new InvalidDataException(BeamModel + " does not name the textures expected.");
 
         // Stretch runs after renaming on the final buffer, since the appends above may have
         // replaced it.
         Stretch(m2, width, height);
 
         var particles = BitConverter.ToUInt32(m2, ParticlesCountOffset);
-        var list = BitConverter.ToUInt32(m2, ParticlesOffset);
-        for (uint who = 0; who < particles; who++)
+        var particlesOffset = BitConverter.ToUInt32(m2, ParticlesOffset);
+        for (uint i = 0; i < particles; i++)
         {
-            var record = (int)list + (int)who * ParticleSize;
+            var record = (int)particlesOffset + (int)i * ParticleSize;
             // The particle's colour track, three keys of BGRA at 336.
             for (var key = 0; key < 3; key++)
             {
@@ -210,12 +209,12 @@ internal static class LootBeams
     private static void Stretch(byte[] m2, float width, float height)
     {
         var count = BitConverter.ToUInt32(m2, VerticesCountOffset);
-        var list = BitConverter.ToUInt32(m2, VerticesOffset);
-        for (uint who = 0; who < count; who++)
+        var verticesOffset = BitConverter.ToUInt32(m2, VerticesOffset);
+        for (uint i = 0; i < count; i++)
         {
             // Each 48-byte vertex starts with its position: x and y are scaled by width, z by
             // height.
-            var record = (int)list + (int)who * VertexSize;
+            var record = (int)verticesOffset + (int)i * VertexSize;
             ScaleFloat(m2, record, width);
             ScaleFloat(m2, record + 4, width);
             ScaleFloat(m2, record + VertexHeightOffset, height);

@@ -82,7 +82,7 @@ static class Pickups
                 float strength = jewel.Glow;
                 // A glow other than 1 wraps the rule so its result is scaled afterwards; at 1 the
                 // rule is used as is. Green's 0.45 turns a computed channel of 0.8 into 0.36.
-                var rule2 = strength != 1f ? new ColourRule((ref float r, ref float g, ref float b) => { rule(ref r, ref g, ref b); r *= strength; g *= strength; b *= strength; })
+                var glowRule = strength != 1f ? new ColourRule((ref float r, ref float g, ref float b) => { rule(ref r, ref g, ref b); r *= strength; g *= strength; b *= strength; })
                                            : jewel.Rule;
                 var swaps = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 for (int t = 0; t < BlueTextures.Length; t++)
@@ -91,7 +91,7 @@ static class Pickups
                     string to = Folder + "Jewel" + jewel.Name + MpqPath.FileName(from);
                     // Only the first two textures get the glow-scaled rule; the third keeps the
                     // plain rule.
-                    files[to] = Blp.Recolour(Require(client, from), t < 2 ? rule2 : rule);
+                    files[to] = Blp.Recolour(Require(client, from), t < 2 ? glowRule : rule);
                     swaps[from] = to;
                 }
                 source = SwapTextures(source, swaps);
@@ -148,7 +148,7 @@ static class Pickups
     }
 
     internal static byte[] Require(ClientData client, string name)
-        => client.Read(name) is { } data ? data : throw new FileNotFoundException(name + " is not in the client's archives.");
+        => client.Read(name) ?? throw new FileNotFoundException(name + " is not in the client's archives.");
 
     public static byte[] ReadTicket(ClientData client) => Require(client, TicketModel + ".m2");
     private const string TicketModel = @"World\Kalimdor\DireMaul\ActiveDoodads\CrystalCorrupter\CorruptedCrystalShard";
@@ -224,8 +224,9 @@ static class Pickups
             file.Position = file.Length;                                    // write at the end...
             // Pads with 0 to 15 zero bytes; a file already 16-aligned gets none, hence the outer %
             // 16.
-            file.Write(new byte[(16 - (int)(file.Length % 16)) % 16], 0, (16 - (int)(file.Length % 16)) % 16);   // ...on a boundary
-            uint newName = (uint)file.Length;
+            int padding = (16 - (int)(file.Length % 16)) % 16;
+            file.Write(new byte[padding], 0, padding);   // ...on a boundary
+            uint nameOffset = (uint)file.Length;
             byte[] stored = Encoding.ASCII.GetBytes(to + "\0");
             file.Write(stored, 0, stored.Length);
 
@@ -233,7 +234,7 @@ static class Pickups
             // discarded array.
             buffer = file.GetBuffer();                                      // the array moved while it was growing
             Put(buffer, at + 8, (uint)stored.Length);
-            Put(buffer, at + 12, newName);
+            Put(buffer, at + 12, nameOffset);
             done++;
         }
         // A duplicated texture name in the model counts twice and also fails this check.
@@ -245,13 +246,13 @@ static class Pickups
     // does not flash. A jewel with nothing to clamp is an error.
     private static void StopFlash(byte[] m2)
     {
-        uint sequences = BitConverter.ToUInt32(m2, 52), seqOffset = BitConverter.ToUInt32(m2, 56);
+        uint bones = BitConverter.ToUInt32(m2, 52), boneOffset = BitConverter.ToUInt32(m2, 56);
         int fixedUp = 0;
-        for (uint i = 0; i < sequences; i++)
+        for (uint i = 0; i < bones; i++)
         {
             // Skips the 12 byte header and two 28 byte tracks to reach the third track of the
             // record.
-            int at = (int)seqOffset + (int)i * 108 + 12 + 2 * 28;
+            int at = (int)boneOffset + (int)i * 108 + 12 + 2 * 28;
             uint length = BitConverter.ToUInt32(m2, at + 4), interval = BitConverter.ToUInt32(m2, at + 8);
             uint values = BitConverter.ToUInt32(m2, at + 20), data = BitConverter.ToUInt32(m2, at + 24);
             if (length == 0 || values == 0) continue;
@@ -290,28 +291,28 @@ static class Pickups
     // pivots with it, then rewrites the boxes and radii from the new positions. A model with animated bones is refused.
     private static void StandUp(byte[] m2, float lift)
     {
-        uint sequences = BitConverter.ToUInt32(m2, 52), seqOffset = BitConverter.ToUInt32(m2, 56);
-        for (uint i = 0; i < sequences; i++)
+        uint bones = BitConverter.ToUInt32(m2, 52), boneOffset = BitConverter.ToUInt32(m2, 56);
+        for (uint i = 0; i < bones; i++)
             for (int track = 0; track < 3; track++)
-                if (BitConverter.ToUInt32(m2, (int)seqOffset + (int)i * 108 + 12 + track * 28 + 20) != 0)
+                if (BitConverter.ToUInt32(m2, (int)boneOffset + (int)i * 108 + 12 + track * 28 + 20) != 0)
                     throw new InvalidDataException("The ticket's crystal has animated bones.");
 
         // Vertices are 48 bytes: the position first, the normal at 32.
         uint vertices = BitConverter.ToUInt32(m2, 68), vertOffset = BitConverter.ToUInt32(m2, 72);
-        // cx and cy collect the minimum x and y; hi and hiY the maxima, all after turning.
-        float cx = float.MaxValue, cy = cx, low = cx, hi = float.MinValue, hiY = hi;
+        // The extents are taken after turning.
+        float minX = float.MaxValue, minY = minX, minZ = minX, maxX = float.MinValue, maxY = maxX;
         for (uint i = 0; i < vertices; i++)
         {
             float[] p = Turned(m2, (int)vertOffset + (int)i * 48);
-            cx = Math.Min(cx, p[0]); hi = Math.Max(hi, p[0]);
-            cy = Math.Min(cy, p[1]); hiY = Math.Max(hiY, p[1]);
-            low = Math.Min(low, p[2]);
+            minX = Math.Min(minX, p[0]); maxX = Math.Max(maxX, p[0]);
+            minY = Math.Min(minY, p[1]); maxY = Math.Max(maxY, p[1]);
+            minZ = Math.Min(minZ, p[2]);
         }
         // Centres x and y on the origin and moves the lowest turned point to lift: a range of
         // -2..4 in x gives dx = -1.
-        float dx = -(cx + hi) / 2, dy = -(cy + hiY) / 2, dz = lift - low;
+        float dx = -(minX + maxX) / 2, dy = -(minY + maxY) / 2, dz = lift - minZ;
 
-        float[] lo = {float.MaxValue, float.MaxValue, float.MaxValue}, loHi = {float.MinValue, float.MinValue, float.MinValue};
+        float[] lowCorner = {float.MaxValue, float.MaxValue, float.MaxValue}, highCorner = {float.MinValue, float.MinValue, float.MinValue};
         for (uint i = 0; i < vertices; i++)
         {
             int at = (int)vertOffset + (int)i * 48;
@@ -319,25 +320,25 @@ static class Pickups
             float[] p = Turned(m2, at), n = Turned(m2, at + 32);
             p[0] += dx; p[1] += dy; p[2] += dz;
             Write3(m2, at, p); Write3(m2, at + 32, n);
-            for (int c = 0; c < 3; c++) { lo[c] = Math.Min(lo[c], p[c]); loHi[c] = Math.Max(loHi[c], p[c]); }
+            for (int c = 0; c < 3; c++) { lowCorner[c] = Math.Min(lowCorner[c], p[c]); highCorner[c] = Math.Max(highCorner[c], p[c]); }
         }
 
         // Each record's pivot at offset 96 is turned and moved like a vertex.
-        for (uint i = 0; i < sequences; i++) Move(m2, (int)seqOffset + (int)i * 108 + 96, dx, dy, dz);
+        for (uint i = 0; i < bones; i++) Move(m2, (int)boneOffset + (int)i * 108 + 96, dx, dy, dz);
 
-        uint coords = BitConverter.ToUInt32(m2, 316), coordOffset = BitConverter.ToUInt32(m2, 320);
-        for (uint i = 0; i < coords; i++) Move(m2, (int)coordOffset + (int)i * 504 + 8, dx, dy, dz);
+        uint emitters = BitConverter.ToUInt32(m2, 316), emitterOffset = BitConverter.ToUInt32(m2, 320);
+        for (uint i = 0; i < emitters; i++) Move(m2, (int)emitterOffset + (int)i * 504 + 8, dx, dy, dz);
 
         // Every box gets the new extents and a radius that encloses them.
         float r = 0;
-        for (int c = 0; c < 3; c++) r = Math.Max(r, Math.Max(Math.Abs(lo[c]), Math.Abs(loHi[c])));
+        for (int c = 0; c < 3; c++) r = Math.Max(r, Math.Max(Math.Abs(lowCorner[c]), Math.Abs(highCorner[c])));
         // The largest absolute coordinate times sqrt 3 is the corner distance of a cube enclosing
         // the box, so the radius always covers it.
         r *= (float)Math.Sqrt(3);
-        uint boxed = BitConverter.ToUInt32(m2, 28), boxOffset = BitConverter.ToUInt32(m2, 32);
-        for (uint i = 0; i < boxed; i++) WriteBox(m2, (int)boxOffset + (int)i * 68 + 36, lo, loHi, r);
+        uint animations = BitConverter.ToUInt32(m2, 28), animationOffset = BitConverter.ToUInt32(m2, 32);
+        for (uint i = 0; i < animations; i++) WriteBox(m2, (int)animationOffset + (int)i * 68 + 36, lowCorner, highCorner, r);
         // The model-wide box at 180 gets the same extents and radius as the per-record boxes.
-        WriteBox(m2, 180, lo, loHi, r);
+        WriteBox(m2, 180, lowCorner, highCorner, r);
     }
 
     // (x, y, z) -> (-z, y, x)

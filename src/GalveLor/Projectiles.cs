@@ -52,52 +52,52 @@ static class Projectiles
     internal static List<string> AddMissiles(ClientData client, IDictionary<string, byte[]> files, Dbc displays, Dbc models,
                                             string[,] missiles, uint firstDisplayId, uint firstModelId)
     {
-        var wound = displays.Find(TemplateDisplayId)
+        var templateDisplay = displays.Find(TemplateDisplayId)
             ?? throw new InvalidDataException("The rows projectiles copy are not where 1.12 has them.");
-        var geom = models.Find(TemplateModelId)
+        var templateModel = models.Find(TemplateModelId)
             ?? throw new InvalidDataException("The rows projectiles copy are not where 1.12 has them.");
 
-        var kept = new List<string>();
-        uint scaleStep = BitConverter.ToUInt32(BitConverter.GetBytes(1f), 0);
+        var added = new List<string>();
+        uint unitScale = BitConverter.ToUInt32(BitConverter.GetBytes(1f), 0);
         for (int i = 0; i < missiles.GetLength(0); i++)
         {
             string name = missiles[i, 0], from = missiles[i, 1];
-            uint rowId = firstDisplayId + (uint)i;
-            displays.Release(rowId);
+            uint displayId = firstDisplayId + (uint)i;
+            displays.Release(displayId);
             uint modelId = models.ClaimId(firstModelId + (uint)i);
 
             byte[] source = client.Read(from + ".m2") ?? throw new FileNotFoundException($"{from}.m2 is not in the client's archives.");
             byte[] edited = PlayInFlight(source, from);
             // Only an edited model is written to CopyFolder; an unedited missile's row names the
             // client's own path.
-            if (edited != null)     // an edited model is written out under its own name
+            if (edited != null)
             {
                 from = CopyFolder + name;
                 files[from + ".m2"] = edited;
             }
 
-            uint[] newModel = (uint[])geom.Clone();
+            uint[] newModel = (uint[])templateModel.Clone();
             newModel[0] = modelId;
             newModel[2] = models.AddString(from + ".mdx");
             // Scale is 1 as raw float bits in both rows.
-            newModel[4] = scaleStep;
+            newModel[4] = unitScale;
             newModel[13] = 0;
             models.Records.Add(newModel);
 
-            uint[] newWound = (uint[])wound.Clone();
-            newWound[0] = rowId;
-            newWound[1] = modelId;
+            uint[] newDisplay = (uint[])templateDisplay.Clone();
+            newDisplay[0] = displayId;
+            newDisplay[1] = modelId;
             // Fields 2 and 11 of the copied display row, and the texture variations at 6 to 8, are
             // cleared so nothing of the template's look carries over.
-            newWound[2] = 0;
-            newWound[4] = scaleStep;
-            newWound[6] = newWound[7] = newWound[8] = 0;
-            newWound[11] = 0;
-            displays.Records.Add(newWound);
+            newDisplay[2] = 0;
+            newDisplay[4] = unitScale;
+            newDisplay[6] = newDisplay[7] = newDisplay[8] = 0;
+            newDisplay[11] = 0;
+            displays.Records.Add(newDisplay);
 
-            kept.Add(name + (edited != null ? " (plays InFlight)" : ""));
+            added.Add(name + (edited != null ? " (plays InFlight)" : ""));
         }
-        return kept;
+        return added;
     }
 
     // A copy of the model whose first animation lookup names the InFlight sequence, with Stand's values at 16, 20 and 24
@@ -106,13 +106,13 @@ static class Projectiles
     {
         if (BitConverter.ToUInt32(source, 4) != 256) throw new InvalidDataException($"{path} is not a version 256 model.");
 
-        uint sequences = BitConverter.ToUInt32(source, 28), seqs = BitConverter.ToUInt32(source, 32);
+        uint sequences = BitConverter.ToUInt32(source, 28), sequenceOffset = BitConverter.ToUInt32(source, 32);
         int stand = -1, inFlight = -1;
         for (int i = 0; i < sequences; i++)
         {
             // Sequence records are 68 bytes with the animation id first; only the first Stand and
             // first InFlight are used.
-            ushort id = BitConverter.ToUInt16(source, (int)seqs + i * 68);
+            ushort id = BitConverter.ToUInt16(source, (int)sequenceOffset + i * 68);
             if (id == StandId && stand < 0) stand = i;
             else if (id == InFlightId && inFlight < 0) inFlight = i;
         }
@@ -126,11 +126,11 @@ static class Projectiles
         var copy = (byte[])source.Clone();
         // The first animation lookup, the one read for Stand, now names InFlight's index.
         Buffer.BlockCopy(BitConverter.GetBytes((short)inFlight), 0, copy, (int)offset, 2);
-        int rowA = (int)(seqs + stand * 68u), rowB = (int)(seqs + inFlight * 68u);
+        int standRecord = (int)(sequenceOffset + stand * 68u), inFlightRecord = (int)(sequenceOffset + inFlight * 68u);
         // Three ranges of Stand's record replace InFlight's; other bytes of InFlight are kept.
-        Buffer.BlockCopy(source, rowA + 16, copy, rowB + 16, 4);
-        Buffer.BlockCopy(source, rowA + 20, copy, rowB + 20, 2);
-        Buffer.BlockCopy(source, rowA + 24, copy, rowB + 24, 8);
+        Buffer.BlockCopy(source, standRecord + 16, copy, inFlightRecord + 16, 4);
+        Buffer.BlockCopy(source, standRecord + 20, copy, inFlightRecord + 20, 2);
+        Buffer.BlockCopy(source, standRecord + 24, copy, inFlightRecord + 24, 8);
         return copy;
     }
 }
