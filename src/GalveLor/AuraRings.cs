@@ -101,7 +101,7 @@ internal static class AuraRings
         {
             var template = spells.Find(look.TemplateSpell)
                 ?? throw new InvalidDataException($"Spell {look.TemplateSpell} is not in Spell.dbc.");
-            uint firstVisual = n;
+            uint firstSlot = n;
             uint last;
             for (int s = 0; s < StandIns.Sizes.Length; s++, n++)
             {
@@ -144,13 +144,13 @@ internal static class AuraRings
                 copy[SpellVisualField] = visualId;
                 spells.Records.Add(copy);
             }
-            // last - firstVisual is the number of sizes minus one, so each range in the report
+            // last - firstSlot is the number of sizes minus one, so each range in the report
             // spans exactly one id per size.
             last = n - 1;
-            report.Add($"spells {look.FirstSpellId}-{look.FirstSpellId + (last - firstVisual)} ({look.Name}, {StandIns.Sizes[0]}-{StandIns.Sizes[^1]} yd): " +
-                $"visuals {FirstOf(look.OwnVisualId, FirstVisualId + firstVisual)}-{FirstOf(look.OwnVisualId, FirstVisualId + firstVisual) + (last - firstVisual)}, " +
-                $"state kits {FirstOf(look.OwnKitId, FirstKitId + firstVisual)}-{FirstOf(look.OwnKitId, FirstKitId + firstVisual) + (last - firstVisual)}, " +
-                $"base effects {FirstOf(look.OwnEffectId, FirstEffectId + firstVisual)}-{FirstOf(look.OwnEffectId, FirstEffectId + firstVisual) + (last - firstVisual)}");
+            report.Add($"spells {look.FirstSpellId}-{look.FirstSpellId + (last - firstSlot)} ({look.Name}, {StandIns.Sizes[0]}-{StandIns.Sizes[^1]} yd): " +
+                $"visuals {FirstOf(look.OwnVisualId, FirstVisualId + firstSlot)}-{FirstOf(look.OwnVisualId, FirstVisualId + firstSlot) + (last - firstSlot)}, " +
+                $"state kits {FirstOf(look.OwnKitId, FirstKitId + firstSlot)}-{FirstOf(look.OwnKitId, FirstKitId + firstSlot) + (last - firstSlot)}, " +
+                $"base effects {FirstOf(look.OwnEffectId, FirstEffectId + firstSlot)}-{FirstOf(look.OwnEffectId, FirstEffectId + firstSlot) + (last - firstSlot)}");
         }
         return report;
     }
@@ -159,24 +159,24 @@ internal static class AuraRings
     {
         foreach (var look in Looks)
         {
-            bool circle = !look.Telegraph;
+            bool ring = !look.Telegraph;
             string texture = Folder + look.Name + ".blp";
             // Rings are painted here; telegraphs take the shared circle painter, fill or outline
             // by TelegraphFill. Edges are cleared on every mip.
-            files[texture] = Blp.WriteDxt3(circle ? Paint(look) : Kit.PaintCircle(look.TelegraphFill, look.Bright, look.Dark), clearEdge: true);
+            files[texture] = Blp.WriteDxt3(ring ? Paint(look) : Kit.PaintCircle(look.TelegraphFill, look.Bright, look.Dark), clearEdge: true);
 
             foreach (float size in StandIns.Sizes)
             {
                 string name = ModelName(look, size);
                 // A ring's quad reaches a little past the ring and spins; a telegraph's is the
                 // circle's own size and may grow and then hold.
-                float half = circle ? QuadHalf * size : size;
+                float half = ring ? QuadHalf * size : size;
                 var quad = new Quad
                 {
                     MinX = -half, MaxX = half, MinY = -half, MaxY = half, Z = Lift,
                     Texture = texture, FaceCamera = true,
                 };
-                if (circle)
+                if (ring)
                     quad.SpinMs = SwirlMs;
                 else if (look.GrowMs > 0) { quad.GrowMs = look.GrowMs; quad.GrowThenHold = true; }
                 // Each size writes its own model file, so the texture path is shared while the
@@ -218,17 +218,17 @@ internal static class AuraRings
                 float cu = 0.5f + (float) ((u - .5f) * Math.Cos(twist) - (v - .5f) * Math.Sin(twist));
                 float cv = 0.5f + (float) ((u - .5f) * Math.Sin(twist) + (v - .5f) * Math.Cos(twist));
                 float streaks = Clamp01((Fbm(cu, cv, 10, 4, 2) - StreakThreshold) * StreakContrast) * haze;
-                // rim is 0 exactly on the edge and 1 one RimWidth away, so the Gaussian over drops
+                // rim is 0 exactly on the edge and 1 one RimWidth away, so the Gaussian rimGlow drops
                 // to about 0.37 there.
                 float rim = (radius - edge) / RimWidth;
-                float over = (float) Math.Exp(-rim * rim);
+                float rimGlow = (float) Math.Exp(-rim * rim);
                 // fade is 1 until FadeWidth / 2 inside the edge and 0 at FadeWidth / 2 past it,
                 // cutting off everything beyond the ring.
                 float fade = Clamp01((edge + FadeWidth / 2 - radius) / FadeWidth);
                 // The sum of the three bands is capped at MaxAlpha before the fade, so overlaps
                 // never exceed it.
-                float alpha = Math.Min(look.MaxAlpha, look.HazeAlpha * haze + look.StreakAlpha * streaks + look.RimAlpha * over) * fade;
-                float light = Clamp01(over + StreakLight * streaks);
+                float alpha = Math.Min(look.MaxAlpha, look.HazeAlpha * haze + look.StreakAlpha * streaks + look.RimAlpha * rimGlow) * fade;
+                float light = Clamp01(rimGlow + StreakLight * streaks);
                 image.Set(x, y,
                     Mix(look.Dark[0], look.Bright[0], light),
                     Mix(look.Dark[1], look.Bright[1], light),
@@ -374,7 +374,7 @@ internal static class Blp
         // Byte 10 is the alpha type; 0 is read as DXT1, whose blocks are 8 bytes with no alpha
         // half, while others carry 8 alpha bytes before the colours.
         bool dxt1 = blp[10] == 0;
-        int block = dxt1 ? 8 : 16, colours = dxt1 ? 0 : 8;
+        int block = dxt1 ? 8 : 16, colourOffset = dxt1 ? 0 : 8;
         for (int i = 0; i < 16; i++)
         {
             uint offset = BitConverter.ToUInt32(blp, 20 + i * 4), size = BitConverter.ToUInt32(blp, 84 + i * 4);
@@ -382,7 +382,7 @@ internal static class Blp
             if (offset == 0 || size == 0)
                 break;
             for (uint at = offset; at + block <= offset + size; at += (uint) block)
-                RecolourBlock(data, (int) at + colours, dxt1, rule);
+                RecolourBlock(data, (int) at + colourOffset, dxt1, rule);
         }
         return data;
     }

@@ -68,9 +68,9 @@ internal static class FelFire
         var builder = new Builder { Client = client, Files = files };
         string stem = MpqPath.WithoutExtension(models.GetString(impModel[ModelPathField]));
         string felStem = MpqPath.Join(MpqPath.Directory(stem), "Fel" + MpqPath.FileName(stem));
-        // With particlesOnly set, only textures, lights and ribbons are recoloured and the
+        // With keepParticleColours set, only textures, lights and ribbons are recoloured and the
         // particle emitters keep their colours.
-        files[felStem + ".m2"] = RecolourModel(builder, stem + ".m2", particlesOnly: true);
+        files[felStem + ".m2"] = RecolourModel(builder, stem + ".m2", keepParticleColours: true);
         var model = (uint[])impModel.Clone();
         model[0] = modelId;
         // The table names the model with .mdx while the file is written as .m2, the same pairing
@@ -104,7 +104,7 @@ internal static class FelFire
             Visuals = visuals, Kits = kits, Effects = effects, Ids = ids,
             Rule = FelFire.Void, Prefix = "Void", Folder = VoidFolder,
             };
-        var drainPass = new Builder
+        var shadowPass = new Builder
             {
             Client = client, Files = files,
             Visuals = visuals, Kits = kits, Effects = effects, Ids = ids,
@@ -137,7 +137,7 @@ internal static class FelFire
             {
             // Void is checked before Shadow, so a spell with both flags set is coloured void.
             Builder builder = spell.Void ? voidPass
-                : spell.Shadow ? drainPass : fel;
+                : spell.Shadow ? shadowPass : fel;
             uint[] record = spells.Find(spell.SpellId)
                 ?? throw new InvalidDataException(
                     $"Spell {spell.SpellId} or its look is not in Spell.dbc.");
@@ -169,12 +169,12 @@ internal static class FelFire
                 {
                 // A fel spell's visual also gets copies of its ground model and area kit;
                 // the rain's kit has its shard emitter moved.
-                visual[12] = CopyEffect(builder, visual[12]);
+                visual[VisualAreaModelField] = CopyEffect(builder, visual[VisualAreaModelField]);
                 // Only the rain has a shard slot; other fel spells take a plain kit copy, which
                 // also shares the pass's cache.
-                visual[13] = spell.ShardSlot >= 0
-                    ? CopyShardKit(builder, visual[13], spell.ShardSlot)
-                    : CopyKit(builder, visual[13]);
+                visual[VisualAreaKitField] = spell.ShardSlot >= 0
+                    ? CopyShardKit(builder, visual[VisualAreaKitField], spell.ShardSlot)
+                    : CopyKit(builder, visual[VisualAreaKitField]);
                 }
             visuals.Records.Add(visual);
             // The rename applies to the original spell even when a fel copy is also made, so the
@@ -210,9 +210,9 @@ internal static class FelFire
         // shared counters.
         manifest.Add(AddStillDrainBeam(spells, visuals, kits, ids));
 
-        manifest.Add($"fel and void: {fel.EffectCopies.Count + voidPass.EffectCopies.Count + drainPass.EffectCopies.Count} effects, "
-            + $"{fel.KitCopies.Count + voidPass.KitCopies.Count + drainPass.KitCopies.Count} kits, "
-            + $"{fel.TextureCopies.Count + voidPass.TextureCopies.Count + drainPass.TextureCopies.Count} textures recoloured");
+        manifest.Add($"fel and void: {fel.EffectCopies.Count + voidPass.EffectCopies.Count + shadowPass.EffectCopies.Count} effects, "
+            + $"{fel.KitCopies.Count + voidPass.KitCopies.Count + shadowPass.KitCopies.Count} kits, "
+            + $"{fel.TextureCopies.Count + voidPass.TextureCopies.Count + shadowPass.TextureCopies.Count} textures recoloured");
         return manifest;
         }
 
@@ -221,9 +221,8 @@ internal static class FelFire
     /// </summary>
     private static string AddStillDrainBeam(Dbc spells, Dbc visuals, Dbc kits, Ids ids)
         {
-        // Field 115 here is the same as SpellVisualField.
         uint[]? spell = spells.Find(DrainBeamSpell);
-        uint[]? original = spell != null ? visuals.Find(spell[115]) : null;
+        uint[]? original = spell != null ? visuals.Find(spell[SpellVisualField]) : null;
         if (original == null)
             throw new InvalidDataException($"Spell {DrainBeamSpell} or its visual is not in the client's tables.");
         uint copy = ids.NextVisual++;
@@ -252,8 +251,8 @@ internal static class FelFire
                 }
             }
         visuals.Records.Add(visual);
-        uint before = spell![115];
-        spell[115] = copy;
+        uint before = spell![SpellVisualField];
+        spell[SpellVisualField] = copy;
         return $"spell {DrainBeamSpell} (drain beam): visual {before} -> {copy}, kits without animations";
         }
 
@@ -380,9 +379,9 @@ internal static class FelFire
     /// <summary>
     /// An M2 model whose textures are swapped for recoloured copies and whose light and
     /// ribbon colours are recoloured; its particle emitters are recoloured too unless
-    /// <paramref name="particlesOnly"/> is set.
+    /// <paramref name="keepParticleColours"/> is set.
     /// </summary>
-    private static byte[] RecolourModel(Builder builder, string name, bool particlesOnly = false)
+    private static byte[] RecolourModel(Builder builder, string name, bool keepParticleColours = false)
         {
         // Version 256 is the only M2 layout the fixed header offsets below are written for.
         byte[] source = builder.Client.Read(name)
@@ -432,7 +431,7 @@ internal static class FelFire
                 }
             }
         // The particle emitters (count and offset at 84/88).
-        uint emitters = particlesOnly ? 0 : BitConverter.ToUInt32(data, 84);
+        uint emitters = keepParticleColours ? 0 : BitConverter.ToUInt32(data, 84);
         uint emitterList = BitConverter.ToUInt32(data, 88);
         for (uint i = 0; i < emitters; i++)
             RecolourTrack(data, (int)emitterList + (int)i * 56, builder.Rule);
@@ -663,7 +662,7 @@ internal static class FelFire
         public readonly Dictionary<uint, uint> KitCopies = new();
         public readonly Dictionary<string, string?> TextureCopies = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// These caches are kept per builder, so the fel, void and drain passes each make their own
+        /// These caches are kept per builder, so the fel, void and shadow passes each make their own
         /// copies of the same source.
         /// </summary>
         public readonly HashSet<string> Models = new(StringComparer.OrdinalIgnoreCase);

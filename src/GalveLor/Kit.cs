@@ -41,9 +41,9 @@ static class Kit
         byte[]? ticketDbc;
         List<string> bullets, enemyBolts, extraLooks;
         int standIns, pointsHidden;
-        string rings5, hearthTide;
+        string hearthRings, hearthTide;
         Dbc spells, spellVisuals, spellVisualKits, spellEffectNames, areaPois, displays;
-        byte[] chainEffects, emoteAnim;
+        byte[] chainEffects, playableLookup;
         using (ClientData client = new(data, OwnPatches))
         {
             // Textures written from the client's art.
@@ -80,7 +80,7 @@ static class Kit
                 []);
 
             standIns = StandIns.AddStandIns(creatureDisplays, creatureModels);
-            rings5 = HearthRings.AddDisplays(creatureDisplays, creatureModels);
+            hearthRings = HearthRings.AddDisplays(creatureDisplays, creatureModels);
             hearthTide = IfClientHasArt(
                 "the Hearthstone ring's swirl", files, playable,
                 () => HearthTide.Add(client, files, creatureDisplays, creatureModels),
@@ -161,13 +161,13 @@ static class Kit
                     "Consecration_Impact_Base.m2 is not in the client's archives.");
 
             // The lookup's count and offset, at 0x2C and 0x30 of the header.
-            int emoteAnimations = BitConverter.ToInt32(effectM2, 8 + 9 * 4);
+            int playableCount = BitConverter.ToInt32(effectM2, 8 + 9 * 4);
             // The header fields are 4 bytes each after an 8-byte start, so field 9 sits at 8 + 36
             // = 0x2C and field 10 at 8 + 40 = 0x30.
-            int emoteAnimationsOffset = BitConverter.ToInt32(effectM2, 8 + 10 * 4);
+            int playableOffset = BitConverter.ToInt32(effectM2, 8 + 10 * 4);
             // Each lookup entry is 4 bytes, so a count of 10 copies 40 bytes.
-            emoteAnim = new byte[emoteAnimations * 4];
-            Buffer.BlockCopy(effectM2, emoteAnimationsOffset, emoteAnim, 0, emoteAnim.Length);
+            playableLookup = new byte[playableCount * 4];
+            Buffer.BlockCopy(effectM2, playableOffset, playableLookup, 0, playableLookup.Length);
 
             byte[] gameObjectDisplay = client.Read(
                 @"DBFilesClient\GameObjectDisplayInfo.dbc")
@@ -190,14 +190,14 @@ static class Kit
             Quad quad = GetLayout(shape);
             // Every shape gets an outline and one fill per fill time; all but
             // Line also get copies at each of the stand-ins' sizes.
-            string seenName = shape + "Outline";
-            AddPiece(files, displays, emoteAnim, displayId++, seenName, quad, 0, 0,
+            string outlineName = shape + "Outline";
+            AddPiece(files, displays, playableLookup, displayId++, outlineName, quad, 0, 0,
                 Paint(shape, quad, false));
-            built.Add(seenName);
+            built.Add(outlineName);
             bool sizable = shape != "Line";
             if (sizable)
             {
-                AddSizedPieces(files, emoteAnim, seenName, quad, 0, Folder + seenName + ".blp");
+                AddSizedPieces(files, playableLookup, outlineName, quad, 0, Folder + outlineName + ".blp");
             }
             string fillTexture = Folder + shape + "Fill.blp";
             // One fill texture is written per shape, and every fill time and size of that shape
@@ -206,23 +206,23 @@ static class Kit
             foreach (uint growMs in FillMs)
             {
                 string name = shape + "Fill" + growMs.ToString();
-                AddPiece(files, displays, emoteAnim, displayId++, name, quad,
+                AddPiece(files, displays, playableLookup, displayId++, name, quad,
                     growMs, 0, texturePath: fillTexture);
                 built.Add(name);
                 if (sizable)
                 {
-                    AddSizedPieces(files, emoteAnim, name, quad, growMs, fillTexture);
+                    AddSizedPieces(files, playableLookup, name, quad, growMs, fillTexture);
                 }
             }
         }
 
         // Line's start and end outlines, each closed at its own end.
-        foreach (string imbuedEnd in new[] { "Start", "End" })
+        foreach (string end in new[] { "Start", "End" })
         {
-            string name = "Line" + imbuedEnd + "Outline";
+            string name = "Line" + end + "Outline";
             Quad quad = GetLayout("Line");
-            AddPiece(files, displays, emoteAnim, displayId++, name, quad,
-                0, 0, PaintLinePiece(quad, fill: false, startEnd: imbuedEnd == "Start", endEnd: imbuedEnd == "End"));
+            AddPiece(files, displays, playableLookup, displayId++, name, quad,
+                0, 0, PaintLinePiece(quad, fill: false, startEnd: end == "Start", endEnd: end == "End"));
             built.Add(name);
         }
 
@@ -232,7 +232,7 @@ static class Kit
         // The piece spans 0 to LinePieceSize along x, plus the margin on both ends, so it grows
         // along x from its start instead of from its centre. With size 3 and margin 0.25 it runs
         // from -0.25 to 3.25 and from -1.75 to 1.75 across.
-        Quad lineRound = new()
+        Quad linePiece = new()
         {
             MinX = -LinePieceMargin, MaxX = LinePieceSize + LinePieceMargin, MinY = -half, MaxY = half,
             GrowAlongX = true,
@@ -245,15 +245,15 @@ static class Kit
                 string name = "LineFill" + fillMs.ToString() + "_" + piece.ToString();
                 // Piece n waits n fill times, so at 100 ms piece 3 starts at 300 ms, just as
                 // pieces 0 to 2 finish.
-                AddPiece(files, displays, emoteAnim, displayId++, name, lineRound,
+                AddPiece(files, displays, playableLookup, displayId++, name, linePiece,
                     fillMs, (uint)piece * fillMs, texturePath: lineFill);
                 built.Add(name);
             }
         }
 
         // The rings' models and the ticket, after the telegraph displays.
-        AuraRings.AddModels(files, emoteAnim);
-        HearthRings.AddModels(files, emoteAnim);
+        AuraRings.AddModels(files, playableLookup);
+        HearthRings.AddModels(files, playableLookup);
         if (ticketDbc is not null)
         {
             Pickups.AddTicket(ticketDbc, files, displays);
@@ -300,14 +300,14 @@ static class Kit
         Console.WriteLine("  creature displays 17986-17989: thrown trap looks, Explosive and Frost Trap, set and sprung");
         for (int i = 0; i < bullets.Count; i++)
         {
-            Console.WriteLine($"  creature display {18002 + i}: {bullets[i]}");
+            Console.WriteLine($"  creature display {Projectiles.FirstDisplayId + i}: {bullets[i]}");
         }
         for (int i = 0; i < enemyBolts.Count; i++)
         {
-            Console.WriteLine($"  creature display {18600 + i}: enemy bolt {enemyBolts[i]}");
+            Console.WriteLine($"  creature display {Projectiles.FirstEnemyDisplayId + i}: enemy bolt {enemyBolts[i]}");
         }
-        Console.WriteLine($"  creature displays 18012-{18012 + standIns - 1}: telegraph stand-ins");
-        Console.WriteLine("  " + rings5);
+        Console.WriteLine($"  creature displays {StandIns.FirstDisplayId}-{StandIns.FirstDisplayId + standIns - 1}: telegraph stand-ins");
+        Console.WriteLine("  " + hearthRings);
         Console.WriteLine("  " + hearthTide);
         foreach (string look in extraLooks)
         {
@@ -356,17 +356,17 @@ static class Kit
     // skipped, and the fallback is returned.
     private static T IfClientHasArt<T>(
         string look, Dictionary<string, byte[]> files, Dbc[] tables,
-        Func<T> build, T without)
+        Func<T> build, T fallback)
     {
         // A shallow copy is enough for the files, since a build only adds or replaces whole
         // entries and never changes their bytes.
         Dictionary<string, byte[]> backup = new(files, StringComparer.Ordinal);
 
         // Rows are arrays, so each row is copied, not just the list.
-        List<uint[]>[] bookmarks = new List<uint[]>[tables.Length];
+        List<uint[]>[] savedRows = new List<uint[]>[tables.Length];
         for (int table = 0; table < tables.Length; table++)
         {
-            bookmarks[table] = tables[table].Records.ConvertAll(row => (uint[])row.Clone());
+            savedRows[table] = tables[table].Records.ConvertAll(row => (uint[])row.Clone());
         }
 
         try
@@ -387,10 +387,10 @@ static class Kit
                 // The table objects stay the same and only their rows go back, because other code
                 // holds references to these Dbc instances.
                 tables[table].Records.Clear();
-                tables[table].Records.AddRange(bookmarks[table]);
+                tables[table].Records.AddRange(savedRows[table]);
             }
             SkippedLooks.Add($"{look}: {error.Message}");
-            return without;
+            return fallback;
         }
     }
 
@@ -517,11 +517,11 @@ static class Kit
 
                 // Near the rim the pixel takes the rim's color and alpha,
                 // farther in the wash's.
-                float lead_ = fill ? lead : -edge;
+                float depth = fill ? lead : -edge;
                 // Within RimWidth of the rim this gives 1, and past it the value falls to 0 across
                 // one pixel.
-                float rim = Clamp01((RimWidth - lead_) / pixel + 0.5f);
-                float dominant = fill
+                float rim = Clamp01((RimWidth - depth) / pixel + 0.5f);
+                float alpha = fill
                     ? Lerp(FillWashAlpha, FillRimAlpha, rim)
                     : Lerp(OutlineWashAlpha, OutlineRimAlpha, rim);
 
@@ -530,7 +530,7 @@ static class Kit
                     Lerp(washColor[0], rimColor[0], rim),
                     Lerp(washColor[1], rimColor[1], rim),
                     Lerp(washColor[2], rimColor[2], rim),
-                    dominant * inside);
+                    alpha * inside);
             }
         }
         return image;
@@ -562,7 +562,7 @@ static class Kit
     {
         const int size = 128;
         // Half the piece's length, and half the strip's width.
-        float half = 1.5f;
+        float half = LinePieceSize / 2;
         float unit = (quad.MaxX - quad.MinX) / size;
         Image image = new(size, size);
         for (int y = 0; y < size; y++)
@@ -586,7 +586,7 @@ static class Kit
                 // not show seams.
                 float lead = fill ? half - MathF.Abs(py) : -edge;
                 float rim = Clamp01((LinePieceRim - lead) / unit + 0.5f);
-                float dominant = fill
+                float alpha = fill
                     ? Lerp(FillWashAlpha, FillRimAlpha, rim)
                     : Lerp(OutlineWashAlpha, OutlineRimAlpha, rim);
 
@@ -595,7 +595,7 @@ static class Kit
                     Lerp(Wash[0], Rim[0], rim),
                     Lerp(Wash[1], Rim[1], rim),
                     Lerp(Wash[2], Rim[2], rim),
-                    dominant * inside);
+                    alpha * inside);
             }
         }
         return image;

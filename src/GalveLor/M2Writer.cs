@@ -62,22 +62,22 @@ internal static class M2
 
         // Without a grow the single sequence is one second long; with one it covers the wait, the
         // grow and a ten-second hold.
-        uint growMs = quad.GrowMs > 0 ? quad.WaitMs + quad.GrowMs + HoldMs : 1000;
+        uint sequenceMs = quad.GrowMs > 0 ? quad.WaitMs + quad.GrowMs + HoldMs : 1000;
         // Radius is the furthest edge from the origin along either axis, times 1.5: a quad from -2
         // to 1 on X and -1 to 1 on Y gets radius 3.
         float modelRadius = Math.Max(Math.Max(Math.Abs(quad.MinX), Math.Abs(quad.MaxX)),
                                      Math.Max(Math.Abs(quad.MinY), Math.Abs(quad.MaxY))) * 1.5f;
-        bool holdOver = quad.GrowThenHold && quad.GrowMs != 0;
+        bool growThenHold = quad.GrowThenHold && quad.GrowMs != 0;
         // The hold starts as long after the grow as a spin's hold starts after its stand.
-        uint spinHoldMs = quad.GrowMs + SpinHoldStartMs - SpinStandMs;
+        uint holdStartMs = quad.GrowMs + SpinHoldStartMs - SpinStandMs;
 
         at = Begin(writer);
         // Grow-then-hold wins over spin when both are set; the two-sequence layouts share the
         // lookup and playable entries.
-        if (holdOver)
+        if (growThenHold)
         {
             WriteSequence(writer, quad, StandAnim, 0, quad.GrowMs, flags: StandFlags, radius: modelRadius);
-            WriteSequence(writer, quad, HoldAnim, spinHoldMs, spinHoldMs + HoldMs, flags: 0, radius: modelRadius);
+            WriteSequence(writer, quad, HoldAnim, holdStartMs, holdStartMs + HoldMs, flags: 0, radius: modelRadius);
             arrays["animations"] = Pair(2, at);
             // The lookup is indexed by animation id, so it needs 159 entries to reach HoldAnim's
             // id 158.
@@ -94,7 +94,7 @@ internal static class M2
         }
         else
         {
-            WriteSequence(writer, quad, anim: 0, start: 0, end: growMs, flags: 0, radius: modelRadius);
+            WriteSequence(writer, quad, anim: 0, start: 0, end: sequenceMs, flags: 0, radius: modelRadius);
             arrays["animations"] = Pair(1, at);
             arrays["animationLookup"] = Pair(1, WriteShorts(writer, 0));
         }
@@ -113,10 +113,10 @@ internal static class M2
         // Scale never starts below a small floor, thinner for X-only growth, so the quad is
         // never zero sized.
         float start = Math.Max(quad.GrowFrom, quad.GrowAlongX ? 0.001f : 0.02f);
-        if (holdOver)
+        if (growThenHold)
         {
             // Grow over the stand sequence, then stay full size over the hold.
-            uint[] times = { 0, quad.GrowMs, spinHoldMs, spinHoldMs + HoldMs };
+            uint[] times = { 0, quad.GrowMs, holdStartMs, holdStartMs + HoldMs };
             keyCount = (uint)times.Length;
             sequenceCount = 2;
 
@@ -145,7 +145,7 @@ internal static class M2
             var times = new List<uint> { 0 };
             if (quad.WaitMs > 0) times.Add(quad.WaitMs);
             times.Add(quad.WaitMs + quad.GrowMs);
-            times.Add(growMs);
+            times.Add(sequenceMs);
             keyCount = (uint)times.Count;
 
             scaleTrack = Begin(writer);
@@ -166,10 +166,10 @@ internal static class M2
             {
                 // The last two keys, full size reached and end of hold, are 1; every earlier key
                 // holds the start size.
-                bool table = i >= keyCount - 2;
-                writer.Write(table ? 1.0f : start);
+                bool fullSize = i >= keyCount - 2;
+                writer.Write(fullSize ? 1.0f : start);
                 // Growing along X leaves Y at full size from the start.
-                writer.Write(table || quad.GrowAlongX ? 1.0f : start);
+                writer.Write(fullSize || quad.GrowAlongX ? 1.0f : start);
                 writer.Write(1.0f);
             }
         }
@@ -250,15 +250,15 @@ internal static class M2
         for (int view = 0; view < viewLevels.Length; view++)
         {
             writer.Write(vertexCount);
-            writer.Write((uint)viewSub[view, 0]);
+            writer.Write(viewSub[view, 0]);
             writer.Write(triangleCount);
-            writer.Write((uint)viewSub[view, 1]);
-            writer.Write((uint)vertexCount);
-            writer.Write((uint)viewSub[view, 2]);
-            writer.Write((uint)1);
-            writer.Write((uint)viewSub[view, 3]);
-            writer.Write((uint)1);
-            writer.Write((uint)viewSub[view, 4]);
+            writer.Write(viewSub[view, 1]);
+            writer.Write(vertexCount);
+            writer.Write(viewSub[view, 2]);
+            writer.Write(1u);
+            writer.Write(viewSub[view, 3]);
+            writer.Write(1u);
+            writer.Write(viewSub[view, 4]);
             writer.Write(viewLevels[view]);
         }
         arrays["views"] = Pair(4, at);
@@ -275,7 +275,7 @@ internal static class M2
         // A hold takes precedence over a spin here, matching the order of the sequence choice
         // above.
         arrays["transparency"] = Pair(1,
-            holdOver ? WriteOpaqueOverSequences(writer, spinHoldMs) :
+            growThenHold ? WriteOpaqueOverSequences(writer, holdStartMs) :
             quad.SpinMs > 0 ? WriteOpaqueOverSequences(writer, SpinHoldStartMs) :
             WriteOpaque(writer));
         arrays["texReplace"] = Pair(1, WriteShorts(writer, 0));
@@ -292,7 +292,7 @@ internal static class M2
         arrays["transparencyLookup"] = Pair(1, WriteShorts(writer, 0));
         if (quad.SpinMs > 0)
         {
-            arrays["uvAnimations"] = Pair(1, WriteSpin(writer, quad.SpinMs, holdOver ? spinHoldMs : SpinHoldStartMs));
+            arrays["uvAnimations"] = Pair(1, WriteSpin(writer, quad.SpinMs, growThenHold ? holdStartMs : SpinHoldStartMs));
             arrays["uvAnimationLookup"] = Pair(1, WriteShorts(writer, 0));
         }
         else
@@ -413,12 +413,12 @@ internal static class M2
         // A copy, so the caller's array is unchanged.
         var copy = (byte[])playableLookup.Clone();
         // Entry 158 at four bytes each starts at 632; a shorter lookup is returned unchanged.
-        const int looping = 632;              // HoldAnim's entry, four bytes each
-        if (looping + 4 <= copy.Length)
+        const int holdEntryOffset = 632;              // HoldAnim's entry, four bytes each
+        if (holdEntryOffset + 4 <= copy.Length)
         {
             // Each entry is a pair of shorts: the animation to play, then its flags.
-            BitConverter.GetBytes((ushort)HoldAnim).CopyTo(copy, looping);
-            BitConverter.GetBytes((ushort)0).CopyTo(copy, looping + 2);
+            BitConverter.GetBytes((ushort)HoldAnim).CopyTo(copy, holdEntryOffset);
+            BitConverter.GetBytes((ushort)0).CopyTo(copy, holdEntryOffset + 2);
         }
         return copy;
     }
@@ -468,7 +468,7 @@ internal static class M2
     {
         const int keys = SpinKeys;
         uint keyCount = keys + 2;
-        uint times = Begin(writer);
+        uint ranges = Begin(writer);
         // Two ranges: key 0 alone for the stand, then keys 1 to 25 for the hold.
         writer.Write(0u); writer.Write(0u); writer.Write(1u); writer.Write(keyCount - 1);
         uint keyTimes = Begin(writer);
@@ -476,7 +476,7 @@ internal static class M2
         for (int key = 0; key <= keys; key++)
             writer.Write(holdStartMs + (uint)(spinMs * key / keys));
 
-        uint thetas = Begin(writer);
+        uint rotations = Begin(writer);
         writer.Write(0f); writer.Write(0f); writer.Write(0f); writer.Write(1.0f);
         for (int key = 0; key <= keys; key++)
         {
@@ -493,9 +493,9 @@ internal static class M2
         WriteEmptyTrack(writer);
         writer.Write((ushort)1);     // linear
         writer.Write((short)-1);
-        writer.Write(2u); writer.Write(times);
+        writer.Write(2u); writer.Write(ranges);
         writer.Write(keyCount); writer.Write(keyTimes);
-        writer.Write(keyCount); writer.Write(thetas);
+        writer.Write(keyCount); writer.Write(rotations);
         WriteEmptyTrack(writer);
         return track;
     }
