@@ -417,7 +417,7 @@ internal static class M2
         if (holdEntryOffset + 4 <= copy.Length)
         {
             // Each entry is a pair of shorts: the animation to play, then its flags.
-            BitConverter.GetBytes((ushort)HoldAnim).CopyTo(copy, holdEntryOffset);
+            BitConverter.GetBytes(HoldAnim).CopyTo(copy, holdEntryOffset);
             BitConverter.GetBytes((ushort)0).CopyTo(copy, holdEntryOffset + 2);
         }
         return copy;

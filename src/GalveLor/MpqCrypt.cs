@@ -42,7 +42,7 @@ internal static class MpqCrypt
         foreach (char c in normalised)
         {
             seed1 = Table[(hashType << 8) + c] ^ (seed1 + seed2);
-            seed2 = (uint)c + seed1 + seed2 + (seed2 << 5) + 3;
+            seed2 = c + seed1 + seed2 + (seed2 << 5) + 3;
         }
         return seed1;
     }
