@@ -34,13 +34,13 @@ internal static class Tools
                 case "MoveMapGenerator":
                     if (!Directory.EnumerateFiles("maps", $"{int.Parse(args[0]):D3}*.map").Any())
                         throw new InvalidDataException($"No maps for map {args[0]}; run MapExtractor first.");
-                    int tile = Array.IndexOf(args, "--tile");
-                    if (tile < 0)
+                    int at = Array.IndexOf(args, "--tile");
+                    if (at < 0)
                         Write(Path.Combine("mmaps", $"{int.Parse(args[0]):D3}.mmap"), $"paths of map {args[0]}");
                     else
                     {
-                        string[] xy = args[tile + 1].Split(',');
-                        Write(Path.Combine("mmaps", $"{int.Parse(args[0]):D3}{int.Parse(xy[1]):D2}{int.Parse(xy[0]):D2}.mmtile"), $"paths of {args[tile + 1]}");
+                        string[] xy = args[at + 1].Split(',');
+                        Write(Path.Combine("mmaps", $"{int.Parse(args[0]):D3}{int.Parse(xy[1]):D2}{int.Parse(xy[0]):D2}.mmtile"), $"paths of {args[at + 1]}");
                     }
                     break;
             }
