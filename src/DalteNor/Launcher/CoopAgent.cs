@@ -1701,7 +1701,11 @@ internal sealed class CoopAgent : IDisposable
                     })
                     .ToList();
                 // Answered is read under the lock that Answer adds to it under.
-                lock (m_lock) host.Requests = requests = requests.Where(r => !host.Answered.Contains(r.Ask)).ToList();
+                lock (m_lock)
+                {
+                    requests.RemoveAll(r => host.Answered.Contains(r.Ask));
+                    host.Requests = requests;
+                }
                 if (host.Settings.GetValueOrDefault("auto") == "1")
                     foreach (Request request in requests) Answer(request.Ask, true);
                 // Heartbeats run every thirty seconds or sooner when the party or the game's host
