@@ -23,7 +23,7 @@ internal static class FelFire
     private const int DisplayModelField = 1;
     private const int ModelPathField = 2;
 
-    // Spell.dbc fields, by the 3.3.5a build.
+    // Spell.dbc fields, by the 1.12 client's layout.
     private const int SpellVisualField = 115;
     private const int SpellNameField = 120;
     private const uint DrainBeamSpell = 755;
@@ -68,9 +68,9 @@ internal static class FelFire
         var builder = new Builder { Client = client, Files = files };
         string stem = MpqPath.WithoutExtension(models.GetString(impModel[ModelPathField]));
         string felStem = MpqPath.Join(MpqPath.Directory(stem), "Fel" + MpqPath.FileName(stem));
-        // With keepParticleColours set, only textures, lights and ribbons are recoloured and the
-        // particle emitters keep their colours.
-        files[felStem + ".m2"] = RecolourModel(builder, stem + ".m2", keepParticleColours: true);
+        // With keepModelColours set, only textures, ribbons and particle emitters are recoloured
+        // and the model's colour animations keep their colours.
+        files[felStem + ".m2"] = RecolourModel(builder, stem + ".m2", keepModelColours: true);
         var model = (uint[])impModel.Clone();
         model[0] = modelId;
         // The table names the model with .mdx while the file is written as .m2, the same pairing
@@ -377,11 +377,11 @@ internal static class FelFire
         }
 
     /// <summary>
-    /// An M2 model whose textures are swapped for recoloured copies and whose light and
-    /// ribbon colours are recoloured; its particle emitters are recoloured too unless
-    /// <paramref name="keepParticleColours"/> is set.
+    /// An M2 model whose textures are swapped for recoloured copies and whose ribbon and
+    /// particle colours are recoloured; its colour animations are recoloured too unless
+    /// <paramref name="keepModelColours"/> is set.
     /// </summary>
-    private static byte[] RecolourModel(Builder builder, string name, bool keepParticleColours = false)
+    private static byte[] RecolourModel(Builder builder, string name, bool keepModelColours = false)
         {
         // Version 256 is the only M2 layout the fixed header offsets below are written for.
         byte[] source = builder.Client.Read(name)
@@ -430,24 +430,24 @@ internal static class FelFire
                     }
                 }
             }
-        // The particle emitters (count and offset at 84/88).
-        uint emitters = keepParticleColours ? 0 : BitConverter.ToUInt32(data, 84);
-        uint emitterList = BitConverter.ToUInt32(data, 88);
-        for (uint i = 0; i < emitters; i++)
-            RecolourTrack(data, (int)emitterList + (int)i * 56, builder.Rule);
-        // Light colours.
-        uint lights = BitConverter.ToUInt32(data, 308);
-        uint lightList = BitConverter.ToUInt32(data, 312);
-        for (uint i = 0; i < lights; i++)
-            RecolourTrack(data, (int)lightList + (int)i * 220 + 36, builder.Rule);
-        // Ribbon emitters: three colours from byte 336, four bytes apart.
-        uint ribbons = BitConverter.ToUInt32(data, 316);
-        uint ribbonList = BitConverter.ToUInt32(data, 320);
+        // The colour animations (count and offset at 84/88).
+        uint colours = keepModelColours ? 0 : BitConverter.ToUInt32(data, 84);
+        uint colourList = BitConverter.ToUInt32(data, 88);
+        for (uint i = 0; i < colours; i++)
+            RecolourTrack(data, (int)colourList + (int)i * 56, builder.Rule);
+        // Ribbon emitters' colours.
+        uint ribbons = BitConverter.ToUInt32(data, 308);
+        uint ribbonList = BitConverter.ToUInt32(data, 312);
         for (uint i = 0; i < ribbons; i++)
+            RecolourTrack(data, (int)ribbonList + (int)i * 220 + 36, builder.Rule);
+        // Particle emitters: three colours from byte 336, four bytes apart.
+        uint particles = BitConverter.ToUInt32(data, 316);
+        uint particleList = BitConverter.ToUInt32(data, 320);
+        for (uint i = 0; i < particles; i++)
             {
-            // Each ribbon entry is 504 bytes long; its three colours are stored as bytes, not as a
-            // float track.
-            int track = (int)ribbonList + (int)i * 504 + 336;
+            // Each particle emitter is 504 bytes long; its three colours are stored as bytes, not
+            // as a float track.
+            int track = (int)particleList + (int)i * 504 + 336;
             for (int channel = 0; channel < 3; channel++)
                 {
                 int at = track + channel * 4;  // blue, green, red bytes
