@@ -125,8 +125,7 @@ static class AuraLooks
             row[EffectAuraField] = AuraDummy;
             row[EffectTriggerSpellField] = 0;
             // An IconId of zero means look the icon up by name, so Icon must then be set.
-            var icon = look.IconId != 0 ? look.IconId : FindIcon(icons, look.Icon);
-            row[SpellIconField] = icon;
+            row[SpellIconField] = look.IconId != 0 ? look.IconId : FindIcon(icons, look.Icon);
             // Names and tooltips are appended to the spell table's string block; the row holds
             // their offsets.
             row[NameField] = spells.AddString(look.Name);

@@ -36,9 +36,9 @@ static class Kit
     {
         string data = Path.Combine(root, "Data");
         var files = new Dictionary<string, byte[]>();
-        List<string> rings;
+        List<string> addonTextures;
         Dbc creatureDisplays, creatureModels;
-        byte[]? ticketDbc;
+        byte[]? ticketModel;
         List<string> bullets, enemyBolts, extraLooks;
         int standIns, pointsHidden;
         string hearthRings, hearthTide;
@@ -47,7 +47,7 @@ static class Kit
         using (ClientData client = new(data, OwnPatches))
         {
             // Textures written from the client's art.
-            rings = AddonTextures.Write(client, root);
+            addonTextures = AddonTextures.Write(client, root);
 
             // These two are shared by the creature edits below.
             creatureDisplays = new(client.Read(@"DBFilesClient\CreatureDisplayInfo.dbc"));
@@ -55,38 +55,38 @@ static class Kit
 
             // A look whose art the client lacks is skipped, with its edits
             // undone; the rest of the kit is built without it.
-            Dbc[] playable = [creatureDisplays, creatureModels];
+            Dbc[] creatureTables = [creatureDisplays, creatureModels];
 
-            IfClientHasArt("the spell orb wisps", files, playable, () => Wisps.AddWisps(client, files, creatureDisplays, creatureModels));
-            IfClientHasArt("the XP orb jewels", files, playable, () => Pickups.AddJewels(client, files, creatureDisplays, creatureModels));
-            IfClientHasArt("the Turkey Leg heal drop", files, playable, () => Pickups.AddTurkey(client, creatureDisplays, creatureModels));
-            IfClientHasArt("the thrown trap looks", files, playable, () => Traps.AddTraps(client, files, creatureDisplays, creatureModels));
+            IfClientHasArt("the spell orb wisps", files, creatureTables, () => Wisps.AddWisps(client, files, creatureDisplays, creatureModels));
+            IfClientHasArt("the XP orb jewels", files, creatureTables, () => Pickups.AddJewels(client, files, creatureDisplays, creatureModels));
+            IfClientHasArt("the Turkey Leg heal drop", files, creatureTables, () => Pickups.AddTurkey(client, creatureDisplays, creatureModels));
+            IfClientHasArt("the thrown trap looks", files, creatureTables, () => Traps.AddTraps(client, files, creatureDisplays, creatureModels));
 
             // The ticket is read now; its display is added after the telegraphs.
-            ticketDbc = IfClientHasArt<byte[]?>(
+            ticketModel = IfClientHasArt<byte[]?>(
                 "the Darkmoon Ticket's crystal", files, [],
                 () => Pickups.ReadTicket(client), null);
-            if (ticketDbc is not null)
+            if (ticketModel is not null)
             {
                 Pickups.AddTicketCreature(creatureDisplays, creatureModels);
             }
 
-            bullets = IfClientHasArt("the projectiles", files, playable,
+            bullets = IfClientHasArt("the projectiles", files, creatureTables,
                 () => Projectiles.AddProjectiles(client, files, creatureDisplays, creatureModels),
                 []);
 
-            enemyBolts = IfClientHasArt("the enemy bolts", files, playable,
+            enemyBolts = IfClientHasArt("the enemy bolts", files, creatureTables,
                 () => Projectiles.AddEnemyMissiles(client, files, creatureDisplays, creatureModels),
                 []);
 
             standIns = StandIns.AddStandIns(creatureDisplays, creatureModels);
             hearthRings = HearthRings.AddDisplays(creatureDisplays, creatureModels);
             hearthTide = IfClientHasArt(
-                "the Hearthstone ring's swirl", files, playable,
+                "the Hearthstone ring's swirl", files, creatureTables,
                 () => HearthTide.Add(client, files, creatureDisplays, creatureModels),
                 "Hearthstone swirl skipped");
             string felCreatures = IfClientHasArt(
-                "the fel creatures", files, playable,
+                "the fel creatures", files, creatureTables,
                 () => FelFire.AddFelCreatures(client, files, creatureDisplays, creatureModels),
                 "fel creatures skipped");
             // This result is printed now, unlike the other looks, which are printed after the
@@ -254,9 +254,9 @@ static class Kit
         // The rings' models and the ticket, after the telegraph displays.
         AuraRings.AddModels(files, playableLookup);
         HearthRings.AddModels(files, playableLookup);
-        if (ticketDbc is not null)
+        if (ticketModel is not null)
         {
-            Pickups.AddTicket(ticketDbc, files, displays);
+            Pickups.AddTicket(ticketModel, files, displays);
         }
 
         Dictionary<string, byte[]> edited = new()
@@ -282,7 +282,7 @@ static class Kit
         // (listfile).
         Console.WriteLine($"Wrote {patchPath} ({files.Count + 1} files)."); // +1: (listfile)
 
-        foreach (string texture in rings)
+        foreach (string texture in addonTextures)
         {
             Console.WriteLine($"Wrote {texture} from the client's art.");
         }

@@ -94,7 +94,7 @@ internal static class M2
         }
         else
         {
-            WriteSequence(writer, quad, anim: 0, start: 0, end: sequenceMs, flags: 0, radius: modelRadius);
+            WriteSequence(writer, quad, anim: StandAnim, start: 0, end: sequenceMs, flags: 0, radius: modelRadius);
             arrays["animations"] = Pair(1, at);
             arrays["animationLookup"] = Pair(1, WriteShorts(writer, 0));
         }
@@ -529,7 +529,7 @@ internal static class M2
         writer.Write((ushort)0);     // interpolation_type: none
         writer.Write((short)-1);     // global_sequence
         // Empty-track bodies of 24 zero bytes: three count and offset pairs, all empty.
-        writer.Write(new byte[SpinKeys]);
+        writer.Write(new byte[24]);
     }
 
     /// <summary>xmin/ymin/zmin then xmax/ymax/zmax.</summary>

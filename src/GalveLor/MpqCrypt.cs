@@ -4,7 +4,7 @@ namespace GalveLor;
 internal static class MpqCrypt
 {
     /// <summary>
-    /// Fills 0x500 entries in five 256-entry blocks. Hash uses blocks 0 to 2 by hash type, and
+    /// Fills 0x500 entries in five 256-entry blocks. Hash uses blocks 0 to 3 by hash type, and
     /// Decrypt/Encrypt use block 4 at 0x400.
     /// </summary>
     private static uint[] BuildTable()
@@ -31,7 +31,7 @@ internal static class MpqCrypt
 
     private static readonly uint[] Table = BuildTable();
 
-    /// <summary>Hash types: 0 = table index, 1 = name A, 2 = name B.</summary>
+    /// <summary>Hash types: 0 = table index, 1 = name A, 2 = name B, 3 = encryption key.</summary>
     public static uint Hash(string name, uint hashType)
     {
         // Normalised: forward slashes become back slashes and the
