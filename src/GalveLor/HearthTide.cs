@@ -123,9 +123,9 @@ internal static class HearthTide
 		uint count = U32(m2, track + TrackTimesCount);
 		uint offset = U32(m2, track + TrackTimesOffset);
 
-		for (uint timestamp = 0; timestamp < count; timestamp++)
+		for (uint i = 0; i < count; i++)
 		{
-			int at = (int)offset + ((int)timestamp * 4);
+			int at = (int)offset + ((int)i * 4);
 			uint time = U32(m2, at);
 
 			if (time >= start)

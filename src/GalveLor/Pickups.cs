@@ -29,7 +29,7 @@ static class Pickups
 
     private static readonly Jewel[] Jewels =
     {
-        new() { Name = "Blue",   Source = "G_JewelBlue", Rule = null,            Scale = 0.30f },
+        new() { Name = "Blue",   Source = "G_JewelBlue", Rule = null,            Scale = BlueScale },
         new() { Name = "Green",  Source = "G_JewelBlue", Rule = new ColourRule(Wisps.Green),  Scale = 0.36f, Glow = 0.45f },
         new() { Name = "Red",    Source = "G_JewelRed",  Rule = null,            Scale = 0.42f },
         new() { Name = "Purple", Source = "G_JewelBlue", Rule = new ColourRule(Wisps.Purple), Scale = 0.50f },
@@ -253,12 +253,12 @@ static class Pickups
             // Skips the 12 byte header and two 28 byte tracks to reach the third track of the
             // record.
             int at = (int)boneOffset + (int)i * 108 + 12 + 2 * 28;
-            uint length = BitConverter.ToUInt32(m2, at + 4), interval = BitConverter.ToUInt32(m2, at + 8);
+            uint ranges = BitConverter.ToUInt32(m2, at + 4), rangeList = BitConverter.ToUInt32(m2, at + 8);
             uint values = BitConverter.ToUInt32(m2, at + 20), data = BitConverter.ToUInt32(m2, at + 24);
-            if (length == 0 || values == 0) continue;
-            // The interval's end is capped at the last value so a range past the data cannot be
+            if (ranges == 0 || values == 0) continue;
+            // The first range's end is capped at the last value so a range past the data cannot be
             // read.
-            uint lo = BitConverter.ToUInt32(m2, (int)interval), hi = Math.Min(BitConverter.ToUInt32(m2, (int)interval + 4), values - 1);
+            uint lo = BitConverter.ToUInt32(m2, (int)rangeList), hi = Math.Min(BitConverter.ToUInt32(m2, (int)rangeList + 4), values - 1);
             float start = BitConverter.ToSingle(m2, (int)data + (int)lo * 12);
             // With MaxSwell 1.25 and a start of 0.8, values are kept between 0.64 and 1.0. A
             // negative start makes low exceed high.
