@@ -739,10 +739,9 @@ internal sealed class CoopAgent : IDisposable
 
     private async Task PollAskAsync(JoinState join)
     {
-        // The wait the player sees runs from when they pressed join, not from
-        // when the lobby answered, so the request dies on their clock as well as
-        // the lobby's. And a lobby that goes quiet under the whole wait ends the
-        // join with that said.
+        // The wait the player sees runs from when the lobby took the ask, so the
+        // request dies on this side's clock as well as the lobby's. And a lobby
+        // that goes quiet under the whole wait ends the join with that said.
         DateTime lastHeard = DateTime.UtcNow;
         // The lobby's wait plus a grace period, so the lobby usually reports expiry before the
         // wait here runs out. For example 30 seconds plus 30 of grace gives 60.

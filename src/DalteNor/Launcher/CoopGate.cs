@@ -214,7 +214,7 @@ internal sealed class CoopGate : IDisposable
                 return;
             }
 
-            // A null line, from timeout, closed stream or a line over the limit, becomes an empty
+            // A null line, from timeout, a read error or a line over the limit, becomes an empty
             // split and so is malformed.
             var parts = line?.Split(' ') ?? Array.Empty<string>();
             var wellformed = parts.Length == 3 && parts[0] == "HOA1" && LooksLikeToken(parts[1]);

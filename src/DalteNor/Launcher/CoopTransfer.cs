@@ -466,16 +466,16 @@ sealed class CoopTransfer
                 await Task.Delay(PollDelay);
             }
 
-            var finished = await File.ReadAllTextAsync(answer);
+            var reply = await File.ReadAllTextAsync(answer);
 
             File.Delete(answer);
 
             // Unlike RunAsync, any answer not starting with "error " is returned untouched, "ok"
             // or not.
-            if (finished.StartsWith("error "))
-                throw new InvalidOperationException(finished[6..].Trim());
+            if (reply.StartsWith("error "))
+                throw new InvalidOperationException(reply[6..].Trim());
 
-            return finished;
+            return reply;
         }
         finally
         {
