@@ -874,10 +874,10 @@ sealed class Installer(GameFolder folder, LocalServer server)
 		// delete itself may fail and isn't retried.
 		if (folder.IsDevelopmentTree || !Directory.Exists(folder.Data) || applied.ContainsKey(RetiredPatchApplied))
 			return;
-		string retired = GameFiles.Child(folder.Data, "patch-3.MPQ");
+		string retired = GameFiles.Child(folder.Data, Kit.RetiredPatchName);
 		if (File.Exists(retired))
 			TryDelete(retired);
-		applied[RetiredPatchApplied] = "patch-3.MPQ";
+		applied[RetiredPatchApplied] = Kit.RetiredPatchName;
 		WritePairs(AppliedFile, applied);
 	}
 
@@ -998,7 +998,7 @@ sealed class Installer(GameFolder folder, LocalServer server)
 	{
 		// Files on disk are checked as well as the record, so a patch the player deleted is
 		// rebuilt.
-		if (!File.Exists(Path.Combine(folder.Data, "patch-z.MPQ"))
+		if (!File.Exists(Path.Combine(folder.Data, Kit.PatchName))
 			|| !SpellEffectFiles.All(f => File.Exists(Path.Combine(folder.Root, f))))
 			return false;
 		return AppliedPackages().TryGetValue(SpellEffectsApplied, out string? applied) && applied == SpellEffectsKey;
@@ -1010,8 +1010,8 @@ sealed class Installer(GameFolder folder, LocalServer server)
 		HasFiles(Path.Combine(DataDir, "vmaps"), "*.vmtree") &&
 		HasFiles(Path.Combine(DataDir, "5875", "dbc"), "*.dbc");
 
-	static bool HasFiles(string folder, string pattern) =>
-		Directory.Exists(folder) && Directory.EnumerateFiles(folder, pattern).Any();
+	static bool HasFiles(string dir, string pattern) =>
+		Directory.Exists(dir) && Directory.EnumerateFiles(dir, pattern).Any();
 
 	/// <summary>
 	/// Brings the game's database up to date without losing what's in it.

@@ -19,7 +19,7 @@ internal sealed class NavProgress
     /// group began.
     /// </summary>
     public int Done;
-    /// <summary>Tiles this group needs in all.</summary>
+    /// <summary>Tiles and whole maps this group needs in all.</summary>
     public int Total;
     /// <summary>True while reused tiles are downloaded, false while new ones are built.</summary>
     public bool Downloading;

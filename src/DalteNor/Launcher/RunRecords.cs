@@ -55,7 +55,7 @@ internal static class RunRecords
     private static readonly Regex SettleLine = new(@"^(\S+ \S+) \[LevelUp\] \(acc (\d+)\) Bonk hardcore: guid (\d+), name ([^,]+), (.*)$");
     /// <summary>
     /// Groups: 1 level, 2 ms, 3 class, 4 coop, 5 gm, 6 board, 7 gear, 8 modified, 9 hardcore, 10
-    /// party; the last four are optional.
+    /// party; the last three are optional.
     /// </summary>
     private static readonly Regex Clear = new(
         @"clears level (\d+) at run minute [\d.]+ in (\d+) ms \(.*class (\d+)\): coop (\d+), gm (\d+), board (-?\d+), gear (\d+)(?:, modified (\d+))?(?:, hardcore (\d+))?(?:, party (\S+))?$");
